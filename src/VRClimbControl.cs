@@ -217,7 +217,7 @@ namespace WhiteKnuckleVRMod {
             for (int handIndex = 0; handIndex < 2; handIndex++) {
                 ENT_Player.Hand hand = player.hands[handIndex];
                 bool hanging = inputAllowed
-                    && hand.interactState == ENT_Player.InteractType.Hold
+                    && VRHandState.IsGrippingState(hand.interactState)
                     && VRHandState.IsInteractAlive(hand.currentInteract);
                 VRHand vrHand = VRHandInput.ForHandId(handIndex);
 

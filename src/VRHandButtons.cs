@@ -10,6 +10,10 @@ namespace WhiteKnuckleVRMod
         private static readonly string[] UseNames = { "VRUseLeft", "VRUseRight" };
         private static readonly string[] DropNames = { "VRDropLeft", "VRDropRight" };
 
+        private static string GrabName(int handId) => GrabNames[handId];
+        private static string UseName(int handId) => UseNames[handId];
+        private static string DropName(int handId) => DropNames[handId];
+
         private static readonly InputManager.ButtonInput[] grabButtons =
             new InputManager.ButtonInput[2];
         private static readonly InputManager.ButtonInput[] useButtons =
