@@ -30,6 +30,32 @@ namespace WhiteKnuckleVRMod
         private static Harmony harmony;
 
         private static readonly List<CanvasGroup> registeredMenuGroups = new List<CanvasGroup>();
+
+        /// <summary>
+        /// Playspace-to-world rotation of the rig: the view's yaw less the playspace facing, so
+        /// RigRotation * VRFacing.PlayspaceRotation is the body's frame.
+        /// </summary>
+        public static Quaternion RigRotation { get; private set; } = Quaternion.identity;
+
+        private GameObject rig;
+        private Vector3 headPlayspace;
+        private Quaternion headRotation = Quaternion.identity;
+
+        /// <summary>
+        /// The yaw the view is built on. It follows the body's yaw, or with Follow Platform
+        /// Rotation off, only the turning and the playspace facing.
+        /// </summary>
+        private float viewYaw;
+        private float lastFacingYaw;
+        private Transform viewPlayer;
+        private bool snapTurnArmed = true;
+
+        /// <summary>
+        /// The terminal view's head position, advanced once a frame in Update and reused when
+        /// the camera is placed in LateUpdate.
+        /// </summary>
+        private bool headFromTerminal;
+        private Vector3 terminalHeadWorld;
         private static List<CanvasGroup> menuGroupCache;
 
         public static bool MotionControlsActive => vrInitialized && Settings.useMotionControls;
@@ -126,8 +152,233 @@ namespace WhiteKnuckleVRMod
 
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
+            ResetSceneState();
+            mainCamera = Camera.main;
+            BuildRig();
+
+            ShaderPatcher.PatchLoadedMaterials(Logger);
+            if (Settings.verboseLogging)
+            {
+                ShaderPatcher.LogShaderCensus(Logger);
+            }
+            VRShimmer.FlattenSpatialPhase(Logger);
+            foreach (GameObject root in scene.GetRootGameObjects())
+            {
+                VRSoftDepth.CompensateHierarchy(root.transform);
+            }
+        }
+
+        private void ResetSceneState()
+        {
+            VRBackpack.Reset();
+            VRThrowGesture.Reset();
+            VRHandSwapGesture.Reset();
+            VRPhysicalCrouch.Reset();
+            VRLookOffset.Reset();
+            VRTerminalView.Reset();
+            VRCameraFade.Reset();
+            VRVignetteOverlay.Reset();
+            VRDeathEffects.Reset();
+            VRPlayerBody.Reset();
+            VRHandCollision.Reset();
+            VRReach.Clear();
+            VROverlayLayerTracker.Clear();
+            VRMenuSelection.ClearSliderEngagement();
+            VRHandInput.ClearPoseHistory();
             registeredMenuGroups.Clear();
             InvalidateMenuCanvasGroupCache();
+            viewPlayer = null;
+            headFromTerminal = false;
+        }
+
+        /// <summary>
+        /// The rig root carries the VR camera. Its clip planes are its own; VRSoftDepth rescales
+        /// soft effects from the game's planes to these.
+        /// </summary>
+        private void BuildRig()
+        {
+            rig = new GameObject("VRRig");
+            var cameraObject = new GameObject("VRCamera");
+            cameraObject.transform.SetParent(rig.transform, false);
+            VrCamera = cameraObject.AddComponent<Camera>();
+            VrCamera.nearClipPlane = 0.01f;
+            VrCamera.farClipPlane = 1000f;
+        }
+
+        private void Update()
+        {
+            if (!vrInitialized)
+            {
+                return;
+            }
+
+            VRHandInput.Advance();
+            VRControllerProfile.Refresh(Logger);
+
+            // A missing pose keeps the last one, so a tracking drop-out freezes the view instead
+            // of snapping it to the playspace origin.
+            InputDevice head = InputDevices.GetDeviceAtXRNode(XRNode.Head);
+            if (head.TryGetFeatureValue(CommonUsages.devicePosition, out Vector3 position))
+            {
+                headPlayspace = position;
+            }
+            if (head.TryGetFeatureValue(CommonUsages.deviceRotation, out Quaternion rotation))
+            {
+                headRotation = rotation;
+            }
+            VRFacing.Advance(headRotation, Time.unscaledTime, Time.unscaledDeltaTime);
+
+            ENT_Player player = ENT_Player.playerObject;
+            Turn(player);
+            VRLookOffset.Advance(VRHandInput.TurnHand.Stick.y, Time.unscaledDeltaTime);
+            VRPhysicalCrouch.Advance();
+            VRPhysicalCrouch.RefreshCameraOffset(headPlayspace.y);
+
+            headFromTerminal = VRTerminalView.TryGetHeadWorldPosition(
+                DefaultHeadWorld(player), headPlayspace, RigRotation, out terminalHeadWorld);
+            Vector3 headWorld = headFromTerminal ? terminalHeadWorld : DefaultHeadWorld(player);
+            VRHandInput.RefreshWorldPoses(headWorld, headPlayspace, RigRotation, RigRotation);
+            VRHandCollision.Solve(headWorld);
+            PlaceHandVisuals(player);
+        }
+
+        /// <summary>
+        /// The body turns with the playspace facing and with the turn stick, so a sustained real
+        /// turn and a stick turn both turn the player. The rig rotation is rebuilt from the view's
+        /// yaw.
+        /// </summary>
+        private void Turn(ENT_Player player)
+        {
+            float facingDelta = Mathf.DeltaAngle(lastFacingYaw, VRFacing.PlayspaceYawDegrees);
+            lastFacingYaw = VRFacing.PlayspaceYawDegrees;
+            float turn = TurnDegrees(VRHandInput.TurnHand);
+
+            if (player != null)
+            {
+                Transform body = player.transform;
+                // A new player starts the view at its own yaw, with no carried-over facing change.
+                if (body != viewPlayer)
+                {
+                    viewPlayer = body;
+                    viewYaw = MathUtils.YawDegrees(body.rotation);
+                    facingDelta = 0f;
+                }
+                body.rotation = Quaternion.AngleAxis(facingDelta + turn, Vector3.up) * body.rotation;
+            }
+
+            if (player != null && Settings.followPlatformRotation)
+            {
+                viewYaw = MathUtils.YawDegrees(player.transform.rotation);
+            }
+            else
+            {
+                viewYaw += facingDelta + turn;
+            }
+            RigRotation = Quaternion.AngleAxis(viewYaw, Vector3.up) * Quaternion.Inverse(VRFacing.PlayspaceRotation);
+        }
+
+        /// <summary>
+        /// This frame's stick turn in degrees. The turn stick drives menus while one is open,
+        /// so nothing turns then.
+        /// </summary>
+        private float TurnDegrees(VRHand turnHand)
+        {
+            float x = turnHand.IsTracked && !MenuOpen ? turnHand.Stick.x : 0f;
+            switch (Settings.turnStyle)
+            {
+                case "smooth":
+                    return x * Settings.smoothTurnSpeed * Time.unscaledDeltaTime;
+                case "snap":
+                    // One step per flick: the stick has to come back inside the deadzone before
+                    // the next step arms.
+                    if (Mathf.Abs(x) < VRPluginConstants.SNAP_TURN_DEADZONE)
+                    {
+                        snapTurnArmed = true;
+                        return 0f;
+                    }
+                    if (!snapTurnArmed)
+                    {
+                        return 0f;
+                    }
+                    snapTurnArmed = false;
+                    return Mathf.Sign(x) * Settings.snapTurnAngle;
+                default:
+                    return 0f;
+            }
+        }
+
+        /// <summary>
+        /// The player's head, lowered by the crouch camera offset. Without a player the game's
+        /// camera, or failing that the rig's own origin, stands in for it.
+        /// </summary>
+        private Vector3 DefaultHeadWorld(ENT_Player player)
+        {
+            Vector3 head;
+            if (player != null && player.camTransform != null)
+            {
+                head = player.camTransform.position;
+            }
+            else if (mainCamera != null)
+            {
+                head = mainCamera.transform.position;
+            }
+            else
+            {
+                head = headPlayspace;
+            }
+            return head + Vector3.up * VRPhysicalCrouch.CameraHeightOffset;
+        }
+
+        /// <summary>
+        /// The game's hand models follow the solved hands, scaled for VR, and rest a little off
+        /// the surface a gripping hand holds.
+        /// </summary>
+        private static void PlaceHandVisuals(ENT_Player player)
+        {
+            if (player == null || player.hands == null)
+            {
+                return;
+            }
+
+            for (int i = 0; i < player.hands.Length && i < VRHandInput.Hands.Length; i++)
+            {
+                ENT_Player.Hand hand = player.hands[i];
+                Transform visual = hand?.handModel;
+                VRHand vrHand = VRHandInput.Hands[i];
+                if (visual == null || !vrHand.IsTracked)
+                {
+                    continue;
+                }
+
+                Vector3 position = VRHandCollision.SolvedPosition(i);
+                if (VRHandState.IsGrippingState(hand.interactState))
+                {
+                    position += VRReach.LastCastHitNormal[i] * Settings.handSurfaceOffset;
+                }
+                float scale = Settings.defaultHandScale * Settings.vrHandScale;
+                if (hand.GetHandItem() != null)
+                {
+                    scale *= Settings.heldItemScale;
+                }
+                visual.SetPositionAndRotation(position, vrHand.WorldRotation);
+                visual.localScale = Vector3.one * scale;
+            }
+        }
+
+        /// <summary>
+        /// The rig and camera are placed after the game has moved the player this frame.
+        /// </summary>
+        private void LateUpdate()
+        {
+            if (!vrInitialized || rig == null)
+            {
+                return;
+            }
+
+            Vector3 headWorld = headFromTerminal ? terminalHeadWorld : DefaultHeadWorld(ENT_Player.playerObject);
+            rig.transform.SetPositionAndRotation(headWorld - RigRotation * headPlayspace, RigRotation);
+            Quaternion view = RigRotation * headRotation;
+            VrCamera.transform.SetPositionAndRotation(headWorld, VRLookOffset.PitchRotationFor(view) * view);
         }
 
         private void OnApplicationQuit()

@@ -30,6 +30,48 @@ namespace Host
             entity.cCon = controller;
             entity.cam = camera.GetComponent<Camera>();
             entity.camTransform = camera.transform;
+            for (int i = 0; i < entity.hands.Length; i++)
+            {
+                var model = GameObject.CreatePrimitive(PrimitiveType.Quad);
+                model.name = i == 0 ? "Hand_L" : "Hand_R";
+                Object.Destroy(model.GetComponent<Collider>());
+                model.transform.SetParent(camera.transform, false);
+                model.transform.localPosition = new Vector3(i == 0 ? -0.3f : 0.3f, -0.3f, 0.5f);
+                entity.hands[i].handModel = model.transform;
+            }
+
+            BuildLevel();
+        }
+
+        /// <summary>A wall ahead with a handhold on it, and a dust effect in the air.</summary>
+        private static void BuildLevel()
+        {
+            var level = new GameObject("Level");
+            var wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            wall.name = "Wall";
+            wall.transform.SetParent(level.transform, false);
+            wall.transform.localPosition = new Vector3(0f, 2f, 1.5f);
+            wall.transform.localScale = new Vector3(4f, 4f, 0.2f);
+
+            var handhold = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            handhold.name = "Handhold";
+            handhold.transform.SetParent(level.transform, false);
+            handhold.transform.localPosition = new Vector3(0f, 2.2f, 1.3f);
+            handhold.transform.localScale = new Vector3(0.3f, 0.1f, 0.1f);
+            var handholdMaterial = new Material(Shader.Find("Dark Machine/SHDR_Handhold")
+                ?? Shader.Create("Dark Machine/SHDR_Handhold", "_Color", "_Shimmer", "_ShimmerFrequency", "_ShimmerSpeed", "_ShimmerOffset"));
+            handholdMaterial.SetFloat(Shader.PropertyToID("_ShimmerFrequency"), 4f);
+            handholdMaterial.SetFloat(Shader.PropertyToID("_ShimmerSpeed"), 2f);
+            handholdMaterial.SetFloat(Shader.PropertyToID("_ShimmerOffset"), 0.5f);
+            handhold.GetComponent<Renderer>().sharedMaterial = handholdMaterial;
+
+            var dust = new GameObject("Dust");
+            dust.transform.SetParent(level.transform, false);
+            dust.transform.localPosition = new Vector3(0f, 1.5f, 0.8f);
+            var dustMaterial = new Material(Shader.Find("Dark Machine/SHDR_SoftEffect")
+                ?? Shader.Create("Dark Machine/SHDR_SoftEffect", "_Color", "_Depth"));
+            dustMaterial.SetFloat(Shader.PropertyToID("_Depth"), 1f);
+            dust.AddComponent<ParticleSystemRenderer>().sharedMaterial = dustMaterial;
         }
     }
 }

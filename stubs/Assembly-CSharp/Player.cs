@@ -65,6 +65,9 @@ public class ENT_Player : MonoBehaviour
         public float holdTime;
         public HandItem handItem;
 
+        /// <summary>The first-person hand model, under the player's camera.</summary>
+        public Transform handModel;
+
         public HandItem GetHandItem() => handItem;
     }
 

@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
+using HarmonyLib;
 using Host;
+using UnityEngine;
 using WhiteKnuckleVRMod;
 
 namespace WhiteKnuckleVRMod.Tests
@@ -16,8 +20,23 @@ namespace WhiteKnuckleVRMod.Tests
         public readonly GameHost Host;
         public readonly string Root;
 
+        /// <summary>
+        /// The plugin's static fields as a new process has them. The tests share one process, so
+        /// each game puts them back; the Harmony patches stay, as they are applied once.
+        /// </summary>
+        private static Dictionary<FieldInfo, object> initialStatics;
+
         public TestGame()
         {
+            IEnumerable<FieldInfo> statics = typeof(VRRenderingPipeline).Assembly.GetTypes()
+                .Where(type => !type.ContainsGenericParameters)
+                .SelectMany(type => type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                .Where(field => !field.IsLiteral && !field.IsInitOnly && field.FieldType != typeof(Harmony));
+            initialStatics ??= statics.ToDictionary(field => field, field => field.GetValue(null));
+            foreach (KeyValuePair<FieldInfo, object> field in initialStatics)
+            {
+                field.Key.SetValue(null, field.Value);
+            }
             Root = Path.Combine(Path.GetTempPath(), "wkvr-test-" + Guid.NewGuid().ToString("N"));
             Host = GameHost.Create(Root, AppContext.BaseDirectory);
         }
@@ -44,6 +63,17 @@ namespace WhiteKnuckleVRMod.Tests
             Host.Run(0.1f);
             Host.LoadScene("Game-Main");
         }
+
+        /// <summary>Runs whole frames at 90 Hz.</summary>
+        public void Frames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                Engine.Step(1f / 90f);
+            }
+        }
+
+        public void Seconds(float seconds) => Frames(Mathf.RoundToInt(seconds * 90f));
 
         public bool Logged(string fragment) => BepInEx.Logging.Logger.Lines.Any(line => line.Contains(fragment));
 
