@@ -22,4 +22,18 @@ namespace WhiteKnuckleVRMod
             VRTerminalView.EndTakeover(__instance);
         }
     }
+
+    /// <summary>
+    /// The game's own screen vignettes are hidden as soon as its UI manager starts; the VR
+    /// overlay draws them instead.
+    /// </summary>
+    [HarmonyPatch(typeof(CL_UIManager), "Start")]
+    internal static class CL_UIManager_Patch
+    {
+        [HarmonyPostfix]
+        private static void HideVanillaVignettes()
+        {
+            VRVignetteOverlay.HideVanillaVignetteImagesNow();
+        }
+    }
 }

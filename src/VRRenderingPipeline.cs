@@ -162,6 +162,7 @@ namespace WhiteKnuckleVRMod
                 ShaderPatcher.LogShaderCensus(Logger);
             }
             VRShimmer.FlattenSpatialPhase(Logger);
+            VRVignetteOverlay.HideVanillaVignetteImagesNow();
             foreach (GameObject root in scene.GetRootGameObjects())
             {
                 VRSoftDepth.CompensateHierarchy(root.transform);
@@ -240,6 +241,14 @@ namespace WhiteKnuckleVRMod
             VRHandInput.RefreshWorldPoses(headWorld, headPlayspace, RigRotation, RigRotation);
             VRHandCollision.Solve(headWorld);
             PlaceHandVisuals(player);
+
+            VRPlayerBody.Advance();
+            VRCameraFade.Advance(VrCamera);
+            if (Settings.vignetteEnabled)
+            {
+                VRVignetteOverlay.Advance(VrCamera);
+            }
+            VRDeathEffects.Advance(VrCamera);
         }
 
         /// <summary>

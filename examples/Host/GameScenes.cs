@@ -1,6 +1,7 @@
 // The game's scenes as the host builds them: what the plugin finds when a scene loads.
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 namespace Host
 {
@@ -40,7 +41,35 @@ namespace Host
                 entity.hands[i].handModel = model.transform;
             }
 
+            var bodyMesh = GameObject.CreatePrimitive(PrimitiveType.Capsule);
+            bodyMesh.name = "Body";
+            Object.Destroy(bodyMesh.GetComponent<Collider>());
+            bodyMesh.transform.SetParent(player.transform, false);
+            bodyMesh.transform.localPosition = new Vector3(0f, 1f, 0f);
+
             BuildLevel();
+            BuildInterface();
+        }
+
+        /// <summary>The HUD canvas with the game's screen vignettes, and the rising death floor.</summary>
+        private static void BuildInterface()
+        {
+            var hud = new GameObject("HUD", typeof(RectTransform), typeof(Canvas));
+            var uiManager = hud.AddComponent<CL_UIManager>();
+            foreach (string name in new[] { "damage", "cold", "fade", "whiteout" })
+            {
+                var image = new GameObject(name, typeof(RectTransform)).AddComponent<Image>();
+                image.transform.SetParent(hud.transform, false);
+                image.color = new Color(0f, 0f, 0f, 0f);
+                uiManager.vignettes.Add(new CL_UIManager.Vignette { name = name, image = image });
+            }
+
+            var deathFloor = new GameObject("DeathFloor").AddComponent<DEN_DeathFloor>();
+            deathFloor.transform.position = new Vector3(0f, -20f, 0f);
+            var mass = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            mass.name = "Mass";
+            mass.transform.SetParent(deathFloor.transform, false);
+            deathFloor.visualRoot = mass;
         }
 
         /// <summary>A wall ahead with a handhold on it, and a dust effect in the air.</summary>

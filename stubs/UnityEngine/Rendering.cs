@@ -31,7 +31,16 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
-        public bool stereoEnabled { get; set; }
+        /// <summary>A camera renders per eye while an XR display is running.</summary>
+        public bool stereoEnabled
+        {
+            get
+            {
+                var displays = new List<XR.XRDisplaySubsystem>();
+                SubsystemManager.GetInstances(displays);
+                return displays.Any(display => display.running);
+            }
+        }
         public float aspect => (float)Screen.width / Screen.height;
 
         /// <summary>The first enabled camera tagged MainCamera.</summary>
