@@ -242,6 +242,10 @@ namespace WhiteKnuckleVRMod
             VRHandCollision.Solve(headWorld);
             PlaceHandVisuals(player);
 
+            VRVirtualGamepad.Ensure(Logger);
+            VRVirtualGamepad.Submit();
+            VRThrowGesture.Advance();
+            VRHandSwapGesture.Advance();
             VRPlayerBody.Advance();
             VRCameraFade.Advance(VrCamera);
             if (Settings.vignetteEnabled)

@@ -686,6 +686,7 @@ namespace WhiteKnuckleVRMod
             public bool negativeUp;
         }
 
+        [HarmonyPatch]
         internal static class RewiredPlayer_Patch
         {
             [HarmonyPostfix]

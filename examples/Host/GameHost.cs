@@ -41,6 +41,7 @@ namespace Host
                 File.WriteAllText(config, DefaultBepInExConfig);
             }
             CopyRelease(releaseFolder, Paths.PluginPath);
+            GameScenes.ConfigureInput();
             GameScenes.Register();
             return new GameHost(gameRoot);
         }

@@ -1,5 +1,7 @@
 // The game's scenes as the host builds them: what the plugin finds when a scene loads.
+using Rewired;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -7,6 +9,37 @@ namespace Host
 {
     public static class GameScenes
     {
+        /// <summary>Rewired's Xbox One controller type, whose map the game ships.</summary>
+        public static readonly System.Guid XboxOneControllerGuid = new System.Guid("19002688-7406-4f4a-8340-8d25335406c8");
+
+        /// <summary>
+        /// The game's Rewired setup: its actions, and its Xbox map (element ids: the six axes,
+        /// then the buttons from A at 6). Crouch is on the keyboard only.
+        /// </summary>
+        public static void ConfigureInput()
+        {
+            ReInput.Setup();
+            ReInput.AddPlayer(0, "Player0");
+            string[] actions = { "Move Horizontal", "Move Vertical", "Look Horizontal", "Look Vertical", "Jump", "Crouch", "Sprint", "Inventory", "Pause", "Hand-Swap" };
+            for (int id = 0; id < actions.Length; id++)
+            {
+                ReInput.AddAction(id, actions[id]);
+            }
+            ReInput.AddMapCategory(0, "Default");
+            InputManager.defaultControllerMap = ReInput.SetJoystickMap(0, new[]
+            {
+                ActionElementMap.Axis(0, 0),
+                ActionElementMap.Axis(1, 1),
+                ActionElementMap.Axis(2, 2),
+                ActionElementMap.Axis(3, 3),
+                ActionElementMap.Button(6, 4),
+                ActionElementMap.Button(14, 6),
+                ActionElementMap.Button(9, 7),
+                ActionElementMap.Button(13, 8),
+                ActionElementMap.Button(16, 9),
+            }, XboxOneControllerGuid);
+        }
+
         public static void Register()
         {
             SceneManager.RegisterScene("Main-Menu", () => { });
@@ -16,7 +49,7 @@ namespace Host
         /// <summary>The level: the game's managers, and the player with its camera.</summary>
         private static void BuildGameMain()
         {
-            new GameObject("GameManager", typeof(CL_GameManager), typeof(InputManager), typeof(SettingsManager));
+            new GameObject("GameManager", typeof(CL_GameManager), typeof(InputManager), typeof(SettingsManager), typeof(PlayerInput));
 
             var player = new GameObject("Player");
             player.transform.position = new Vector3(0f, 0f, 0f);
@@ -46,6 +79,8 @@ namespace Host
             Object.Destroy(bodyMesh.GetComponent<Collider>());
             bodyMesh.transform.SetParent(player.transform, false);
             bodyMesh.transform.localPosition = new Vector3(0f, 1f, 0f);
+
+            new GameObject("Inventory").AddComponent<Inventory>();
 
             BuildLevel();
             BuildInterface();
@@ -93,6 +128,7 @@ namespace Host
             handholdMaterial.SetFloat(Shader.PropertyToID("_ShimmerSpeed"), 2f);
             handholdMaterial.SetFloat(Shader.PropertyToID("_ShimmerOffset"), 0.5f);
             handhold.GetComponent<Renderer>().sharedMaterial = handholdMaterial;
+            handhold.AddComponent<CL_Handhold>();
 
             var dust = new GameObject("Dust");
             dust.transform.SetParent(level.transform, false);

@@ -37,14 +37,30 @@ public class Inventory : MonoBehaviour
     }
 }
 
+/// <summary>An item: shown in a hand while held, or as a physics object in the world.</summary>
 public class Item
 {
     public string itemName;
     public Item_Object dropObject;
 
-    public Item_Object GetDropObject(bool create) => dropObject;
+    /// <summary>The item's world object, made (inactive) on first request when create is set.</summary>
+    public Item_Object GetDropObject(bool create)
+    {
+        if (dropObject == null && create)
+        {
+            var world = new GameObject(itemName);
+            world.SetActive(false);
+            world.AddComponent<SphereCollider>().radius = 0.1f;
+            world.AddComponent<Rigidbody>();
+            dropObject = world.AddComponent<Item_Object>();
+            dropObject.item = this;
+        }
+        return dropObject;
+    }
 }
 
-public class Item_Object : MonoBehaviour
+/// <summary>An item lying in the world; a hand takes it.</summary>
+public class Item_Object : Clickable
 {
+    public Item item;
 }
