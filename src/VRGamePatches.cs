@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
@@ -97,6 +98,211 @@ namespace WhiteKnuckleVRMod
         private static void HideVanillaVignettes()
         {
             VRVignetteOverlay.HideVanillaVignetteImagesNow();
+        }
+    }
+
+    /// <summary>
+    /// The game picks what a hand takes with its camera's ray. For that call the ray is pointed
+    /// from the VR hand: into the open bag, along a carried prop's or held item's hand ray, or at
+    /// what the hand reaches for.
+    /// </summary>
+    [HarmonyPatch(typeof(ENT_Player), "HandInteraction")]
+    internal static class ENT_Player_HandInteraction_Patch
+    {
+        private static readonly VRReach.ReachSample[] samples = new VRReach.ReachSample[VRReach.MaxSamples];
+
+        internal struct AimState
+        {
+            public VRCameraSpoof Spoof;
+            public bool BagAim;
+            public bool CarriedProp;
+        }
+
+        [HarmonyPrefix]
+        private static void AimHand(ENT_Player __instance, int hand, out AimState __state)
+        {
+            __state = default;
+            ENT_Player.Hand gameHand = __instance.hands[hand];
+            __state.CarriedProp = CarriesProp(gameHand);
+            if (!VRRenderingPipeline.MotionControlsActive)
+            {
+                return;
+            }
+
+            HandItem handItem = gameHand.GetHandItem();
+            if (__state.CarriedProp)
+            {
+                __state.Spoof = VRPropGrab.AimHeldProp(__instance, hand);
+            }
+            else if (handItem != null)
+            {
+                __state.Spoof = VRAimRay.AimFromHand(handItem);
+            }
+            else
+            {
+                __state.Spoof = Reach(__instance, hand);
+            }
+        }
+
+        [HarmonyPostfix]
+        private static void RestoreCamera(ENT_Player __instance, int hand, AimState __state)
+        {
+            __state.Spoof.Dispose();
+            bool carried = CarriesProp(__instance.hands[hand]);
+            if (carried && !__state.CarriedProp)
+            {
+                VRPropGrab.RecordGrabDistance(hand, VRReach.LastCastHitPoint[hand]);
+            }
+            else if (!carried && __state.CarriedProp)
+            {
+                VRPropGrab.ClearGrabDistance(hand);
+            }
+        }
+
+        /// <summary>A prop is a physics object the hand carries.</summary>
+        private static bool CarriesProp(ENT_Player.Hand hand)
+        {
+            return hand.currentInteract != null && hand.currentInteract.GetComponent<Rigidbody>() != null;
+        }
+
+        /// <summary>
+        /// Sphere casts along the hand's reach samples. Among the hits on something the game can
+        /// take, within the angle tolerance of the arm's axis, the one picked sits between the
+        /// nearest and the farthest by the farthest bias; handholds and items are also picked
+        /// separately for the indicators. The camera then looks at the pick from the sample that
+        /// found it.
+        /// </summary>
+        private static VRCameraSpoof Reach(ENT_Player player, int hand)
+        {
+            int count = VRReach.BuildReachSamples(player, hand, samples);
+            VRReach.ClearHand(hand);
+            if (count == 0)
+            {
+                return default;
+            }
+
+            VRSettings settings = VRRenderingPipeline.Settings;
+            Vector3 shoulder = VRReach.LastAxisOrigin[hand];
+            Vector3 axis = VRReach.LastAxisDirection[hand];
+            var hits = new List<(RaycastHit hit, int sample, bool isItem)>();
+            for (int i = 0; i < count; i++)
+            {
+                VRReach.ReachSample sample = samples[i];
+                if (!Physics.SphereCast(sample.Origin, sample.Radius, sample.Direction, out RaycastHit hit,
+                        sample.Distance, player.interactMask, QueryTriggerInteraction.Ignore))
+                {
+                    continue;
+                }
+
+                Clickable target = hit.collider.GetComponentInParent<Clickable>();
+                if (target == null || Vector3.Angle(hit.point - shoulder, axis) > settings.reachAngleTolerance)
+                {
+                    continue;
+                }
+                hits.Add((hit, i, target is Item_Object));
+            }
+
+            int handhold = Pick(hits, shoulder, false, settings.reachFarthestBias);
+            int item = Pick(hits, shoulder, true, settings.reachFarthestBias);
+            int best = Pick(hits, shoulder, null, settings.reachFarthestBias);
+            if (handhold >= 0)
+            {
+                VRReach.HasHandhold[hand] = true;
+                VRReach.HandholdPoint[hand] = hits[handhold].hit.point;
+            }
+            if (item >= 0)
+            {
+                VRReach.HasItem[hand] = true;
+                VRReach.ItemPoint[hand] = hits[item].hit.point;
+            }
+            if (best < 0)
+            {
+                // The game's ray is laid along the arm so that it ends where the main sample's
+                // reach ended: it finds nothing the reach did not.
+                VRReach.ReachSample main = samples[Mathf.Min(1, count - 1)];
+                Vector3 reachEnd = main.Origin + main.Direction * main.Distance;
+                return VRCameraSpoof.LookFrom(reachEnd - axis * player.GetInteractDistance(hand), axis, Vector3.up);
+            }
+
+            RaycastHit picked = hits[best].hit;
+            VRReach.HasLastCastHit[hand] = true;
+            VRReach.LastCastHitPoint[hand] = picked.point;
+            VRReach.LastCastHitNormal[hand] = picked.normal;
+            VRReach.LastCastHitIsHandhold[hand] = !hits[best].isItem;
+            Vector3 origin = samples[hits[best].sample].Origin;
+            return VRCameraSpoof.LookFrom(origin, picked.point - origin, Vector3.up);
+        }
+
+        /// <summary>
+        /// The hit closest to the distance that lies the farthest bias of the way from the
+        /// nearest hit to the farthest; items only, handholds only, or either (null).
+        /// </summary>
+        private static int Pick(List<(RaycastHit hit, int sample, bool isItem)> hits, Vector3 shoulder, bool? items, float farthestBias)
+        {
+            float nearest = float.MaxValue;
+            float farthest = 0f;
+            foreach (var entry in hits)
+            {
+                if (items == null || entry.isItem == items)
+                {
+                    float distance = Vector3.Distance(shoulder, entry.hit.point);
+                    nearest = Mathf.Min(nearest, distance);
+                    farthest = Mathf.Max(farthest, distance);
+                }
+            }
+
+            float wanted = Mathf.Lerp(nearest, farthest, farthestBias);
+            int pick = -1;
+            float pickError = float.MaxValue;
+            for (int i = 0; i < hits.Count; i++)
+            {
+                if (items != null && hits[i].isItem != items)
+                {
+                    continue;
+                }
+                float error = Mathf.Abs(Vector3.Distance(shoulder, hits[i].hit.point) - wanted);
+                if (error < pickError)
+                {
+                    pick = i;
+                    pickError = error;
+                }
+            }
+            return pick;
+        }
+    }
+
+    /// <summary>A held lever follows the ray of the hand holding it.</summary>
+    [HarmonyPatch(typeof(CL_HoldLever), "Update")]
+    internal static class CL_HoldLever_Patch
+    {
+        [HarmonyPrefix]
+        private static void AimLever(CL_HoldLever __instance, out VRCameraSpoof __state)
+        {
+            __state = VRPropGrab.AimLever(__instance);
+        }
+
+        [HarmonyPostfix]
+        private static void RestoreCamera(VRCameraSpoof __state)
+        {
+            __state.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The game's handhold shimmer is phased on the screen; while its extra shimmer is on it is
+    /// replaced by a wave fixed in the world.
+    /// </summary>
+    [HarmonyPatch(typeof(CL_Handhold), "Update")]
+    internal static class CL_Handhold_Patch
+    {
+        [HarmonyPostfix]
+        private static void ApplyWorldSpaceWave(CL_Handhold __instance)
+        {
+            Renderer renderer = __instance.GetComponent<Renderer>();
+            if (VRRenderingPipeline.vrInitialized && VRShimmer.HandholdShimmerEnabled && renderer != null)
+            {
+                VRShimmer.ApplyWorldSpaceWave(renderer);
+            }
         }
     }
 }

@@ -38,6 +38,11 @@ namespace WhiteKnuckleVRMod
         public static Quaternion RigRotation { get; private set; } = Quaternion.identity;
 
         private GameObject rig;
+        private VRItemAimBeam[] aimBeams;
+
+        /// <summary>Per hand: the marker on what the hand would take, and on the other candidate.</summary>
+        private Renderer[] primaryIndicators;
+        private Renderer[] secondaryIndicators;
         private Vector3 headPlayspace;
         private Quaternion headRotation = Quaternion.identity;
 
@@ -204,6 +209,32 @@ namespace WhiteKnuckleVRMod
             VrCamera = cameraObject.AddComponent<Camera>();
             VrCamera.nearClipPlane = 0.01f;
             VrCamera.farClipPlane = 1000f;
+
+            aimBeams = new VRItemAimBeam[2];
+            primaryIndicators = new Renderer[2];
+            secondaryIndicators = new Renderer[2];
+            for (int hand = 0; hand < 2; hand++)
+            {
+                aimBeams[hand] = new VRItemAimBeam(rig.transform, new Color(1f, 0.85f, 0.3f, 0.8f));
+                primaryIndicators[hand] = CreateIndicator("VR Interact Indicator " + hand);
+                secondaryIndicators[hand] = CreateIndicator("VR Secondary Interact Indicator " + hand);
+            }
+        }
+
+        /// <summary>A small unlit dot that marks a point a hand can take.</summary>
+        private Renderer CreateIndicator(string name)
+        {
+            GameObject dot = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            dot.name = name;
+            // Its collider would block the reach casts that place it.
+            Destroy(dot.GetComponent<Collider>());
+            dot.transform.SetParent(rig.transform, false);
+            dot.transform.localScale = Vector3.one * 0.03f;
+            Renderer renderer = dot.GetComponent<Renderer>();
+            renderer.material = new Material(Shader.Find("Sprites/Default") ?? Shader.Find("Standard"));
+            renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            renderer.enabled = false;
+            return renderer;
         }
 
         private void Update()
@@ -253,6 +284,51 @@ namespace WhiteKnuckleVRMod
                 VRVignetteOverlay.Advance(VrCamera);
             }
             VRDeathEffects.Advance(VrCamera);
+            UpdateHandMarkers(player);
+        }
+
+        /// <summary>
+        /// Out of menus: the aim beam of a hand holding an item, and the interact indicators on
+        /// what each hand would take, with the other candidate fainter.
+        /// </summary>
+        private void UpdateHandMarkers(ENT_Player player)
+        {
+            if (aimBeams == null)
+            {
+                return;
+            }
+
+            bool inMenu = MenuOpen;
+            for (int hand = 0; hand < 2; hand++)
+            {
+                bool holdingItem = player != null && hand < player.hands.Length && player.hands[hand].GetHandItem() != null;
+                if (!inMenu && holdingItem && VRAimRay.TryGetHandRay(hand, out Vector3 origin, out Vector3 direction))
+                {
+                    aimBeams[hand].UpdateFrame(origin, direction);
+                }
+                else
+                {
+                    aimBeams[hand].SetVisible(false);
+                }
+
+                bool show = !inMenu && Settings.showInteractIndicators && VRReach.HasLastCastHit[hand];
+                bool onHandhold = VRReach.LastCastHitIsHandhold[hand];
+                ShowIndicator(primaryIndicators[hand], show,
+                    onHandhold ? VRReach.HandholdPoint[hand] : VRReach.ItemPoint[hand], 1f);
+                bool other = onHandhold ? VRReach.HasItem[hand] : VRReach.HasHandhold[hand];
+                ShowIndicator(secondaryIndicators[hand], show && other && Settings.showSecondaryInteractIndicator,
+                    onHandhold ? VRReach.ItemPoint[hand] : VRReach.HandholdPoint[hand], Settings.secondaryIndicatorAlpha);
+            }
+        }
+
+        private static void ShowIndicator(Renderer indicator, bool visible, Vector3 point, float alpha)
+        {
+            indicator.enabled = visible;
+            if (visible)
+            {
+                indicator.transform.position = point;
+                indicator.sharedMaterial.color = new Color(1f, 1f, 1f, alpha);
+            }
         }
 
         /// <summary>

@@ -9,9 +9,18 @@ public class Clickable : MonoBehaviour
 {
 }
 
-/// <summary>A hold the player hangs from.</summary>
+/// <summary>A hold the player hangs from; it shimmers while the game's extra shimmer is on.</summary>
 public class CL_Handhold : Clickable
 {
+    private static readonly int ShimmerId = Shader.PropertyToID("_Shimmer");
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update()
+    {
+        Material material = GetComponent<Renderer>()?.sharedMaterial;
+        if (material != null && material.HasProperty(ShimmerId))
+            material.SetFloat(ShimmerId, SettingsManager.settings.extraHandholdShimmer ? 1f : 0f);
+    }
 }
 
 public class CL_HoldButton : Clickable
@@ -19,11 +28,15 @@ public class CL_HoldButton : Clickable
     public List<ENT_Player.Hand> hands = new List<ENT_Player.Hand>();
 }
 
+/// <summary>A lever that points where the player's camera looks while a hand holds it.</summary>
 public class CL_HoldLever : CL_HoldButton
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
+        ENT_Player player = ENT_Player.playerObject;
+        if (hands.Count > 0 && player != null)
+            transform.rotation = Quaternion.LookRotation(player.camTransform.forward);
     }
 }
 
@@ -72,7 +85,8 @@ public class ENT_Player : MonoBehaviour
         HOLD_ONE,
         SECONDARY_HOLD,
         HOLD_TWO,
-        BOTH_HANDS
+        BOTH_HANDS,
+        CARRY
     }
 
     public class Hand
@@ -105,7 +119,7 @@ public class ENT_Player : MonoBehaviour
     {
         foreach (Hand hand in hands)
         {
-            if (hand.interactState != InteractType.NONE && hand.interactState != InteractType.BOTH_HANDS)
+            if (hand.interactState == InteractType.HOLD_ONE || hand.interactState == InteractType.SECONDARY_HOLD || hand.interactState == InteractType.HOLD_TWO)
                 return true;
         }
         return false;
@@ -151,12 +165,19 @@ public class ENT_Player : MonoBehaviour
             DropItem(hand);
         }
 
+        // A held item points where the camera looks.
+        if (h.handItem != null)
+            h.handItem.transform.rotation = camTransform.rotation;
+
         if (h.currentInteract != null)
         {
             if (grab.Up)
                 StopInteraction(hand);
             else
                 h.holdTime += Time.deltaTime;
+            // A carried prop sits at the hold distance in front of the camera.
+            if (h.interactState == InteractType.CARRY && h.currentInteract != null)
+                h.currentInteract.transform.position = camTransform.position + camTransform.forward * holdDistance;
             return;
         }
 
@@ -175,8 +196,11 @@ public class ENT_Player : MonoBehaviour
         }
         h.currentInteract = target;
         h.holdTime = 0f;
-        h.interactState = hands[1 - hand].currentInteract == target ? InteractType.HOLD_TWO
-            : hands[1 - hand].currentInteract != null ? InteractType.SECONDARY_HOLD : InteractType.HOLD_ONE;
+        if (target.GetComponent<Rigidbody>() != null)
+            h.interactState = InteractType.CARRY;
+        else
+            h.interactState = hands[1 - hand].currentInteract == target ? InteractType.HOLD_TWO
+                : hands[1 - hand].currentInteract != null ? InteractType.SECONDARY_HOLD : InteractType.HOLD_ONE;
         if (target is CL_HoldButton button)
             button.hands.Add(h);
     }

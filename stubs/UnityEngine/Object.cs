@@ -23,7 +23,20 @@ namespace UnityEngine
 
         private static int NextId() => nextInstanceId++;
 
-        public string name { get; set; } = string.Empty;
+        private string ownName = string.Empty;
+
+        /// <summary>A component goes by its GameObject's name, as in Unity.</summary>
+        public string name
+        {
+            get => this is Component component && component.gameObject != null ? component.gameObject.name : ownName;
+            set
+            {
+                if (this is Component component && component.gameObject != null)
+                    component.gameObject.name = value;
+                else
+                    ownName = value;
+            }
+        }
 
         public int GetInstanceID() => instanceId;
 

@@ -110,7 +110,14 @@ namespace UnityEngine
             localNormal = axisHit == 0 ? new Vector3(sign, 0f, 0f) : axisHit == 1 ? new Vector3(0f, sign, 0f) : new Vector3(0f, 0f, sign);
             distance = enter;
             normal = rotation * localNormal;
-            point = origin + direction * enter - normal * radius;
+            // The contact is the point of the box itself nearest the swept sphere's centre.
+            Vector3 core = half - new Vector3(radius, radius, radius);
+            Vector3 centre = o + d * enter;
+            Vector3 contact = new Vector3(
+                Mathf.Clamp(centre.x, -core.x, core.x),
+                Mathf.Clamp(centre.y, -core.y, core.y),
+                Mathf.Clamp(centre.z, -core.z, core.z));
+            point = worldCenter + rotation * contact;
             return true;
         }
 

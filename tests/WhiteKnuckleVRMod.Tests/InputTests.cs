@@ -290,16 +290,19 @@ namespace WhiteKnuckleVRMod.Tests
             VRRenderingPipeline.Settings.throwAppliesReleaseVelocity = true;
             Item rock = new Item { itemName = "Rock" };
             Item_Object rockObject = rock.GetDropObject(true);
-            rockObject.transform.position = new Vector3(0f, 1.6f, 0.8f);
+            // In reach straight ahead of the left hand, which is held out at shoulder height.
+            rockObject.transform.position = new Vector3(-0.18f, 1.4f, 1f);
             rockObject.gameObject.SetActive(true);
-
             XRDeviceState left = game.Host.LeftHand;
+            Vector3 heldOut = new Vector3(-0.18f, 1.5f, 0.6f);
+            left.Set(CommonUsages.devicePosition, heldOut);
+            game.Frames(1);
             left.Set(CommonUsages.grip, 1f);
             game.Frames(2);
             Assert.Equal(rock, player.hands[0].GetHandItem().item);
 
             // Swung forward at 4.5 m/s and let go: the item drops for one frame's VRDrop, with the hand's speed.
-            Sweep(game, left, LeftRest, LeftRest + new Vector3(0f, 0f, 0.5f), 10);
+            Sweep(game, left, heldOut, heldOut + new Vector3(0f, 0f, 0.5f), 10);
             left.Set(CommonUsages.grip, 0f);
             game.Frames(1);
             Assert.True(Button("VRDropLeft").Down);
