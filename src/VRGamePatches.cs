@@ -130,7 +130,12 @@ namespace WhiteKnuckleVRMod
             }
 
             HandItem handItem = gameHand.GetHandItem();
-            if (__state.CarriedProp)
+            if (VRBackpack.IsOpen)
+            {
+                VRBackpack.BeginBagAim(hand);
+                __state.BagAim = true;
+            }
+            else if (__state.CarriedProp)
             {
                 __state.Spoof = VRPropGrab.AimHeldProp(__instance, hand);
             }
@@ -148,6 +153,10 @@ namespace WhiteKnuckleVRMod
         private static void RestoreCamera(ENT_Player __instance, int hand, AimState __state)
         {
             __state.Spoof.Dispose();
+            if (__state.BagAim)
+            {
+                VRBackpack.EndBagAim();
+            }
             bool carried = CarriesProp(__instance.hands[hand]);
             if (carried && !__state.CarriedProp)
             {
@@ -268,6 +277,28 @@ namespace WhiteKnuckleVRMod
                 }
             }
             return pick;
+        }
+    }
+
+    /// <summary>
+    /// The game's inventory script sees one synthetic Inventory button and the pocket taps for
+    /// its run; the real button states come back after it, even when it throws.
+    /// </summary>
+    [HarmonyPatch(typeof(Inventory), "Update")]
+    internal static class Inventory_Patch
+    {
+        [HarmonyPrefix]
+        private static void OverrideButtons()
+        {
+            VRBackpack.BeginInventoryButtonOverride();
+            VRPocketDrop.BeginPocketButtonOverride();
+        }
+
+        [HarmonyFinalizer]
+        private static void RestoreButtons()
+        {
+            VRPocketDrop.EndPocketButtonOverride();
+            VRBackpack.EndInventoryButtonOverride();
         }
     }
 

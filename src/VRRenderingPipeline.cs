@@ -39,6 +39,7 @@ namespace WhiteKnuckleVRMod
 
         private GameObject rig;
         private VRItemAimBeam[] aimBeams;
+        private VRBagPlacementMarker placementMarker;
 
         /// <summary>Per hand: the marker on what the hand would take, and on the other candidate.</summary>
         private Renderer[] primaryIndicators;
@@ -210,6 +211,7 @@ namespace WhiteKnuckleVRMod
             VrCamera.nearClipPlane = 0.01f;
             VrCamera.farClipPlane = 1000f;
 
+            placementMarker = new VRBagPlacementMarker(rig.transform, new Color(0.4f, 0.9f, 1f, 0.9f));
             aimBeams = new VRItemAimBeam[2];
             primaryIndicators = new Renderer[2];
             secondaryIndicators = new Renderer[2];
@@ -277,6 +279,9 @@ namespace WhiteKnuckleVRMod
             VRVirtualGamepad.Submit();
             VRThrowGesture.Advance();
             VRHandSwapGesture.Advance();
+            VRMenuHold.Advance();
+            VRPocketDrop.Advance();
+            VRBackpack.Advance();
             VRPlayerBody.Advance();
             VRCameraFade.Advance(VrCamera);
             if (Settings.vignetteEnabled)
@@ -288,8 +293,9 @@ namespace WhiteKnuckleVRMod
         }
 
         /// <summary>
-        /// Out of menus: the aim beam of a hand holding an item, and the interact indicators on
-        /// what each hand would take, with the other candidate fainter.
+        /// Out of menus: the aim beam of a hand holding an item, the bag placement marker where a
+        /// held item would go, and the interact indicators on what each hand would take (in the
+        /// bag, the item it would pick), with the other candidate fainter.
         /// </summary>
         private void UpdateHandMarkers(ENT_Player player)
         {
@@ -299,6 +305,20 @@ namespace WhiteKnuckleVRMod
             }
 
             bool inMenu = MenuOpen;
+            bool placing = false;
+            for (int hand = 0; hand < 2 && !inMenu && !placing; hand++)
+            {
+                if (VRBackpack.TryGetPlacementPoint(hand, out Vector3 point, out Quaternion plane))
+                {
+                    placementMarker.UpdateFrame(point, plane, Settings.bagPlacementMarkerRadius, VRHandInput.Hands[hand].WorldPosition);
+                    placing = true;
+                }
+            }
+            if (!placing)
+            {
+                placementMarker.SetVisible(false);
+            }
+
             for (int hand = 0; hand < 2; hand++)
             {
                 bool holdingItem = player != null && hand < player.hands.Length && player.hands[hand].GetHandItem() != null;
@@ -313,6 +333,13 @@ namespace WhiteKnuckleVRMod
 
                 bool show = !inMenu && Settings.showInteractIndicators && VRReach.HasLastCastHit[hand];
                 bool onHandhold = VRReach.LastCastHitIsHandhold[hand];
+                if (!inMenu && Settings.showInteractIndicators && VRBackpack.IsOpen)
+                {
+                    bool hovering = VRBackpack.TryGetHoverPoint(hand, out Vector3 hover);
+                    ShowIndicator(primaryIndicators[hand], hovering, hover, 1f);
+                    ShowIndicator(secondaryIndicators[hand], false, hover, 1f);
+                    continue;
+                }
                 ShowIndicator(primaryIndicators[hand], show,
                     onHandhold ? VRReach.HandholdPoint[hand] : VRReach.ItemPoint[hand], 1f);
                 bool other = onHandhold ? VRReach.HasItem[hand] : VRReach.HasHandhold[hand];
@@ -468,6 +495,7 @@ namespace WhiteKnuckleVRMod
             rig.transform.SetPositionAndRotation(headWorld - RigRotation * headPlayspace, RigRotation);
             Quaternion view = RigRotation * headRotation;
             VrCamera.transform.SetPositionAndRotation(headWorld, VRLookOffset.PitchRotationFor(view) * view);
+            VRBackpack.PlaceBag();
         }
 
         private void OnApplicationQuit()

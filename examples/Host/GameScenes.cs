@@ -20,7 +20,7 @@ namespace Host
         {
             ReInput.Setup();
             ReInput.AddPlayer(0, "Player0");
-            string[] actions = { "Move Horizontal", "Move Vertical", "Look Horizontal", "Look Vertical", "Jump", "Crouch", "Sprint", "Inventory", "Pause", "Hand-Swap" };
+            string[] actions = { "Move Horizontal", "Move Vertical", "Look Horizontal", "Look Vertical", "Jump", "Crouch", "Sprint", "Inventory", "Pause", "Hand-Swap", "Pocket-Left", "Pocket-Right" };
             for (int id = 0; id < actions.Length; id++)
             {
                 ReInput.AddAction(id, actions[id]);
@@ -80,7 +80,7 @@ namespace Host
             bodyMesh.transform.SetParent(player.transform, false);
             bodyMesh.transform.localPosition = new Vector3(0f, 1f, 0f);
 
-            new GameObject("Inventory").AddComponent<Inventory>();
+            BuildBag(entity);
 
             BuildLevel();
             BuildInterface();
@@ -105,6 +105,50 @@ namespace Host
             mass.name = "Mass";
             mass.transform.SetParent(deathFloor.transform, false);
             deathFloor.visualRoot = mass;
+        }
+
+        /// <summary>
+        /// The inventory: a bag drawn by its own camera under the player's camera, with a pouch
+        /// holding a rope, and a pocket per hand.
+        /// </summary>
+        private static void BuildBag(ENT_Player player)
+        {
+            const int inventoryLayer = 8;
+            LayerMask.SetLayerName(inventoryLayer, "Inventory");
+            LayerMask.SetLayerName(9, "InventoryBackground");
+            player.inventoryItemMask = 1 << inventoryLayer;
+
+            var bagCamera = new GameObject("Inventory Camera", typeof(Camera));
+            bagCamera.transform.SetParent(player.camTransform, false);
+            bagCamera.GetComponent<Camera>().cullingMask = 1 << inventoryLayer;
+            var bag = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            bag.name = "Bag";
+            bag.layer = inventoryLayer;
+            Object.Destroy(bag.GetComponent<Collider>());
+            bag.transform.SetParent(bagCamera.transform, false);
+            bag.transform.localPosition = new Vector3(0f, -0.3f, 0.5f);
+            bag.transform.localScale = Vector3.one * 0.25f;
+            var itemRoot = new GameObject("Items");
+            itemRoot.transform.SetParent(bag.transform, false);
+
+            var pouch = new GameObject("Pouch");
+            pouch.transform.SetParent(itemRoot.transform, false);
+            pouch.transform.localPosition = new Vector3(0.6f, 0.3f, 0.9f);
+            var rope = new Item { itemName = "Rope" };
+            Item_Object ropeObject = rope.GetDropObject(true);
+            ropeObject.gameObject.layer = inventoryLayer;
+            ropeObject.transform.SetParent(itemRoot.transform, false);
+            ropeObject.transform.localPosition = pouch.transform.localPosition;
+            ropeObject.gameObject.SetActive(true);
+
+            var inventory = new GameObject("Inventory").AddComponent<Inventory>();
+            inventory.inventory = bag.transform;
+            inventory.itemRoot = itemRoot.transform;
+            inventory.bagRenderer = bag.GetComponent<Renderer>();
+            inventory.pouches.Add(new Inventory.Pouch { pouchVisual = pouch, pouchItems = { rope } });
+            inventory.pockets.Add(new Inventory.Pocket { key = "Pocket-Left" });
+            inventory.pockets.Add(new Inventory.Pocket { key = "Pocket-Right" });
+            bag.SetActive(false);
         }
 
         /// <summary>A wall ahead with a handhold on it, and a dust effect in the air.</summary>

@@ -22,6 +22,16 @@ public class CL_GameManager : MonoBehaviour
         timeScaleMult = 1f;
     }
 
+    /// <summary>The Pause button pauses and unpauses.</summary>
+    private void Update()
+    {
+        if (InputManager.instance != null && InputManager.GetButton("Pause").Down)
+        {
+            isPaused = !isPaused;
+            SetTimescaleMult(timeScaleMult);
+        }
+    }
+
     /// <summary>The game's time scale is its multiplier while not paused.</summary>
     public static void SetTimescaleMult(float mult)
     {

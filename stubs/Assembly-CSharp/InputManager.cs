@@ -12,7 +12,7 @@ public class InputManager : MonoBehaviour
     public static ControllerMap defaultControllerMap;
 
     /// <summary>The game's buttons and the Rewired action each reads.</summary>
-    private static readonly string[] ButtonNames = { "Jump", "Crouch", "Sprint", "Inventory", "Pause", "Hand-Swap" };
+    private static readonly string[] ButtonNames = { "Jump", "Crouch", "Sprint", "Inventory", "Pause", "Hand-Swap", "Pocket-Left", "Pocket-Right" };
 
     public Dictionary<string, ButtonInput> buttons = new Dictionary<string, ButtonInput>();
     public Dictionary<string, VectorInput> vectors = new Dictionary<string, VectorInput>();

@@ -1,6 +1,7 @@
 // Stand-in for the game's inventory: the bag with its pouches and pockets, the items in the hands,
 // and the items themselves.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Inventory : MonoBehaviour
@@ -20,9 +21,11 @@ public class Inventory : MonoBehaviour
         public Item currentItem;
     }
 
+    /// <summary>A pocket on the body, used with its own button: it stores the hand's item or hands its own back.</summary>
     public class Pocket
     {
         public string key;
+        public Item item;
     }
 
     public class Pouch
@@ -34,6 +37,42 @@ public class Inventory : MonoBehaviour
     private void Awake()
     {
         instance = this;
+    }
+
+    /// <summary>
+    /// Reads the Inventory button (a press toggles the bag, or with the game's toggle off the bag
+    /// shows while held) and each pocket's button.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update()
+    {
+        if (InputManager.instance == null)
+            return;
+        InputManager.ButtonInput button = InputManager.GetButton("Inventory");
+        bool show = SettingsManager.settings.toggleInventory ? showingInventory != button.Down : button.Pressed;
+        if (show != showingInventory)
+        {
+            showingInventory = show;
+            if (inventory != null)
+                inventory.gameObject.SetActive(show);
+        }
+
+        ENT_Player player = ENT_Player.playerObject;
+        for (int i = 0; i < pockets.Count && player != null && i < player.hands.Length; i++)
+        {
+            if (pockets[i].key == null || !InputManager.GetButton(pockets[i].key).Down)
+                continue;
+            if (player.hands[i].handItem != null)
+            {
+                pockets[i].item = player.hands[i].handItem.item;
+                player.ReleaseItem(i);
+            }
+            else if (pockets[i].item != null)
+            {
+                player.GiveItem(i, pockets[i].item);
+                pockets[i].item = null;
+            }
+        }
     }
 }
 

@@ -181,7 +181,10 @@ public class ENT_Player : MonoBehaviour
             return;
         }
 
-        hasHit = Physics.Raycast(camTransform.position, camTransform.forward, out RaycastHit hit, GetInteractDistance(hand), interactMask);
+        // With the bag open the ray picks among the bag's items.
+        bool bagOpen = Inventory.instance != null && Inventory.instance.showingInventory;
+        hasHit = Physics.Raycast(camTransform.position, camTransform.forward, out RaycastHit hit, GetInteractDistance(hand),
+            bagOpen ? inventoryItemMask : interactMask);
         if (!hasHit)
             return;
         hitNormal = hit.normal;
@@ -207,8 +210,13 @@ public class ENT_Player : MonoBehaviour
 
     private void TakeItem(int hand, Item_Object itemObject)
     {
-        Item item = itemObject.item;
         itemObject.gameObject.SetActive(false);
+        GiveItem(hand, itemObject.item);
+    }
+
+    /// <summary>Puts an item in a hand.</summary>
+    public void GiveItem(int hand, Item item)
+    {
         var held = new GameObject(item.itemName).AddComponent<HandItem>();
         held.transform.SetParent(camTransform, false);
         held.hand = hands[hand];
@@ -220,15 +228,22 @@ public class ENT_Player : MonoBehaviour
 
     private void DropItem(int hand)
     {
+        Vector3 position = hands[hand].handItem.transform.position;
+        Item item = ReleaseItem(hand);
+        Item_Object world = item.GetDropObject(true);
+        world.transform.position = position;
+        world.gameObject.SetActive(true);
+    }
+
+    /// <summary>Empties a hand, returning the item it held.</summary>
+    public Item ReleaseItem(int hand)
+    {
         HandItem held = hands[hand].handItem;
-        Item item = held.item;
         hands[hand].handItem = null;
         if (Inventory.instance != null)
             Inventory.instance.itemHands[hand].currentItem = null;
-        Item_Object world = item.GetDropObject(true);
-        world.transform.position = held.transform.position;
-        world.gameObject.SetActive(true);
         Destroy(held.gameObject);
+        return held.item;
     }
 
     private void SwapHands()
