@@ -302,6 +302,34 @@ namespace WhiteKnuckleVRMod
         }
     }
 
+    /// <summary>
+    /// A menu screen opened under motion controls selects its first control, so the lasers and
+    /// the stick have a starting point; closing it releases a slider engaged in it.
+    /// </summary>
+    [HarmonyPatch(typeof(UI_MenuScreen))]
+    internal static class UI_MenuScreen_Patch
+    {
+        [HarmonyPostfix]
+        [HarmonyPatch("OpenScreen")]
+        private static void SelectFirst(UI_MenuScreen __instance)
+        {
+            if (VRRenderingPipeline.MotionControlsActive)
+            {
+                VRMenuSelection.SelectFirstInteractable(__instance.gameObject);
+            }
+        }
+
+        [HarmonyPrefix]
+        [HarmonyPatch("CloseScreen")]
+        private static void ReleaseSliders(UI_MenuScreen __instance)
+        {
+            foreach (DarkMachine.UI.SubmitSlider slider in __instance.GetComponentsInChildren<DarkMachine.UI.SubmitSlider>(true))
+            {
+                VRMenuSelection.ReleaseSliderEngagement(slider);
+            }
+        }
+    }
+
     /// <summary>A held lever follows the ray of the hand holding it.</summary>
     [HarmonyPatch(typeof(CL_HoldLever), "Update")]
     internal static class CL_HoldLever_Patch

@@ -53,6 +53,9 @@ internal class VRLaserPointer
     private Selectable hoveredSelectable;
     private int appliedSortingOrder = int.MinValue;
 
+    /// <summary>Whether the ray rests on a UI element this frame.</summary>
+    public bool IsHovering => this.hoveredObject != null;
+
     public VRLaserPointer(VRHand hand, Transform parent, Color color)
     {
         this.hand = hand;

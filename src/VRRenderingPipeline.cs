@@ -3,9 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
+using DarkMachine.UI;
 using HarmonyLib;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using UnityEngine.XR;
 
 namespace WhiteKnuckleVRMod
@@ -38,7 +41,17 @@ namespace WhiteKnuckleVRMod
         public static Quaternion RigRotation { get; private set; } = Quaternion.identity;
 
         private GameObject rig;
+        private VRLaserPointer[] lasers;
         private VRItemAimBeam[] aimBeams;
+
+        /// <summary>
+        /// The menus' parent on the rig: at the head, turned to the menu yaw (in the rig's
+        /// playspace frame), which follows the head's yaw past the deadzone as the bag does.
+        /// </summary>
+        private Transform menuAnchor;
+        private float menuYaw;
+        private bool menuPlaced;
+        private bool menuFollowingLook;
         private VRBagPlacementMarker placementMarker;
 
         /// <summary>Per hand: the marker on what the hand would take, and on the other candidate.</summary>
@@ -67,7 +80,8 @@ namespace WhiteKnuckleVRMod
         public static bool MotionControlsActive => vrInitialized && Settings.useMotionControls;
 
         /// <summary>
-        /// True while paused, in the main menu, or while any menu canvas group shows.
+        /// True while paused, in the main menu, or while any menu canvas group shows (active, with
+        /// alpha above 0).
         /// </summary>
         public static bool MenuOpen
         {
@@ -87,13 +101,17 @@ namespace WhiteKnuckleVRMod
                 // invalidated, so the per-frame check costs no object search.
                 if (menuGroupCache == null)
                 {
-                    menuGroupCache = FindObjectsOfType<UI_MenuScreen>()
+                    // Hidden screens are included, as most screens are closed when the cache is
+                    // filled.
+                    menuGroupCache = Resources.FindObjectsOfTypeAll<UI_MenuScreen>()
+                        .Where(screen => screen.gameObject.scene.IsValid())
                         .Select(screen => screen.GetComponent<CanvasGroup>())
                         .Where(group => group != null)
                         .ToList();
                 }
 
-                return registeredMenuGroups.Concat(menuGroupCache).Any(group => group != null && group.alpha > 0f);
+                return registeredMenuGroups.Concat(menuGroupCache)
+                    .Any(group => group != null && group.isActiveAndEnabled && group.alpha > 0f);
             }
         }
 
@@ -162,6 +180,16 @@ namespace WhiteKnuckleVRMod
             mainCamera = Camera.main;
             BuildRig();
 
+            // Screen-space canvases show on no headset: each root canvas (hidden ones too) is
+            // moved into the world in front of the rig, nested canvases in place.
+            foreach (Canvas canvas in Resources.FindObjectsOfTypeAll<Canvas>())
+            {
+                if (canvas.gameObject.scene.IsValid() && canvas.rootCanvas == canvas && canvas.renderMode != RenderMode.WorldSpace)
+                {
+                    CanvasManager.ConvertCanvasHierarchyToWorldSpace(canvas, menuAnchor, VrCamera, Logger);
+                }
+            }
+            VRPauseMenuTab.InjectAllInScene(Logger);
             ShaderPatcher.PatchLoadedMaterials(Logger);
             if (Settings.verboseLogging)
             {
@@ -196,6 +224,7 @@ namespace WhiteKnuckleVRMod
             InvalidateMenuCanvasGroupCache();
             viewPlayer = null;
             headFromTerminal = false;
+            menuPlaced = false;
         }
 
         /// <summary>
@@ -211,12 +240,16 @@ namespace WhiteKnuckleVRMod
             VrCamera.nearClipPlane = 0.01f;
             VrCamera.farClipPlane = 1000f;
 
+            menuAnchor = new GameObject("VRMenuAnchor").transform;
+            menuAnchor.SetParent(rig.transform, false);
             placementMarker = new VRBagPlacementMarker(rig.transform, new Color(0.4f, 0.9f, 1f, 0.9f));
+            lasers = new VRLaserPointer[2];
             aimBeams = new VRItemAimBeam[2];
             primaryIndicators = new Renderer[2];
             secondaryIndicators = new Renderer[2];
             for (int hand = 0; hand < 2; hand++)
             {
+                lasers[hand] = new VRLaserPointer(VRHandInput.Hands[hand], rig.transform, new Color(0.55f, 0.8f, 1f, 0.9f));
                 aimBeams[hand] = new VRItemAimBeam(rig.transform, new Color(1f, 0.85f, 0.3f, 0.8f));
                 primaryIndicators[hand] = CreateIndicator("VR Interact Indicator " + hand);
                 secondaryIndicators[hand] = CreateIndicator("VR Secondary Interact Indicator " + hand);
@@ -289,7 +322,57 @@ namespace WhiteKnuckleVRMod
                 VRVignetteOverlay.Advance(VrCamera);
             }
             VRDeathEffects.Advance(VrCamera);
+            UpdateLasers();
             UpdateHandMarkers(player);
+        }
+
+        /// <summary>
+        /// While a menu is open each hand points a laser at the UI; a trigger press from a hand
+        /// resting on a control presses the selected control, or engages or releases a slider.
+        /// </summary>
+        private void UpdateLasers()
+        {
+            if (lasers == null)
+            {
+                return;
+            }
+
+            bool menuOpen = MenuOpen;
+            List<GraphicRaycaster> raycasters = menuOpen ? FindObjectsOfType<GraphicRaycaster>().ToList() : null;
+            for (int hand = 0; hand < lasers.Length; hand++)
+            {
+                if (!menuOpen)
+                {
+                    lasers[hand].SetVisible(false);
+                    continue;
+                }
+
+                lasers[hand].UpdateFrame(raycasters, Settings.laserPitchOffsetDegrees);
+                if (lasers[hand].IsHovering && VRHandInput.Hands[hand].Trigger.Down)
+                {
+                    PressSelectedControl();
+                }
+            }
+        }
+
+        private static void PressSelectedControl()
+        {
+            EventSystem eventSystem = EventSystem.current;
+            GameObject selected = eventSystem != null ? eventSystem.currentSelectedGameObject : null;
+            if (selected == null)
+            {
+                return;
+            }
+
+            SubmitSlider slider = selected.GetComponent<SubmitSlider>();
+            if (slider != null)
+            {
+                VRMenuSelection.ToggleSliderEngagement(slider);
+            }
+            else
+            {
+                ExecuteEvents.Execute(selected, new BaseEventData(eventSystem), ExecuteEvents.submitHandler);
+            }
         }
 
         /// <summary>
@@ -495,7 +578,37 @@ namespace WhiteKnuckleVRMod
             rig.transform.SetPositionAndRotation(headWorld - RigRotation * headPlayspace, RigRotation);
             Quaternion view = RigRotation * headRotation;
             VrCamera.transform.SetPositionAndRotation(headWorld, VRLookOffset.PitchRotationFor(view) * view);
+            PlaceMenuAnchor();
             VRBackpack.PlaceBag();
+        }
+
+        /// <summary>
+        /// Once the head's yaw leaves the deadzone the menus turn after it at menuFollowSpeed, and
+        /// settle at the deadzone's edge.
+        /// </summary>
+        private void PlaceMenuAnchor()
+        {
+            float headYaw = MathUtils.YawDegrees(headRotation);
+            if (!menuPlaced)
+            {
+                menuYaw = headYaw;
+                menuPlaced = true;
+            }
+
+            if (Settings.menuFollowYaw)
+            {
+                float delta = Mathf.DeltaAngle(menuYaw, headYaw);
+                float deadzone = Settings.menuFollowYawDeadzoneDegrees;
+                menuFollowingLook |= Mathf.Abs(delta) > deadzone;
+                if (menuFollowingLook)
+                {
+                    float targetYaw = headYaw - Mathf.Sign(delta) * deadzone;
+                    menuYaw = Mathf.LerpAngle(menuYaw, targetYaw, 1f - Mathf.Exp(-Settings.menuFollowSpeed * Time.unscaledDeltaTime));
+                    menuFollowingLook = Mathf.Abs(Mathf.DeltaAngle(menuYaw, targetYaw)) >= 0.5f;
+                }
+            }
+            menuAnchor.localPosition = headPlayspace;
+            menuAnchor.localRotation = Quaternion.AngleAxis(menuYaw, Vector3.up);
         }
 
         private void OnApplicationQuit()

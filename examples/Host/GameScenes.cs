@@ -1,6 +1,8 @@
 // The game's scenes as the host builds them: what the plugin finds when a scene loads.
 using Rewired;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -49,7 +51,9 @@ namespace Host
         /// <summary>The level: the game's managers, and the player with its camera.</summary>
         private static void BuildGameMain()
         {
-            new GameObject("GameManager", typeof(CL_GameManager), typeof(InputManager), typeof(SettingsManager), typeof(PlayerInput));
+            var manager = new GameObject("GameManager", typeof(CL_GameManager), typeof(InputManager), typeof(SettingsManager), typeof(PlayerInput));
+            new GameObject("EventSystem", typeof(EventSystem));
+            manager.GetComponent<CL_GameManager>().pauseMenu = BuildPauseMenu();
 
             var player = new GameObject("Player");
             player.transform.position = new Vector3(0f, 0f, 0f);
@@ -84,6 +88,61 @@ namespace Host
 
             BuildLevel();
             BuildInterface();
+        }
+
+        /// <summary>
+        /// The pause menu: a screen-space canvas with the menu's buttons (Resume, Settings) and
+        /// the Settings screen they open, hidden until the game pauses.
+        /// </summary>
+        private static GameObject BuildPauseMenu()
+        {
+            var pauseMenu = new GameObject("Pause Menu", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
+            // Built hidden, so its scripts wake, as a scene's do, with the whole menu in place.
+            pauseMenu.SetActive(false);
+            pauseMenu.layer = 5;
+            var scaler = pauseMenu.GetComponent<CanvasScaler>();
+            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            scaler.referenceResolution = new Vector2(1920f, 1080f);
+            scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.Expand;
+
+            RectTransform settingsMenu = UiChild("Settings Menu", pauseMenu.transform, Vector2.zero, new Vector2(1200f, 800f));
+            settingsMenu.gameObject.AddComponent<Canvas>();
+            CanvasGroup settingsGroup = settingsMenu.gameObject.AddComponent<CanvasGroup>();
+            settingsGroup.alpha = 0f;
+            settingsGroup.interactable = false;
+            settingsGroup.blocksRaycasts = false;
+            UI_MenuScreen settingsScreen = settingsMenu.gameObject.AddComponent<UI_MenuScreen>();
+            settingsMenu.gameObject.SetActive(false);
+
+            RectTransform buttons = UiChild("Pause Buttons", pauseMenu.transform, Vector2.zero, new Vector2(400f, 600f));
+            buttons.gameObject.AddComponent<UI_Menu>();
+            RectTransform layout = UiChild("Pause Layout", buttons, Vector2.zero, new Vector2(400f, 600f));
+            layout.gameObject.AddComponent<VerticalLayoutGroup>().spacing = 20f;
+            MenuButton("Resume", layout, new Vector2(0f, 100f), null);
+            MenuButton("Settings", layout, new Vector2(0f, 0f), settingsScreen);
+            return pauseMenu;
+        }
+
+        private static RectTransform UiChild(string name, Transform parent, Vector2 position, Vector2 size)
+        {
+            var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+            rect.SetParent(parent, false);
+            rect.anchoredPosition = position;
+            rect.sizeDelta = size;
+            return rect;
+        }
+
+        private static void MenuButton(string name, Transform layout, Vector2 position, UI_MenuScreen screen)
+        {
+            RectTransform rect = UiChild(name, layout, position, new Vector2(300f, 80f));
+            rect.gameObject.AddComponent<Image>();
+            Button button = rect.gameObject.AddComponent<Button>();
+            button.targetGraphic = rect.GetComponent<Image>();
+            rect.gameObject.AddComponent<UI_MenuButton>().screen = screen;
+            RectTransform label = UiChild("Text", rect, Vector2.zero, new Vector2(300f, 80f));
+            TextMeshProUGUI text = label.gameObject.AddComponent<TextMeshProUGUI>();
+            text.text = name;
+            text.raycastTarget = false;
         }
 
         /// <summary>The HUD canvas with the game's screen vignettes, and the rising death floor.</summary>

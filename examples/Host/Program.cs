@@ -21,6 +21,8 @@ namespace Host
             host.ConnectXR();
             Assembly plugin = Assembly.LoadFrom(Path.Combine(Paths.PluginPath, "WhiteKnuckleVRMod.dll"));
             host.LoadPlugin(plugin.GetExportedTypes().First(type => typeof(BaseUnityPlugin).IsAssignableFrom(type)));
+            // The game's intro plays while the XR runtime starts.
+            host.Run(0.5f);
             host.LoadScene("Game-Main");
             host.Run(3f);
             host.Quit();

@@ -16,6 +16,9 @@ public class CL_GameManager : MonoBehaviour
     public bool isPaused;
     public bool dead;
 
+    /// <summary>Shown while paused.</summary>
+    public GameObject pauseMenu;
+
     private void Awake()
     {
         gMan = this;
@@ -29,6 +32,8 @@ public class CL_GameManager : MonoBehaviour
         {
             isPaused = !isPaused;
             SetTimescaleMult(timeScaleMult);
+            if (pauseMenu != null)
+                pauseMenu.SetActive(isPaused);
         }
     }
 

@@ -1,6 +1,7 @@
-// Stand-in for the game's menu scripts: menus of buttons that open screens, and the slider that
-// takes submit presses.
+// Stand-in for the game's menu scripts: menus of buttons that open screens, screens that show their
+// canvas group while open, and the slider that takes submit presses.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Events;
@@ -13,9 +14,11 @@ public class UI_Menu : MonoBehaviour
     /// <summary>Set once the menu has woken and taken its buttons.</summary>
     public object group;
 
+    /// <summary>Takes every button laid out under the menu.</summary>
     private void Awake()
     {
         group = this;
+        menuButtons = GetComponentsInChildren<UI_MenuButton>(true).ToList();
         foreach (UI_MenuButton button in menuButtons)
             button.Initialize(this);
     }
@@ -41,15 +44,18 @@ public class UI_MenuScreen : MonoBehaviour
     public UnityEvent openEvent = new UnityEvent();
     public UnityEvent closeEvent = new UnityEvent();
 
-    private void Start()
+    /// <summary>A screen that does not start enabled wakes hidden; opening it then shows it.</summary>
+    private void Awake()
     {
-        gameObject.SetActive(startEnabled || gameObject.activeSelf);
+        if (!startEnabled)
+            SetShown(false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OpenScreen()
     {
         gameObject.SetActive(true);
+        SetShown(true);
         openEvent.Invoke();
     }
 
@@ -57,7 +63,18 @@ public class UI_MenuScreen : MonoBehaviour
     public void CloseScreen()
     {
         closeEvent.Invoke();
+        SetShown(false);
         gameObject.SetActive(false);
+    }
+
+    private void SetShown(bool shown)
+    {
+        CanvasGroup group = GetComponent<CanvasGroup>();
+        if (group == null)
+            return;
+        group.alpha = shown ? 1f : 0f;
+        group.interactable = shown;
+        group.blocksRaycasts = shown;
     }
 }
 
@@ -71,7 +88,9 @@ public class UI_CloseButtonOnBack : MonoBehaviour
 
 namespace DarkMachine.UI
 {
-    public class SubmitSlider : MonoBehaviour
+    /// <summary>A slider stepped by the stick once a submit press engages it.</summary>
+    public class SubmitSlider : Selectable
     {
+        public float value;
     }
 }
