@@ -33,6 +33,7 @@ namespace WhiteKnuckleVRMod
         private static Harmony harmony;
 
         private static readonly List<CanvasGroup> registeredMenuGroups = new List<CanvasGroup>();
+        private static List<CanvasGroup> menuGroupCache;
 
         /// <summary>
         /// Playspace-to-world rotation of the rig: the view's yaw less the playspace facing, so
@@ -41,22 +42,6 @@ namespace WhiteKnuckleVRMod
         public static Quaternion RigRotation { get; private set; } = Quaternion.identity;
 
         private GameObject rig;
-        private VRLaserPointer[] lasers;
-        private VRItemAimBeam[] aimBeams;
-
-        /// <summary>
-        /// The menus' parent on the rig: at the head, turned to the menu yaw (in the rig's
-        /// playspace frame), which follows the head's yaw past the deadzone as the bag does.
-        /// </summary>
-        private Transform menuAnchor;
-        private float menuYaw;
-        private bool menuPlaced;
-        private bool menuFollowingLook;
-        private VRBagPlacementMarker placementMarker;
-
-        /// <summary>Per hand: the marker on what the hand would take, and on the other candidate.</summary>
-        private Renderer[] primaryIndicators;
-        private Renderer[] secondaryIndicators;
         private Vector3 headPlayspace;
         private Quaternion headRotation = Quaternion.identity;
 
@@ -75,7 +60,23 @@ namespace WhiteKnuckleVRMod
         /// </summary>
         private bool headFromTerminal;
         private Vector3 terminalHeadWorld;
-        private static List<CanvasGroup> menuGroupCache;
+
+        /// <summary>
+        /// The menus' parent on the rig: at the head, turned to the menu yaw (in the rig's
+        /// playspace frame), which follows the head's yaw past the deadzone as the bag does.
+        /// </summary>
+        private Transform menuAnchor;
+        private float menuYaw;
+        private bool menuPlaced;
+        private bool menuFollowingLook;
+
+        private VRLaserPointer[] lasers;
+        private VRItemAimBeam[] aimBeams;
+        private VRBagPlacementMarker placementMarker;
+
+        /// <summary>Per hand: the marker on what the hand would take, and on the other candidate.</summary>
+        private Renderer[] primaryIndicators;
+        private Renderer[] secondaryIndicators;
 
         public static bool MotionControlsActive => vrInitialized && Settings.useMotionControls;
 

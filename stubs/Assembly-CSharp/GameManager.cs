@@ -51,6 +51,12 @@ public class SettingsManager : MonoBehaviour
 {
     public static Settings settings = new Settings();
 
+    /// <summary>A new game reads its settings afresh.</summary>
+    static SettingsManager()
+    {
+        Engine.Resetting += () => settings = new Settings();
+    }
+
     public class Settings
     {
         public bool toggleInventory = true;
@@ -82,6 +88,11 @@ public class DEN_DeathFloor : MonoBehaviour
 {
     public static DEN_DeathFloor instance;
     public static GameObject currentGooVisualOverride;
+
+    static DEN_DeathFloor()
+    {
+        Engine.Resetting += () => currentGooVisualOverride = null;
+    }
 
     public GameObject visualRoot;
 

@@ -31,7 +31,6 @@ public class InputManager : MonoBehaviour
 
     public class VectorInput
     {
-        public string name;
         public Vector2 vector;
         internal InputAction x;
         internal InputAction y;
@@ -44,8 +43,8 @@ public class InputManager : MonoBehaviour
         {
             buttons[name] = new ButtonInput { name = name, action = Action(name) };
         }
-        vectors["Move"] = new VectorInput { name = "Move", x = Action("Move Horizontal"), y = Action("Move Vertical") };
-        vectors["Look"] = new VectorInput { name = "Look", x = Action("Look Horizontal"), y = Action("Look Vertical") };
+        vectors["Move"] = new VectorInput { x = Action("Move Horizontal"), y = Action("Move Vertical") };
+        vectors["Look"] = new VectorInput { x = Action("Look Horizontal"), y = Action("Look Vertical") };
     }
 
     private static InputAction Action(string name) =>
@@ -97,7 +96,7 @@ public class InputManager : MonoBehaviour
     {
         if (!instance.vectors.TryGetValue(name, out VectorInput vector))
         {
-            vector = new VectorInput { name = name };
+            vector = new VectorInput();
             instance.vectors[name] = vector;
         }
         return vector;

@@ -28,11 +28,9 @@ public class UI_Menu : MonoBehaviour
 public class UI_MenuButton : MonoBehaviour
 {
     public UI_MenuScreen screen;
-    public UI_Menu menu;
 
     public void Initialize(UI_Menu owner)
     {
-        menu = owner;
         Button button = GetComponent<Button>();
         button?.onClick.AddListener(() => screen?.OpenScreen());
     }
@@ -91,6 +89,5 @@ namespace DarkMachine.UI
     /// <summary>A slider stepped by the stick once a submit press engages it.</summary>
     public class SubmitSlider : Selectable
     {
-        public float value;
     }
 }

@@ -17,25 +17,21 @@ namespace Rewired
 
     public sealed class InputBehavior
     {
-        internal InputBehavior(int id, float buttonDeadZone)
+        internal InputBehavior(float buttonDeadZone)
         {
-            this.id = id;
             this.buttonDeadZone = buttonDeadZone;
         }
 
-        public int id { get; }
         public float buttonDeadZone { get; set; }
     }
 
     public sealed class InputMapCategory
     {
-        internal InputMapCategory(int id, string name)
+        internal InputMapCategory(int id)
         {
             this.id = id;
-            this.name = name;
         }
 
         public int id { get; }
-        public string name { get; }
     }
 }

@@ -18,12 +18,11 @@ namespace Rewired
 
         public int id { get; }
         public string name { get; }
-        /// <summary>Host-settable; a disconnected joystick reads as all zero.</summary>
-        public bool isConnected { get; set; } = true;
+        /// <summary>A disconnected joystick reads as all zero.</summary>
+        public bool isConnected { get; } = true;
         /// <summary>Host-settable; picks which default joystick maps a player gets for it.</summary>
         public Guid hardwareTypeGuid { get; set; }
         public int axisCount => axes.Length;
-        public int buttonCount => buttons.Length;
 
         public bool GetAnyButton()
         {

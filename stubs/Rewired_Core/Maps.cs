@@ -43,7 +43,7 @@ namespace Rewired
     {
         private readonly List<ActionElementMap> elementMaps = new List<ActionElementMap>();
 
-        /// <summary>Host: a map of one category; add bindings here or with Add.</summary>
+        /// <summary>Host: a map of one category with its bindings.</summary>
         public ControllerMap(ControllerType controllerType, int categoryId, IEnumerable<ActionElementMap> elementMaps)
         {
             this.controllerType = controllerType;
@@ -56,20 +56,13 @@ namespace Rewired
 
         public bool enabled { get; set; } = true;
         public int categoryId { get; }
-        public int controllerId { get; private set; }
         public ControllerType controllerType { get; }
         public IEnumerable<ActionElementMap> AllMaps => elementMaps.AsReadOnly();
 
-        public void Add(ActionElementMap elementMap)
-        {
-            elementMaps.Add(elementMap);
-        }
-
-        internal ControllerMap CopyFor(int controllerId)
+        internal ControllerMap CopyFor()
         {
             ControllerMap copy = new ControllerMap(controllerType, categoryId, null);
             copy.enabled = enabled;
-            copy.controllerId = controllerId;
             foreach (ActionElementMap elementMap in elementMaps)
             {
                 copy.elementMaps.Add(elementMap.Copy());
@@ -80,7 +73,7 @@ namespace Rewired
 
     public sealed class ActionElementMap
     {
-        public bool enabled { get; set; } = true;
+        public bool enabled { get; } = true;
         public int elementIdentifierId { get; set; }
         public int actionId { get; set; }
         public ControllerElementType elementType { get; set; }

@@ -11,15 +11,13 @@ namespace Rewired
 
         private readonly Dictionary<int, Reading> previous = new Dictionary<int, Reading>();
 
-        internal Player(int id, string name)
+        internal Player(int id)
         {
             this.id = id;
-            this.name = name;
             controllers = new ControllerHelper();
         }
 
         public int id { get; }
-        public string name { get; }
         public ControllerHelper controllers { get; }
 
         // The mod patches these seven by name with an (int actionId) parameter.
@@ -63,31 +61,6 @@ namespace Rewired
         public float GetAxis(int actionId)
         {
             return Read(actionId).value;
-        }
-
-        /// <summary>Remembers this frame's state of every defined or mapped action.</summary>
-        internal void LatchFrame()
-        {
-            HashSet<int> actionIds = new HashSet<int>();
-            foreach (InputAction action in ReInput.mapping.Actions)
-            {
-                actionIds.Add(action.id);
-            }
-            foreach (Joystick joystick in controllers.Joysticks)
-            {
-                foreach (ControllerMap map in controllers.maps.JoystickMapsOf(joystick))
-                {
-                    foreach (ActionElementMap elementMap in map.AllMaps)
-                    {
-                        actionIds.Add(elementMap.actionId);
-                    }
-                }
-            }
-            previous.Clear();
-            foreach (int actionId in actionIds)
-            {
-                previous[actionId] = Read(actionId);
-            }
         }
 
         private Reading Previous(int actionId)
@@ -187,12 +160,11 @@ namespace Rewired
 
             /// <summary>Per player and controller: a keyboard map (controller id 0, no bindings) for
             /// each defined category, and for each assigned joystick a copy of the category's default
-            /// joystick map. Made on first use, enabled as the category was last set.</summary>
+            /// joystick map. Made enabled on first use.</summary>
             public sealed class MapHelper
             {
                 private readonly ControllerHelper owner;
                 private readonly Dictionary<(ControllerType, int, int), ControllerMap> maps = new Dictionary<(ControllerType, int, int), ControllerMap>();
-                private readonly Dictionary<int, bool> categoryEnabled = new Dictionary<int, bool>();
 
                 internal MapHelper(ControllerHelper owner)
                 {
@@ -217,29 +189,15 @@ namespace Rewired
                     else if (controllerType == ControllerType.Joystick)
                     {
                         Joystick joystick = owner.joysticks.Find(j => j.id == controllerId);
-                        map = joystick == null ? null : ReInput.mapping.FindJoystickMap(joystick.hardwareTypeGuid, categoryId)?.CopyFor(controllerId);
+                        map = joystick == null ? null : ReInput.mapping.FindJoystickMap(joystick.hardwareTypeGuid, categoryId)?.CopyFor();
                     }
                     if (map == null)
                     {
                         return null;
                     }
-                    bool enabled;
-                    map.enabled = !categoryEnabled.TryGetValue(categoryId, out enabled) || enabled;
+                    map.enabled = true;
                     maps[(controllerType, controllerId, categoryId)] = map;
                     return map;
-                }
-
-                /// <summary>Enables or disables every map of the category, now and when made later.</summary>
-                public void SetMapsEnabled(bool state, int categoryId)
-                {
-                    categoryEnabled[categoryId] = state;
-                    foreach (ControllerMap map in maps.Values)
-                    {
-                        if (map.categoryId == categoryId)
-                        {
-                            map.enabled = state;
-                        }
-                    }
                 }
 
                 internal IEnumerable<ControllerMap> JoystickMapsOf(Joystick joystick)

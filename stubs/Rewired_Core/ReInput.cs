@@ -48,7 +48,7 @@ namespace Rewired
 
         public static Player AddPlayer(int id, string name)
         {
-            Player player = new Player(id, name);
+            Player player = new Player(id);
             players.list.RemoveAll(p => p.id == id);
             players.list.Add(player);
             return player;
@@ -76,14 +76,14 @@ namespace Rewired
 
         public static InputBehavior AddInputBehavior(int id, float buttonDeadZone)
         {
-            InputBehavior behavior = new InputBehavior(id, buttonDeadZone);
+            InputBehavior behavior = new InputBehavior(buttonDeadZone);
             mapping.behaviors[id] = behavior;
             return behavior;
         }
 
         public static InputMapCategory AddMapCategory(int id, string name)
         {
-            InputMapCategory category = new InputMapCategory(id, name);
+            InputMapCategory category = new InputMapCategory(id);
             mapping.categories.RemoveAll(c => c.id == id);
             mapping.categories.Add(category);
             return category;
@@ -96,16 +96,6 @@ namespace Rewired
             ControllerMap map = new ControllerMap(ControllerType.Joystick, categoryId, elementMaps);
             mapping.joystickMaps[(categoryId, hardwareTypeGuid)] = map;
             return map;
-        }
-
-        /// <summary>Host: call once a frame after the game has read input (or before new values are
-        /// set); it latches each player's action states as the previous frame for Down/Up.</summary>
-        public static void Update()
-        {
-            foreach (Player player in players.list)
-            {
-                player.LatchFrame();
-            }
         }
 
         public sealed class ConfigHelper
@@ -147,7 +137,7 @@ namespace Rewired
             public ControllerMap GetJoystickMapInstanceSavedOrDefault(int playerId, ControllerIdentifier controllerIdentifier, int categoryId, int layoutId)
             {
                 ControllerMap source = FindJoystickMap(controllerIdentifier.hardwareTypeGuid, categoryId);
-                return source?.CopyFor(controllerIdentifier.controllerId);
+                return source?.CopyFor();
             }
 
             public InputAction GetAction(int actionId)

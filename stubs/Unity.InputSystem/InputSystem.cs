@@ -18,8 +18,6 @@ namespace UnityEngine.InputSystem
 
         /// <summary>Stand-in only: how many state events were queued for this device.</summary>
         public int stateEventCount { get; internal set; }
-
-        public override string ToString() => name;
     }
 
     public class Gamepad : InputDevice

@@ -39,7 +39,6 @@ namespace TMPro
 
     public class TMP_FontAsset : ScriptableObject
     {
-        public Material material { get; set; }
     }
 
     /// <summary>Text is kept, not laid out or drawn.</summary>

@@ -1,5 +1,4 @@
 // Stand-in for Unity's OpenXR plugin: its settings, the loader that creates the display and input subsystems, and analytics.
-using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine.XR.Management;
 using UnityEngine.XR.OpenXR.Features;
@@ -35,10 +34,6 @@ namespace UnityEngine.XR.OpenXR
                 return s_RuntimeInstance;
             }
         }
-
-        /// <summary>Stand-in only: the enabled features of a type, null when it is absent or disabled.</summary>
-        public T GetEnabledFeature<T>() where T : OpenXRFeature =>
-            (features ?? new OpenXRFeature[0]).OfType<T>().FirstOrDefault(f => f != null && f.enabled);
     }
 
     internal static class OpenXRAnalytics
@@ -61,7 +56,6 @@ namespace UnityEngine.XR.OpenXR
     public class OpenXRLoader : XRLoader
     {
         public const string DisplayId = "OpenXR Display";
-        public const string InputId = "OpenXR Input";
 
         private OpenXRSettings m_Settings;
 
@@ -106,7 +100,7 @@ namespace UnityEngine.XR.OpenXR
             if (!RuntimeAvailable)
                 return false;
             DisplaySubsystem = new XRDisplaySubsystem(new XRDisplaySubsystemDescriptor(DisplayId));
-            InputSubsystem = new XRInputSubsystem(new XRInputSubsystemDescriptor(InputId));
+            InputSubsystem = new XRInputSubsystem(new XRInputSubsystemDescriptor());
             SubsystemManager.AddInstance(DisplaySubsystem);
             SubsystemManager.AddInstance(InputSubsystem);
             Current = this;

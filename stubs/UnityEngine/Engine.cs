@@ -71,9 +71,8 @@ namespace UnityEngine
             }
 
             Broadcast("Update");
-            RunCoroutines(false);
+            RunCoroutines();
             Broadcast("LateUpdate");
-            RunCoroutines(true);
         }
 
         /// <summary>Runs frames of the given length for the given seconds.</summary>
@@ -146,40 +145,32 @@ namespace UnityEngine
             return coroutine;
         }
 
-        internal static void StopCoroutine(Coroutine coroutine)
-        {
-            if (coroutine != null)
-                coroutine.done = true;
-        }
-
         internal static void StopCoroutines(MonoBehaviour owner)
         {
             foreach (Coroutine c in coroutines.Where(c => c.owner == (object)owner))
                 c.done = true;
         }
 
-        private static void RunCoroutines(bool endOfFrame)
+        private static void RunCoroutines()
         {
             foreach (Coroutine c in coroutines.ToList())
             {
                 if (!c.done && c.owner.isActiveAndEnabled)
-                    Advance(c, endOfFrame);
+                    Advance(c);
             }
             coroutines.RemoveAll(c => c.done || c.owner.destroyed);
         }
 
-        private static bool Ready(Coroutine c, bool endOfFrame) => c.waitingOn switch
+        private static bool Ready(Coroutine c) => c.waitingOn switch
         {
-            WaitForEndOfFrame _ => endOfFrame,
-            float until => !endOfFrame && Time.time >= until,
-            Coroutine inner => !endOfFrame && inner.done,
+            Coroutine inner => inner.done,
             // A plain yield resumes after the next frame's Update.
-            _ => !endOfFrame && Time.frameCount > c.yieldFrame,
+            _ => Time.frameCount > c.yieldFrame,
         };
 
-        private static void Advance(Coroutine c, bool endOfFrame)
+        private static void Advance(Coroutine c)
         {
-            if (!Ready(c, endOfFrame))
+            if (!Ready(c))
                 return;
             Resume(c);
         }
@@ -211,9 +202,6 @@ namespace UnityEngine
                     case IEnumerator nested:
                         c.stack.Push(nested);
                         continue;
-                    case WaitForSeconds wait:
-                        c.waitingOn = Time.time + wait.seconds;
-                        return;
                     default:
                         c.waitingOn = top.Current;
                         c.yieldFrame = Time.frameCount;
@@ -287,8 +275,6 @@ namespace UnityEngine.SceneManagement
             return Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.transform.parent == null && g.scene.handle == h).ToArray();
         }
 
-        public static bool operator ==(Scene a, Scene b) => a.sceneHandle == b.sceneHandle;
-        public static bool operator !=(Scene a, Scene b) => a.sceneHandle != b.sceneHandle;
         public override bool Equals(object other) => other is Scene s && s.sceneHandle == sceneHandle;
         public override int GetHashCode() => sceneHandle;
     }

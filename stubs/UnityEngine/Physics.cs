@@ -2,7 +2,6 @@
 // sphere colliders, plus the Rigidbody and CharacterController state the mod reads.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -19,19 +18,12 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.GetComponentInParent<Rigidbody>();
     }
 
     public struct LayerMask
     {
         private static readonly string[] BuiltInLayers = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
         private static readonly Dictionary<string, int> userLayers = new Dictionary<string, int>();
-
-        public int value;
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
 
         /// <summary>Stand-in only: the host names its layers (6..31), as a game's project settings do.</summary>
         public static void SetLayerName(int layer, string name) => userLayers[name] = layer;
@@ -43,15 +35,12 @@ namespace UnityEngine
                 return index;
             return layerName != null && userLayers.TryGetValue(layerName, out int layer) ? layer : -1;
         }
-
-        public static int GetMask(params string[] layerNames) =>
-            layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (mask, l) => mask | (1 << l));
     }
 
     public abstract class Collider : Component
     {
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
+        public bool enabled { get; } = true;
+        public bool isTrigger { get; }
 
         /// <summary>Where a ray from origin along direction (unit) first enters this collider grown by radius.</summary>
         internal abstract bool Cast(Vector3 origin, Vector3 direction, float radius, out float distance, out Vector3 normal, out Vector3 point);
@@ -61,7 +50,7 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
+        public Vector3 center { get; }
         public Vector3 size { get; set; } = Vector3.one;
 
         internal override bool Cast(Vector3 origin, Vector3 direction, float radius, out float distance, out Vector3 normal, out Vector3 point)
@@ -126,7 +115,7 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
+        public Vector3 center { get; }
         public float radius { get; set; } = 0.5f;
 
         internal override bool Cast(Vector3 origin, Vector3 direction, float castRadius, out float distance, out Vector3 normal, out Vector3 point)
@@ -158,16 +147,12 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public bool isKinematic { get; set; }
     }
 
     public class CharacterController : Component
     {
         public Vector3 center { get; set; }
-        public float height { get; set; } = 2f;
-        public float radius { get; set; } = 0.5f;
         public Vector3 velocity { get; set; }
-        public bool enabled { get; set; } = true;
     }
 
     public static class Physics
@@ -175,16 +160,13 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = ~(1 << 2);
 
         public static bool queriesHitBackfaces { get; set; }
-        public static bool queriesHitTriggers { get; set; } = true;
+        public static bool queriesHitTriggers { get; } = true;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) =>
             Raycast(origin, direction, out hitInfo, maxDistance, DefaultRaycastLayers);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
             Cast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            Cast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Cast(start, 0f, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);

@@ -10,8 +10,8 @@ namespace UnityEngine
 {
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public class Camera : Behaviour
@@ -26,11 +26,10 @@ namespace UnityEngine
         // Half the distance between the eyes, for the per-eye frusta.
         private const float HalfEyeSeparation = 0.032f;
 
-        public float fieldOfView { get; set; } = 60f;
+        public float fieldOfView { get; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
-        public float depth { get; set; }
         /// <summary>A camera renders per eye while an XR display is running.</summary>
         public bool stereoEnabled
         {
@@ -88,7 +87,7 @@ namespace UnityEngine
             Engine.Resetting += () => builtIn.Clear();
         }
 
-        public int renderQueue { get; set; } = 2000;
+        public int renderQueue { get; } = 2000;
 
         public static int PropertyToID(string name)
         {
@@ -165,13 +164,9 @@ namespace UnityEngine
 
         public float GetFloat(int nameID) => floats.TryGetValue(nameID, out float value) ? value : 0f;
 
-        public float GetFloat(string propertyName) => GetFloat(Shader.PropertyToID(propertyName));
-
         public void SetFloat(int nameID, float value) => floats[nameID] = value;
 
         public void SetFloat(string propertyName, float value) => SetFloat(Shader.PropertyToID(propertyName), value);
-
-        public int GetInt(string propertyName) => (int)GetFloat(propertyName);
 
         public void SetInt(string propertyName, int value) => SetFloat(propertyName, value);
     }
@@ -183,8 +178,6 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => floats[nameID] = value;
 
         public float GetFloat(int nameID) => floats.TryGetValue(nameID, out float value) ? value : 0f;
-
-        public void Clear() => floats.Clear();
     }
 
     public class Renderer : Component
@@ -197,7 +190,6 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public int sortingLayerID { get; set; }
         public int sortingOrder { get; set; }
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
 
         /// <summary>The mesh bounds in the object's own space; a unit cube unless the host sets it.</summary>
         public Bounds localBounds { get; set; } = new Bounds(Vector3.zero, Vector3.one);
@@ -227,11 +219,7 @@ namespace UnityEngine
             set => shared = new[] { value };
         }
 
-        public Material[] sharedMaterials
-        {
-            get => (Material[])shared.Clone();
-            set => shared = (Material[])value.Clone();
-        }
+        public Material[] sharedMaterials => (Material[])shared.Clone();
 
         /// <summary>The renderer's own copy of its first material, made on first use as in Unity.</summary>
         public Material material
@@ -282,18 +270,12 @@ namespace UnityEngine
     {
     }
 
-    public class SkinnedMeshRenderer : Renderer
-    {
-    }
-
     public class ParticleSystemRenderer : Renderer
     {
     }
 
     public class SpriteRenderer : Renderer
     {
-        public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
     }
 
     public class LineRenderer : Renderer
@@ -302,8 +284,6 @@ namespace UnityEngine
 
         public bool useWorldSpace { get; set; } = true;
         public float widthMultiplier { get; set; } = 1f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
 
@@ -337,10 +317,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; set; }
         public Rect textureRect { get; set; }
-        public Rect rect => textureRect;
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
-            new Sprite { texture = texture, textureRect = rect };
     }
 
     public struct SortingLayer

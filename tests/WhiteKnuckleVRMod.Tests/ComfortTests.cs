@@ -6,21 +6,13 @@ namespace WhiteKnuckleVRMod.Tests
 {
     public class ComfortTests
     {
-        private static TestGame InLevel()
-        {
-            var game = new TestGame();
-            game.StartInLevel();
-            game.Frames(2);
-            return game;
-        }
-
         private static Renderer Overlay(string name) =>
             VRRenderingPipeline.VrCamera.transform.Find(name).GetComponent<Renderer>();
 
         [Fact]
         public void HeadInsideGeometryFadesTheViewByDepth()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             // A slab between the capsule centre (y 1.0) and the head (y 1.6): the head is 0.06 m past it.
             var slab = GameObject.CreatePrimitive(PrimitiveType.Cube);
             slab.transform.position = new Vector3(0f, 1.55f, 0f);
@@ -46,7 +38,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void GameVignettesAreCompositedOntoOneQuadSizedToTheFrustum()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             CL_UIManager ui = CL_UIManager.instance;
             Assert.All(ui.vignettes, vignette => Assert.False(vignette.image.enabled));
 
@@ -86,7 +78,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void DeathHidesNearbyParticlesAndTheMassUntilThePlayerLives()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             Renderer dust = GameObject.Find("Dust").GetComponent<Renderer>();
             var farEffect = new GameObject("Far").AddComponent<ParticleSystemRenderer>();
             farEffect.transform.position = new Vector3(0f, 1.6f, 5f);
@@ -107,7 +99,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void PlayersOwnBodyRendersShadowsOnlyUntilANewPlayerArrives()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             ENT_Player player = ENT_Player.playerObject;
             Renderer body = player.transform.Find("Body").GetComponent<Renderer>();
             var badge = GameObject.CreatePrimitive(PrimitiveType.Cube).GetComponent<Renderer>();

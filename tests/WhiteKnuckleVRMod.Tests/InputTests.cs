@@ -12,14 +12,6 @@ namespace WhiteKnuckleVRMod.Tests
     {
         private static readonly Vector3 LeftRest = new Vector3(-0.2f, 1.2f, 0.3f);
 
-        private static TestGame InLevel()
-        {
-            var game = new TestGame();
-            game.StartInLevel();
-            game.Frames(2);
-            return game;
-        }
-
         private static InputManager.ButtonInput Button(string name) => InputManager.GetButton(name);
 
         /// <summary>Moves a controller in a straight line, one step a frame.</summary>
@@ -58,7 +50,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void GripAndTriggerReachTheGamesHandButtonsWithOneFrameEdges()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             XRDeviceState left = game.Host.LeftHand;
             AssertEdges(game, "VRGrabLeft", () => left.Set(CommonUsages.grip, 1f), () => left.Set(CommonUsages.grip, 0f));
             AssertEdges(game, "VRUseLeft", () => left.Set(CommonUsages.trigger, 1f), () => left.Set(CommonUsages.trigger, 0f));
@@ -79,7 +71,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void CrouchHoldsTheGamesCrouchButtonWithOneFrameEdges()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             XRDeviceState right = game.Host.RightHand;
             VRRenderingPipeline.Settings.toggleCrouch = false;
             AssertEdges(game, "Crouch", () => right.Set(CommonUsages.primary2DAxisClick, true), () => right.Set(CommonUsages.primary2DAxisClick, false));
@@ -97,7 +89,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void PullingAHangingHandDownClimbsUpAlongTheIntent()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             ENT_Player player = ENT_Player.playerObject;
             HangLeft(game, player);
 
@@ -131,9 +123,9 @@ namespace WhiteKnuckleVRMod.Tests
         }
 
         [Fact]
-        public void DynoHoldsTheReleaseThenLeapsOppositeTheFlick()
+        public void DynoHoldsTheReleaseThenLeapsOppositeTheFlickOncePerCooldown()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             ENT_Player player = ENT_Player.playerObject;
             HangLeft(game, player);
             Vector3 start = new Vector3(-0.18f, 1.5f, 0.3f);
@@ -142,20 +134,27 @@ namespace WhiteKnuckleVRMod.Tests
 
             // A fast pump down and to the right, then the grip opens.
             Sweep(game, game.Host.LeftHand, start, start + new Vector3(0.3f, -0.6f, 0f), 12);
-            float x = player.transform.position.x;
             game.Host.LeftHand.Set(CommonUsages.grip, 0f);
             game.Frames(1);
             Assert.NotNull(player.hands[0].currentInteract);
-            game.Seconds(0.3f);
+            // It fires: the player lets go, jumps, and is boosted left, against the flick.
+            game.Frames(4);
             Assert.Null(player.hands[0].currentInteract);
-            Assert.True(player.transform.position.y > 0.5f);
-            Assert.True(player.transform.position.x < x - 0.05f);
+            Assert.True(player.cCon.velocity.y > 0f);
+            Assert.True(player.cCon.velocity.x < 0f);
+
+            // A second pump within the cooldown lets go at once.
+            HangLeft(game, player);
+            Sweep(game, game.Host.LeftHand, start, start + new Vector3(0.3f, -0.6f, 0f), 8);
+            game.Host.LeftHand.Set(CommonUsages.grip, 0f);
+            game.Frames(1);
+            Assert.Null(player.hands[0].currentInteract);
         }
 
         [Fact]
         public void DynoOffLetsGoAtOnce()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             ENT_Player player = ENT_Player.playerObject;
             VRRenderingPipeline.Settings.dynoEnabled = false;
             VRRenderingPipeline.Settings.climbPoseDeadzone = 0.3f;
@@ -174,35 +173,32 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void GroundGesturesJumpAndSprintUnlessTheGameAlwaysSprints()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             ENT_Player player = ENT_Player.playerObject;
             XRDeviceState left = game.Host.LeftHand;
             XRDeviceState right = game.Host.RightHand;
 
-            // Opposing arm swings: nothing while the game sprints on its own.
-            SettingsManager.settings.alwaysSprint = true;
-            for (int swing = 0; swing < 3; swing++)
+            // Opposing arm swings, a quarter metre each way a tenth of a second at a time.
+            void Swing(int swings)
             {
-                float up = swing % 2 == 0 ? 0.25f : -0.25f;
-                for (int i = 1; i <= 9; i++)
+                for (int swing = 0; swing < swings; swing++)
                 {
-                    left.Set(CommonUsages.devicePosition, LeftRest + Vector3.up * (up * (i / 9f)));
-                    right.Set(CommonUsages.devicePosition, new Vector3(0.2f, 1.2f, 0.3f) - Vector3.up * (up * (i / 9f)));
-                    game.Frames(1);
+                    float up = swing % 2 == 0 ? 0.25f : -0.25f;
+                    for (int i = 1; i <= 9; i++)
+                    {
+                        left.Set(CommonUsages.devicePosition, LeftRest + Vector3.up * (up * (i / 9f)));
+                        right.Set(CommonUsages.devicePosition, new Vector3(0.2f, 1.2f, 0.3f) - Vector3.up * (up * (i / 9f)));
+                        game.Frames(1);
+                    }
                 }
             }
+
+            // Nothing while the game sprints on its own.
+            SettingsManager.settings.alwaysSprint = true;
+            Swing(3);
             Assert.False(Button("Sprint").Pressed);
             SettingsManager.settings.alwaysSprint = false;
-            for (int swing = 0; swing < 6; swing++)
-            {
-                float up = swing % 2 == 0 ? 0.25f : -0.25f;
-                for (int i = 1; i <= 9; i++)
-                {
-                    left.Set(CommonUsages.devicePosition, LeftRest + Vector3.up * (up * (i / 9f)));
-                    right.Set(CommonUsages.devicePosition, new Vector3(0.2f, 1.2f, 0.3f) - Vector3.up * (up * (i / 9f)));
-                    game.Frames(1);
-                }
-            }
+            Swing(6);
             Assert.True(Button("Sprint").Pressed);
 
             // Both hands flicked up together jump.
@@ -223,7 +219,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void VirtualGamepadMirrorsControllersIntoRewiredAndTheInputSystem()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             Player rewired = ReInput.players.GetPlayer(0);
             XRDeviceState right = game.Host.RightHand;
             XRDeviceState left = game.Host.LeftHand;
@@ -272,7 +268,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void MoveStickFollowsTheChosenHandsFrame()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             VRRenderingPipeline.Settings.movementRelative = "left_hand_relative";
             game.Host.LeftHand.Set(CommonUsages.deviceRotation, Quaternion.Euler(0f, 90f, 0f));
             game.Host.LeftHand.Set(CommonUsages.primary2DAxis, new Vector2(0f, 1f));
@@ -285,7 +281,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void FastGripReleaseThrowsTheItemAndASqueezeSwapsItems()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             ENT_Player player = ENT_Player.playerObject;
             VRRenderingPipeline.Settings.throwAppliesReleaseVelocity = true;
             Item rock = new Item { itemName = "Rock" };

@@ -6,14 +6,6 @@ namespace WhiteKnuckleVRMod.Tests
 {
     public class InventoryTests
     {
-        private static TestGame InLevel()
-        {
-            var game = new TestGame();
-            game.StartInLevel();
-            game.Frames(2);
-            return game;
-        }
-
         private static void Tap(TestGame game, XRDeviceState hand, InputFeatureUsage<bool> button, int frames = 2)
         {
             hand.Set(button, true);
@@ -27,7 +19,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void LeftPrimaryOpensAndClosesTheBagInEitherOfTheGamesModes()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             XRDeviceState left = game.Host.LeftHand;
             Tap(game, left, CommonUsages.primaryButton);
             Assert.True(Open);
@@ -57,7 +49,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void ALapsedRequestFollowsTheGamesOwnState()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             Tap(game, game.Host.LeftHand, CommonUsages.primaryButton);
             game.Seconds(0.5f);
             Inventory.instance.showingInventory = false;
@@ -68,7 +60,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void OpenBagIsPlacedBeforeTheHeadAndFollowsItsYaw()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             Inventory inventory = Inventory.instance;
             Camera bagCamera = inventory.inventory.parent.GetComponent<Camera>();
             Tap(game, game.Host.LeftHand, CommonUsages.primaryButton);
@@ -96,7 +88,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void OpenBagDilatesTimeAndClosingRestoresTheEarlierMultiplier()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             CL_GameManager.SetTimescaleMult(0.8f);
             Tap(game, game.Host.LeftHand, CommonUsages.primaryButton);
             Assert.Equal(VRRenderingPipeline.Settings.bagTimeDilation, CL_GameManager.timeScaleMult);
@@ -108,7 +100,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void AHandReachingIntoTheBagTakesTheNearestItemAndShowsWhereAHeldOneWouldGo()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             Inventory inventory = Inventory.instance;
             ENT_Player player = ENT_Player.playerObject;
             XRDeviceState right = game.Host.RightHand;
@@ -146,7 +138,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void SecondaryTapFiresThePocketAndAHoldDropsInstead()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             ENT_Player player = ENT_Player.playerObject;
             XRDeviceState left = game.Host.LeftHand;
             var flare = new Item { itemName = "Flare" };
@@ -174,7 +166,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void HoldingTheMenuGestureClosesTheBagAndPausesTheGame()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             XRDeviceState left = game.Host.LeftHand;
             left.Set(CommonUsages.primaryButton, true);
             game.Frames(2);

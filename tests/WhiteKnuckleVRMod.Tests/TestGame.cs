@@ -64,6 +64,15 @@ namespace WhiteKnuckleVRMod.Tests
             Host.LoadScene("Game-Main");
         }
 
+        /// <summary>A new game started in the level, a couple of frames in.</summary>
+        public static TestGame InLevel()
+        {
+            var game = new TestGame();
+            game.StartInLevel();
+            game.Frames(2);
+            return game;
+        }
+
         /// <summary>Runs whole frames at 90 Hz.</summary>
         public void Frames(int count)
         {

@@ -14,18 +14,10 @@ namespace WhiteKnuckleVRMod.Tests
         private static void AssertNear(Vector3 expected, Vector3 actual, float tolerance = 0.01f) =>
             Assert.True(Vector3.Distance(expected, actual) < tolerance, $"expected {expected}, got {actual}");
 
-        private static TestGame InLevel()
-        {
-            var game = new TestGame();
-            game.StartInLevel();
-            game.Frames(2);
-            return game;
-        }
-
         [Fact]
         public void VRCameraFollowsTheHeadOnTheBodyAndOnlySustainedTurnsSwingTheFacing()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             ENT_Player player = ENT_Player.playerObject;
             Camera camera = VRRenderingPipeline.VrCamera;
             AssertNear(new Vector3(0f, 1.6f, 0f), camera.transform.position);
@@ -52,7 +44,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void LookUpOffsetFollowsTheChosenStyle()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             VRSettings settings = VRRenderingPipeline.Settings;
             Camera camera = VRRenderingPipeline.VrCamera;
 
@@ -91,7 +83,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void TurnStickTurnsByStyleAndPlatformYawFollowsTheSetting()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             VRSettings settings = VRRenderingPipeline.Settings;
             Transform body = ENT_Player.playerObject.transform;
             Camera camera = VRRenderingPipeline.VrCamera;
@@ -134,7 +126,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void CrouchLowersTheCameraByTheHeadsDropOrTheFullDepthAndRecenterRecalibrates()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             VRSettings settings = VRRenderingPipeline.Settings;
             Camera camera = VRRenderingPipeline.VrCamera;
 
@@ -177,7 +169,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void TerminalTakeoverBlendsTheViewToItsCameraAndBack()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             Camera camera = VRRenderingPipeline.VrCamera;
             var terminal = new GameObject("Terminal");
             terminal.SetActive(false);
@@ -200,7 +192,7 @@ namespace WhiteKnuckleVRMod.Tests
         [Fact]
         public void HandsFollowTheControllersAndStopAtWalls()
         {
-            using TestGame game = InLevel();
+            using TestGame game = TestGame.InLevel();
             VRSettings settings = VRRenderingPipeline.Settings;
             ENT_Player player = ENT_Player.playerObject;
             Transform model = player.hands[1].handModel;

@@ -32,7 +32,7 @@ namespace UnityEngine
 
         public Camera worldCamera { get; set; }
         public float planeDistance { get; set; } = 100f;
-        public bool overrideSorting { get; set; }
+        public bool overrideSorting { get; }
 
         public float scaleFactor
         {
@@ -45,17 +45,9 @@ namespace UnityEngine
         }
 
         /// <summary>A nested canvas without overrideSorting sorts with its root.</summary>
-        public int sortingLayerID
-        {
-            get => isRootCanvas || overrideSorting ? layerId : rootCanvas.sortingLayerID;
-            set => layerId = value;
-        }
+        public int sortingLayerID => isRootCanvas || overrideSorting ? layerId : rootCanvas.sortingLayerID;
 
-        public int sortingOrder
-        {
-            get => isRootCanvas || overrideSorting ? order : rootCanvas.sortingOrder;
-            set => order = value;
-        }
+        public int sortingOrder => isRootCanvas || overrideSorting ? order : rootCanvas.sortingOrder;
 
         public bool isRootCanvas => ParentCanvas() == null;
 
@@ -127,6 +119,6 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
+        public bool ignoreParentGroups { get; }
     }
 }

@@ -21,18 +21,8 @@ namespace UnityEngine.EventSystems
             Engine.Resetting += () => systems.Clear();
         }
 
-        public static EventSystem current
-        {
-            get => systems.Count > 0 ? systems[0] : null;
-            set
-            {
-                systems.Remove(value);
-                if (value != null)
-                    systems.Insert(0, value);
-            }
-        }
+        public static EventSystem current => systems.Count > 0 ? systems[0] : null;
 
-        public GameObject firstSelectedGameObject { get; set; }
         public GameObject currentSelectedGameObject => selected;
         public bool alreadySelecting { get; private set; }
 
@@ -60,18 +50,6 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        /// <summary>Every enabled raycaster's hits, front-most first (Unity's ordering of raycast results).</summary>
-        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
-        {
-            raycastResults.Clear();
-            foreach (BaseRaycaster raycaster in FindObjectsOfType<BaseRaycaster>())
-            {
-                if (raycaster.IsActive())
-                    raycaster.Raycast(eventData, raycastResults);
-            }
-            raycastResults.Sort(RaycastResult.CompareFrontFirst);
-        }
-
         protected virtual void OnEnable()
         {
             if (!systems.Contains(this))
@@ -79,35 +57,12 @@ namespace UnityEngine.EventSystems
         }
 
         protected virtual void OnDisable() => systems.Remove(this);
-
-        protected virtual void Start()
-        {
-            if (firstSelectedGameObject != null && selected == null)
-                SetSelectedGameObject(firstSelectedGameObject);
-        }
-
-        public override string ToString() => "EventSystem selected: " + (selected != null ? selected.name : "none");
     }
 
     public class BaseEventData
     {
-        protected readonly EventSystem m_EventSystem;
-
         public BaseEventData(EventSystem eventSystem)
         {
-            m_EventSystem = eventSystem;
-        }
-
-        public bool used { get; private set; }
-
-        public void Use() => used = true;
-
-        public void Reset() => used = false;
-
-        public GameObject selectedObject
-        {
-            get => m_EventSystem?.currentSelectedGameObject;
-            set => m_EventSystem?.SetSelectedGameObject(value, this);
         }
     }
 
@@ -128,18 +83,8 @@ namespace UnityEngine.EventSystems
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
         public RaycastResult pointerCurrentRaycast { get; set; }
-        public RaycastResult pointerPressRaycast { get; set; }
         public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
-        public int clickCount { get; set; }
-        public float clickTime { get; set; }
-        public bool eligibleForClick { get; set; }
-        public Camera enterEventCamera => pointerCurrentRaycast.module?.eventCamera;
-
-        public override string ToString() =>
-            "PointerEventData id " + pointerId + " at " + position + " over " + (pointerEnter != null ? pointerEnter.name : "nothing");
     }
 
     public struct RaycastResult
@@ -156,42 +101,9 @@ namespace UnityEngine.EventSystems
         public float distance;
         public float index;
         public int depth;
-        public int sortingGroupID;
-        public int sortingGroupOrder;
         public int sortingLayer;
         public int sortingOrder;
-        public Vector3 worldPosition;
-        public Vector3 worldNormal;
         public Vector2 screenPosition;
-        public int displayIndex;
-
-        public bool isValid => module != null && gameObject != null;
-
-        public void Clear() => this = default;
-
-        /// <summary>Orders hits front-most first: module priorities, sorting layer and order, depth, then distance and index.</summary>
-        internal static int CompareFrontFirst(RaycastResult a, RaycastResult b)
-        {
-            if (a.module != b.module && a.module != null && b.module != null)
-            {
-                if (a.module.sortOrderPriority != b.module.sortOrderPriority)
-                    return b.module.sortOrderPriority.CompareTo(a.module.sortOrderPriority);
-                if (a.module.renderOrderPriority != b.module.renderOrderPriority)
-                    return b.module.renderOrderPriority.CompareTo(a.module.renderOrderPriority);
-            }
-            if (a.sortingLayer != b.sortingLayer)
-                return SortingLayer.GetLayerValueFromID(b.sortingLayer).CompareTo(SortingLayer.GetLayerValueFromID(a.sortingLayer));
-            if (a.sortingOrder != b.sortingOrder)
-                return b.sortingOrder.CompareTo(a.sortingOrder);
-            if (a.depth != b.depth && a.module != null && a.module == b.module)
-                return b.depth.CompareTo(a.depth);
-            if (a.distance != b.distance)
-                return a.distance.CompareTo(b.distance);
-            return a.index.CompareTo(b.index);
-        }
-
-        public override string ToString() =>
-            isValid ? "Name: " + gameObject.name + " module: " + module.name + " distance: " + distance + " depth: " + depth : "";
     }
 
     public abstract class BaseRaycaster : UIBehaviour
@@ -215,21 +127,6 @@ namespace UnityEngine.EventSystems
     public interface IPointerExitHandler : IEventSystemHandler
     {
         void OnPointerExit(PointerEventData eventData);
-    }
-
-    public interface IPointerDownHandler : IEventSystemHandler
-    {
-        void OnPointerDown(PointerEventData eventData);
-    }
-
-    public interface IPointerUpHandler : IEventSystemHandler
-    {
-        void OnPointerUp(PointerEventData eventData);
-    }
-
-    public interface IPointerClickHandler : IEventSystemHandler
-    {
-        void OnPointerClick(PointerEventData eventData);
     }
 
     public interface ISubmitHandler : IEventSystemHandler
@@ -257,15 +154,6 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } =
             (h, e) => h.OnPointerExit(ValidateEventData<PointerEventData>(e));
 
-        public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } =
-            (h, e) => h.OnPointerDown(ValidateEventData<PointerEventData>(e));
-
-        public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } =
-            (h, e) => h.OnPointerUp(ValidateEventData<PointerEventData>(e));
-
-        public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } =
-            (h, e) => h.OnPointerClick(ValidateEventData<PointerEventData>(e));
-
         public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, e) => h.OnSubmit(e);
 
         public static EventFunction<ISelectHandler> selectHandler { get; } = (h, e) => h.OnSelect(e);
@@ -291,27 +179,6 @@ namespace UnityEngine.EventSystems
                 }
             }
             return handlers.Count > 0;
-        }
-
-        /// <summary>Executes on the first object from the root up the parent chain that handles T, and returns it.</summary>
-        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
-        {
-            GameObject handler = GetEventHandler<T>(root);
-            if (handler != null)
-                Execute(handler, eventData, callbackFunction);
-            return handler;
-        }
-
-        public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler => Handlers<T>(go).Count > 0;
-
-        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
-        {
-            for (Transform t = root != null ? root.transform : null; t != null; t = t.parent)
-            {
-                if (CanHandleEvent<T>(t.gameObject))
-                    return t.gameObject;
-            }
-            return null;
         }
 
         private static List<T> Handlers<T>(GameObject go)

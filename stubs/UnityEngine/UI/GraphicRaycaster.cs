@@ -13,16 +13,7 @@ namespace UnityEngine.UI
     /// </summary>
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects
-        {
-            None,
-            TwoD,
-            ThreeD,
-            All
-        }
-
-        public bool ignoreReversedGraphics { get; set; } = true;
-        public BlockingObjects blockingObjects { get; set; }
+        public bool ignoreReversedGraphics { get; } = true;
 
         private Canvas Canvas => GetComponent<Canvas>();
 
@@ -109,10 +100,7 @@ namespace UnityEngine.UI
                     depth = graphicDepth,
                     sortingLayer = canvas.sortingLayerID,
                     sortingOrder = canvas.sortingOrder,
-                    worldPosition = origin + direction * distance,
-                    worldNormal = -forward,
                     screenPosition = point,
-                    displayIndex = 0,
                 });
             }
         }

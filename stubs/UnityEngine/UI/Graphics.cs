@@ -8,7 +8,6 @@ namespace UnityEngine.UI
     {
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public RectTransform rectTransform => transform as RectTransform;
 
         /// <summary>The nearest enabled Canvas at or above this graphic.</summary>
         public Canvas canvas
@@ -34,7 +33,6 @@ namespace UnityEngine.UI
     /// <summary>Clips raycasts (and, in Unity, drawing) of the graphics below it to its rect.</summary>
     public class RectMask2D : UIBehaviour
     {
-        public RectTransform rectTransform => transform as RectTransform;
     }
 
     /// <summary>Sets its root screen-space canvas' scaleFactor from the screen size every frame while enabled.</summary>
@@ -55,10 +53,10 @@ namespace UnityEngine.UI
         }
 
         public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
-        public float scaleFactor { get; set; } = 1f;
+        public float scaleFactor { get; } = 1f;
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public ScreenMatchMode screenMatchMode { get; set; } = ScreenMatchMode.MatchWidthOrHeight;
-        public float matchWidthOrHeight { get; set; }
+        public float matchWidthOrHeight { get; }
 
         protected virtual void OnEnable() => Handle();
 
@@ -98,8 +96,8 @@ namespace UnityEngine.UI
     }
 
     /// <summary>
-    /// Holds the scroll settings; the normalized positions read and move the content against the
-    /// viewport (0 = left/bottom, 1 = right/top), and Clamped keeps the content inside in LateUpdate.
+    /// Holds the scroll settings; with Clamped, LateUpdate keeps the content inside the viewport by
+    /// clamping its normalized position on each scrolling axis (0 = left/bottom, 1 = right/top).
     /// </summary>
     public class ScrollRect : UIBehaviour
     {
@@ -117,18 +115,6 @@ namespace UnityEngine.UI
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
         public bool inertia { get; set; } = true;
-
-        public float horizontalNormalizedPosition
-        {
-            get => GetNormalized(0);
-            set => SetNormalized(0, value);
-        }
-
-        public float verticalNormalizedPosition
-        {
-            get => GetNormalized(1);
-            set => SetNormalized(1, value);
-        }
 
         private RectTransform View => viewport != null ? viewport : transform as RectTransform;
 

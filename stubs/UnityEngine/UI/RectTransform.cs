@@ -135,9 +135,6 @@ namespace UnityEngine
                 fourCorners[i] = TransformPoint(fourCorners[i]);
         }
 
-        /// <summary>Brings this transform and its RectTransform ancestors' localPositions up to date.</summary>
-        public void ForceUpdateRectTransforms() => Sync();
-
         private static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
 
         private Rect ParentRect() => parent is RectTransform p ? p.rect : new Rect(0f, 0f, 0f, 0f);

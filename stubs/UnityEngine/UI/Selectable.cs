@@ -17,7 +17,6 @@ namespace UnityEngine.UI
         }
 
         public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
         public Selectable selectOnUp { get; set; }
         public Selectable selectOnDown { get; set; }
         public Selectable selectOnLeft { get; set; }
@@ -49,12 +48,10 @@ namespace UnityEngine.UI
     }
 
     /// <summary>
-    /// Tracks hover, press and selection from the events it receives. Interactable only while its own
-    /// flag and every enabled CanvasGroup above it (up to one with ignoreParentGroups) allow it.
-    /// No tint is drawn; currentSelectionState says which ColorBlock color Unity would show.
+    /// Interactable only while its own flag and every enabled CanvasGroup above it (up to one with
+    /// ignoreParentGroups) allow it. No tint is drawn.
     /// </summary>
-    public class Selectable : UIBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler,
-        ISelectHandler, IDeselectHandler
+    public class Selectable : UIBehaviour
     {
         public enum Transition
         {
@@ -64,31 +61,11 @@ namespace UnityEngine.UI
             Animation
         }
 
-        protected enum SelectionState
-        {
-            Normal,
-            Highlighted,
-            Pressed,
-            Selected,
-            Disabled
-        }
-
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
         public Transition transition { get; set; } = Transition.ColorTint;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Graphic targetGraphic { get; set; }
-        public bool interactable { get; set; } = true;
-
-        protected bool isPointerInside { get; private set; }
-        protected bool isPointerDown { get; private set; }
-        protected bool hasSelection { get; private set; }
-
-        protected SelectionState currentSelectionState =>
-            !IsInteractable() ? SelectionState.Disabled
-            : isPointerDown ? SelectionState.Pressed
-            : hasSelection ? SelectionState.Selected
-            : isPointerInside ? SelectionState.Highlighted
-            : SelectionState.Normal;
+        public bool interactable { get; } = true;
 
         public virtual bool IsInteractable()
         {
@@ -116,64 +93,22 @@ namespace UnityEngine.UI
                 return;
             system.SetSelectedGameObject(gameObject);
         }
-
-        public virtual Selectable FindSelectableOnUp() => navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnUp : null;
-        public virtual Selectable FindSelectableOnDown() => navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnDown : null;
-        public virtual Selectable FindSelectableOnLeft() => navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnLeft : null;
-        public virtual Selectable FindSelectableOnRight() => navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnRight : null;
-
-        public virtual void OnPointerEnter(PointerEventData eventData) => isPointerInside = true;
-
-        public virtual void OnPointerExit(PointerEventData eventData) => isPointerInside = false;
-
-        /// <summary>A left press selects a navigable, interactable selectable, as in Unity.</summary>
-        public virtual void OnPointerDown(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left)
-                return;
-            if (IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current != null)
-                EventSystem.current.SetSelectedGameObject(gameObject, eventData);
-            isPointerDown = true;
-        }
-
-        public virtual void OnPointerUp(PointerEventData eventData)
-        {
-            if (eventData.button == PointerEventData.InputButton.Left)
-                isPointerDown = false;
-        }
-
-        public virtual void OnSelect(BaseEventData eventData) => hasSelection = true;
-
-        public virtual void OnDeselect(BaseEventData eventData) => hasSelection = false;
-
-        protected virtual void OnDisable()
-        {
-            isPointerInside = false;
-            isPointerDown = false;
-            hasSelection = false;
-        }
     }
 
-    /// <summary>A left click or a submit invokes onClick while the button is active and interactable.</summary>
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    /// <summary>A submit invokes onClick while the button is active and interactable.</summary>
+    public class Button : Selectable, ISubmitHandler
     {
         public class ButtonClickedEvent : UnityEvent
         {
         }
 
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
 
         private void Press()
         {
             if (!IsActive() || !IsInteractable())
                 return;
             onClick.Invoke();
-        }
-
-        public virtual void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData.button == PointerEventData.InputButton.Left)
-                Press();
         }
 
         public virtual void OnSubmit(BaseEventData eventData) => Press();

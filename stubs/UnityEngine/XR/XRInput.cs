@@ -47,7 +47,6 @@ namespace UnityEngine.XR
         }
 
         public bool isValid => state != null && state.connected;
-        public string name => state?.name ?? string.Empty;
 
         public bool TryGetFeatureValue(InputFeatureUsage<bool> usage, out bool value) => TryGet(usage, out value);
         public bool TryGetFeatureValue(InputFeatureUsage<float> usage, out float value) => TryGet(usage, out value);
@@ -67,15 +66,11 @@ namespace UnityEngine.XR
     {
         private readonly Dictionary<(string, Type), object> features = new Dictionary<(string, Type), object>();
 
-        internal XRDeviceState(XRNode node)
+        internal XRDeviceState()
         {
-            this.node = node;
-            name = node.ToString();
             connected = true;
         }
 
-        public XRNode node { get; }
-        public string name { get; set; }
         public bool connected { get; internal set; }
 
         public XRDeviceState Set<T>(InputFeatureUsage<T> usage, T value)
@@ -83,25 +78,6 @@ namespace UnityEngine.XR
             features[(usage.name, typeof(T))] = value;
             return this;
         }
-
-        public XRDeviceState Remove<T>(InputFeatureUsage<T> usage)
-        {
-            features.Remove((usage.name, typeof(T)));
-            return this;
-        }
-
-        /// <summary>Sets devicePosition and deviceRotation together.</summary>
-        public XRDeviceState SetPose(Vector3 position, Quaternion rotation) =>
-            Set(CommonUsages.devicePosition, position).Set(CommonUsages.deviceRotation, rotation);
-
-        /// <summary>Removes every feature, as a device that reports nothing.</summary>
-        public XRDeviceState Clear()
-        {
-            features.Clear();
-            return this;
-        }
-
-        public bool Has<T>(InputFeatureUsage<T> usage) => features.ContainsKey((usage.name, typeof(T)));
 
         internal bool TryGet<T>(InputFeatureUsage<T> usage, out T value)
         {
@@ -132,20 +108,10 @@ namespace UnityEngine.XR
         {
             if (!devices.TryGetValue(node, out XRDeviceState state))
             {
-                state = new XRDeviceState(node);
+                state = new XRDeviceState();
                 devices[node] = state;
             }
             return state;
-        }
-
-        /// <summary>Stand-in only: disconnects the device at the node; handles on it turn invalid.</summary>
-        public static void Disconnect(XRNode node)
-        {
-            if (devices.TryGetValue(node, out XRDeviceState state))
-            {
-                state.connected = false;
-                devices.Remove(node);
-            }
         }
 
         public static void DisconnectAll()

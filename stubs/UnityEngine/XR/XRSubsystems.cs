@@ -6,10 +6,6 @@ namespace UnityEngine
 {
     public interface ISubsystem
     {
-        bool running { get; }
-        void Start();
-        void Stop();
-        void Destroy();
     }
 
     public abstract class IntegratedSubsystem : ISubsystem
@@ -83,12 +79,6 @@ namespace UnityEngine.XR
 
     public class XRInputSubsystemDescriptor
     {
-        public XRInputSubsystemDescriptor(string id)
-        {
-            this.id = id;
-        }
-
-        public string id { get; }
     }
 
     public class XRDisplaySubsystem : IntegratedSubsystem<XRDisplaySubsystemDescriptor>
@@ -108,9 +98,6 @@ namespace UnityEngine.XR
 
         /// <summary>Stand-in only: the runtime's recenter, raising trackingOriginUpdated.</summary>
         public void RaiseTrackingOriginUpdated() => trackingOriginUpdated?.Invoke(this);
-
-        /// <summary>Stand-in only: how many handlers are attached (a test can check one hook per subsystem).</summary>
-        public int TrackingOriginHandlerCount => trackingOriginUpdated?.GetInvocationList().Length ?? 0;
     }
 
     public static class XRSettings
