@@ -18,9 +18,12 @@ namespace WhiteKnuckleVRMod
                 return;
             }
 
-            // The turn stick already turned the body in the pipeline; the game must not turn it
-            // a second time from the same stick.
-            InputManager.GetVector("Look").vector = Vector2.zero;
+            // The turn stick already turned the body in the pipeline; while the controllers drive
+            // the game's pad input, the game must not turn it a second time from the same stick.
+            if (VRVirtualGamepad.VrIsActive)
+            {
+                InputManager.GetVector("Look").vector = Vector2.zero;
+            }
             VRHandButtons.Sync();
             VRPhysicalCrouch.WriteCrouchInput();
             VRHandSwapGesture.WriteSwapInput();
@@ -358,7 +361,7 @@ namespace WhiteKnuckleVRMod
         private static void ApplyWorldSpaceWave(CL_Handhold __instance)
         {
             Renderer renderer = __instance.GetComponent<Renderer>();
-            if (VRRenderingPipeline.vrInitialized && VRShimmer.HandholdShimmerEnabled && renderer != null)
+            if (VRShimmer.HandholdShimmerEnabled && renderer != null)
             {
                 VRShimmer.ApplyWorldSpaceWave(renderer);
             }
