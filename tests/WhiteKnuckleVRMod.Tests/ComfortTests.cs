@@ -70,6 +70,7 @@ namespace WhiteKnuckleVRMod.Tests
             using var game = new TestGame();
             game.WriteConfig("ModParameters.json", "{ \"vignetteEnabled\": false }");
             game.StartInLevel();
+            game.Frames(1);
             CL_UIManager.instance.vignettes[0].image.color = new Color(1f, 0f, 0f, 0.5f);
             game.Frames(2);
             Assert.Null(VRRenderingPipeline.VrCamera.transform.Find("VR Vignette Overlay"));
