@@ -196,24 +196,34 @@ namespace WhiteKnuckleVRMod.Tests
             Assert.False(ShaderPatcher.BundleLoaded);
         }
 
-        [Fact]
-        public void ExampleStartLoadsThePluginFromItsFolderAndRunsVR()
+        /// <summary>Runs the example start in a process of its own on the given game folder.</summary>
+        private static string RunExample(string root)
         {
             string binFolder = AppContext.BaseDirectory;
             string configuration = new DirectoryInfo(binFolder).Parent.Name;
             string host = Path.GetFullPath(Path.Combine(binFolder, "../../../../../examples/Host/bin", configuration, "net10.0", "Host.dll"));
-            string root = Path.Combine(Path.GetTempPath(), "wkvr-example-" + Guid.NewGuid().ToString("N"));
             var start = new ProcessStartInfo("dotnet", $"\"{host}\" \"{root}\"") { RedirectStandardOutput = true, RedirectStandardError = true };
             using Process process = Process.Start(start);
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
-
             Assert.Equal(0, process.ExitCode);
+            Directory.Delete(root, true);
+            return output;
+        }
+
+        [Fact]
+        public void ExampleStartLoadsThePluginFromItsFolderAndRunsVR()
+        {
+            string output = RunExample(Path.Combine(Path.GetTempPath(), "wkvr-example-" + Guid.NewGuid().ToString("N")));
             // A fresh process has not loaded the XR assemblies, so they come from the data folder.
             Assert.Contains("Force-loaded managed assembly Unity.XR.Management.dll.", output);
             Assert.Contains("VR fully initialized and active via XR Manager", output);
             Assert.Contains("XR subsystems stopped and loader deinitialized", output);
-            Directory.Delete(root, true);
+
+            // With a folder where the management assembly would be staged, it is missing: a warning.
+            string blocked = Path.Combine(Path.GetTempPath(), "wkvr-example-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(blocked, "White Knuckle_Data", "Managed", "Unity.XR.Management.dll"));
+            Assert.Contains("Managed assembly Unity.XR.Management.dll not found", RunExample(blocked));
         }
     }
 }
