@@ -63,6 +63,13 @@ namespace Rewired
             return Read(actionId).value;
         }
 
+        /// <summary>Keeps this frame's state of every action as the previous frame's.</summary>
+        internal void LatchFrame()
+        {
+            foreach (InputAction action in ReInput.mapping.Actions)
+                previous[action.id] = Read(action.id);
+        }
+
         private Reading Previous(int actionId)
         {
             Reading reading;

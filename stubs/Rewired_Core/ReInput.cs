@@ -39,11 +39,26 @@ namespace Rewired
             AddInputBehavior(0, 0.5f);
         }
 
-        /// <summary>Host: Reset, then ready.</summary>
+        /// <summary>
+        /// Host: Reset, then ready, with Rewired's manager object in the frame loop to keep the
+        /// previous frame's action states for the Down and Up queries.
+        /// </summary>
         public static void Setup()
         {
             Reset();
             isReady = true;
+            var manager = new UnityEngine.GameObject("Rewired Input Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
+            manager.AddComponent<FrameLatch>();
+        }
+
+        private sealed class FrameLatch : UnityEngine.MonoBehaviour
+        {
+            private void LateUpdate()
+            {
+                foreach (Player player in players.list)
+                    player.LatchFrame();
+            }
         }
 
         public static Player AddPlayer(int id, string name)
