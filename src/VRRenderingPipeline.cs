@@ -302,9 +302,10 @@ namespace WhiteKnuckleVRMod
             VRPhysicalCrouch.Advance();
             VRPhysicalCrouch.RefreshCameraOffset(headPlayspace.y);
 
+            Vector3 bodyHead = DefaultHeadWorld(player);
             headFromTerminal = VRTerminalView.TryGetHeadWorldPosition(
-                DefaultHeadWorld(player), headPlayspace, RigRotation, out terminalHeadWorld);
-            Vector3 headWorld = headFromTerminal ? terminalHeadWorld : DefaultHeadWorld(player);
+                bodyHead, headPlayspace, RigRotation, out terminalHeadWorld);
+            Vector3 headWorld = headFromTerminal ? terminalHeadWorld : bodyHead;
             VRHandInput.RefreshWorldPoses(headWorld, headPlayspace, RigRotation, RigRotation);
             VRHandCollision.Solve(headWorld);
             PlaceHandVisuals(player);

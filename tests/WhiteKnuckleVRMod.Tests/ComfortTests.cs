@@ -14,23 +14,27 @@ namespace WhiteKnuckleVRMod.Tests
         {
             using TestGame game = TestGame.InLevel();
             // A slab between the capsule centre (y 1.0) and the head (y 1.6): the head is 0.06 m past it.
-            var slab = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            slab.transform.position = new Vector3(0f, 1.55f, 0f);
-            slab.transform.localScale = new Vector3(1f, 0.02f, 1f);
+            GameObject Slab()
+            {
+                var slab = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                slab.transform.position = new Vector3(0f, 1.55f, 0f);
+                slab.transform.localScale = new Vector3(1f, 0.02f, 1f);
+                return slab;
+            }
+
+            GameObject overHead = Slab();
             game.Seconds(0.5f);
             Renderer fade = Overlay("VR Camera Fade");
             Assert.True(fade.enabled);
             Assert.InRange(fade.sharedMaterial.color.a, 0.58f, 0.62f);
 
-            Object.Destroy(slab);
+            Object.Destroy(overHead);
             game.Seconds(0.5f);
             Assert.False(fade.enabled);
             Assert.Equal(0f, fade.sharedMaterial.color.a);
 
             VRRenderingPipeline.Settings.cameraFadeOnClip = false;
-            slab = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            slab.transform.position = new Vector3(0f, 1.55f, 0f);
-            slab.transform.localScale = new Vector3(1f, 0.02f, 1f);
+            Slab();
             game.Seconds(0.5f);
             Assert.False(fade.enabled);
         }

@@ -33,6 +33,15 @@ namespace WhiteKnuckleVRMod.Tests
             player.hands[0].interactState = ENT_Player.InteractType.HOLD_ONE;
         }
 
+        /// <summary>A pump of the hanging left hand down and to the right over some frames, then the grip opens.</summary>
+        private static void PumpAndRelease(TestGame game, int frames)
+        {
+            Vector3 start = new Vector3(-0.18f, 1.5f, 0.3f);
+            Sweep(game, game.Host.LeftHand, start, start + new Vector3(0.3f, -0.6f, 0f), frames);
+            game.Host.LeftHand.Set(CommonUsages.grip, 0f);
+            game.Frames(1);
+        }
+
         private static void AssertEdges(TestGame game, string button, System.Action press, System.Action release)
         {
             press();
@@ -133,9 +142,7 @@ namespace WhiteKnuckleVRMod.Tests
             game.Frames(3);
 
             // A fast pump down and to the right, then the grip opens.
-            Sweep(game, game.Host.LeftHand, start, start + new Vector3(0.3f, -0.6f, 0f), 12);
-            game.Host.LeftHand.Set(CommonUsages.grip, 0f);
-            game.Frames(1);
+            PumpAndRelease(game, 12);
             Assert.NotNull(player.hands[0].currentInteract);
             // It fires: the player lets go, jumps, and is boosted left, against the flick.
             game.Frames(4);
@@ -145,9 +152,7 @@ namespace WhiteKnuckleVRMod.Tests
 
             // A second pump within the cooldown lets go at once.
             HangLeft(game, player);
-            Sweep(game, game.Host.LeftHand, start, start + new Vector3(0.3f, -0.6f, 0f), 8);
-            game.Host.LeftHand.Set(CommonUsages.grip, 0f);
-            game.Frames(1);
+            PumpAndRelease(game, 8);
             Assert.Null(player.hands[0].currentInteract);
         }
 
@@ -162,9 +167,7 @@ namespace WhiteKnuckleVRMod.Tests
             Vector3 start = new Vector3(-0.18f, 1.5f, 0.3f);
             game.Host.LeftHand.Set(CommonUsages.devicePosition, start);
             game.Frames(3);
-            Sweep(game, game.Host.LeftHand, start, start + new Vector3(0.3f, -0.6f, 0f), 12);
-            game.Host.LeftHand.Set(CommonUsages.grip, 0f);
-            game.Frames(1);
+            PumpAndRelease(game, 12);
             Assert.Null(player.hands[0].currentInteract);
             game.Seconds(0.5f);
             Assert.Equal(0f, player.transform.position.y, 2);
