@@ -38,8 +38,16 @@ namespace WhiteKnuckleVRMod
     [HarmonyPatch(typeof(ENT_Player), "FixedUpdate")]
     internal static class ENT_Player_FixedUpdate_Patch
     {
+        internal struct StepState
+        {
+            public VRCameraSpoof Spoof;
+            public Transform Camera;
+            public Vector3 CameraLocalPosition;
+            public Quaternion CameraLocalRotation;
+        }
+
         [HarmonyPrefix]
-        private static void AimMovement(ENT_Player __instance, out VRCameraSpoof __state)
+        private static void AimMovement(ENT_Player __instance, out StepState __state)
         {
             __state = default;
             if (!VRRenderingPipeline.vrInitialized || InputManager.instance == null)
@@ -47,25 +55,38 @@ namespace WhiteKnuckleVRMod
                 return;
             }
 
+            // The step moves the player; the spoof restores the camera's world pose, so its place
+            // on the player is kept to be put back after the step.
+            __state.Camera = __instance.camTransform;
+            if (__state.Camera != null)
+            {
+                __state.CameraLocalPosition = __state.Camera.localPosition;
+                __state.CameraLocalRotation = __state.Camera.localRotation;
+            }
             VRClimbControl.Apply(__instance);
             Vector3 intent = VRClimbControl.LastClimbIntentDirection;
             Camera vrCamera = VRRenderingPipeline.VrCamera;
             if (intent != Vector3.zero)
             {
                 Vector3 direction = VRClimbControl.ProjectIntentOffSurface(__instance, intent, Vector3.up);
-                __state = VRCameraSpoof.FaceDirection(direction, __instance.transform.up);
+                __state.Spoof = VRCameraSpoof.FaceDirection(direction, __instance.transform.up);
             }
             else if (vrCamera != null)
             {
                 Transform eye = vrCamera.transform;
-                __state = VRCameraSpoof.LookFrom(eye.position, eye.forward, eye.up);
+                __state.Spoof = VRCameraSpoof.LookFrom(eye.position, eye.forward, eye.up);
             }
         }
 
         [HarmonyPostfix]
-        private static void RestoreCamera(VRCameraSpoof __state)
+        private static void RestoreCamera(StepState __state)
         {
-            __state.Dispose();
+            __state.Spoof.Dispose();
+            if (__state.Camera != null)
+            {
+                __state.Camera.localPosition = __state.CameraLocalPosition;
+                __state.Camera.localRotation = __state.CameraLocalRotation;
+            }
         }
     }
 
@@ -119,6 +140,7 @@ namespace WhiteKnuckleVRMod
             public VRCameraSpoof Spoof;
             public bool BagAim;
             public bool CarriedProp;
+            public int InteractMask;
         }
 
         [HarmonyPrefix]
@@ -127,11 +149,14 @@ namespace WhiteKnuckleVRMod
             __state = default;
             ENT_Player.Hand gameHand = __instance.hands[hand];
             __state.CarriedProp = CarriesProp(gameHand);
+            __state.InteractMask = __instance.interactMask;
             if (!VRRenderingPipeline.MotionControlsActive)
             {
                 return;
             }
 
+            // A hand that does not reach keeps no reach results, so it shows no reach marker.
+            VRReach.ClearHand(hand);
             HandItem handItem = gameHand.GetHandItem();
             if (VRBackpack.IsOpen)
             {
@@ -155,7 +180,16 @@ namespace WhiteKnuckleVRMod
         [HarmonyPostfix]
         private static void RestoreCamera(ENT_Player __instance, int hand, AimState __state)
         {
+            // An item the game aimed during the call keeps that aim when the camera it may hang
+            // under is put back.
+            HandItem heldItem = __instance.hands[hand].GetHandItem();
+            Quaternion aim = heldItem != null ? heldItem.transform.rotation : Quaternion.identity;
             __state.Spoof.Dispose();
+            __instance.interactMask = __state.InteractMask;
+            if (heldItem != null)
+            {
+                heldItem.transform.rotation = aim;
+            }
             if (__state.BagAim)
             {
                 VRBackpack.EndBagAim();
@@ -187,7 +221,6 @@ namespace WhiteKnuckleVRMod
         private static VRCameraSpoof Reach(ENT_Player player, int hand)
         {
             int count = VRReach.BuildReachSamples(player, hand, samples);
-            VRReach.ClearHand(hand);
             if (count == 0)
             {
                 return default;
@@ -229,11 +262,12 @@ namespace WhiteKnuckleVRMod
             }
             if (best < 0)
             {
-                // The game's ray is laid along the arm so that it ends where the main sample's
-                // reach ended: it finds nothing the reach did not.
-                VRReach.ReachSample main = samples[Mathf.Min(1, count - 1)];
-                Vector3 reachEnd = main.Origin + main.Direction * main.Distance;
-                return VRCameraSpoof.LookFrom(reachEnd - axis * player.GetInteractDistance(hand), axis, Vector3.up);
+                // The game's ray is as long as its interact distance, which a short reach does
+                // not cover: laid along the arm it would run behind the shoulder or past the
+                // reach. The game's ray is masked off for this call instead, so it finds nothing
+                // the reach did not.
+                player.interactMask = 0;
+                return default;
             }
 
             RaycastHit picked = hits[best].hit;

@@ -298,7 +298,8 @@ namespace WhiteKnuckleVRMod
 
             ENT_Player player = ENT_Player.playerObject;
             Turn(player);
-            VRLookOffset.Advance(VRHandInput.TurnHand.Stick.y, Time.unscaledDeltaTime);
+            // The turn stick drives menus while one is open, so it raises no look-up offset then.
+            VRLookOffset.Advance(MenuOpen ? 0f : VRHandInput.TurnHand.Stick.y, Time.unscaledDeltaTime);
             VRPhysicalCrouch.Advance();
             VRPhysicalCrouch.RefreshCameraOffset(headPlayspace.y);
 
@@ -324,8 +325,6 @@ namespace WhiteKnuckleVRMod
                 VRVignetteOverlay.Advance(VrCamera);
             }
             VRDeathEffects.Advance(VrCamera);
-            UpdateLasers();
-            UpdateHandMarkers(player);
         }
 
         /// <summary>
@@ -425,8 +424,7 @@ namespace WhiteKnuckleVRMod
                     ShowIndicator(secondaryIndicators[hand], false, hover, 1f);
                     continue;
                 }
-                ShowIndicator(primaryIndicators[hand], show,
-                    onHandhold ? VRReach.HandholdPoint[hand] : VRReach.ItemPoint[hand], 1f);
+                ShowIndicator(primaryIndicators[hand], show, VRReach.LastCastHitPoint[hand], 1f);
                 bool other = onHandhold ? VRReach.HasItem[hand] : VRReach.HasHandhold[hand];
                 ShowIndicator(secondaryIndicators[hand], show && other && Settings.showSecondaryInteractIndicator,
                     onHandhold ? VRReach.ItemPoint[hand] : VRReach.HandholdPoint[hand], Settings.secondaryIndicatorAlpha);
@@ -567,7 +565,8 @@ namespace WhiteKnuckleVRMod
         }
 
         /// <summary>
-        /// The rig and camera are placed after the game has moved the player this frame.
+        /// The rig and camera are placed after the game has moved the player this frame; the
+        /// lasers and markers under the rig are placed after it, so they do not lag a frame.
         /// </summary>
         private void LateUpdate()
         {
@@ -582,6 +581,8 @@ namespace WhiteKnuckleVRMod
             VrCamera.transform.SetPositionAndRotation(headWorld, VRLookOffset.PitchRotationFor(view) * view);
             PlaceMenuAnchor();
             VRBackpack.PlaceBag();
+            UpdateLasers();
+            UpdateHandMarkers(ENT_Player.playerObject);
         }
 
         /// <summary>

@@ -18,11 +18,13 @@ namespace WhiteKnuckleVRMod.Tests
             return game;
         }
 
+        /// <summary>The right shoulder of the player near the wall.</summary>
+        private static Vector3 Shoulder => new Vector3(0.18f, 1.4f, 0.5f);
+
         /// <summary>Points the right arm (from its shoulder) at a world point, half a metre out.</summary>
         private static void PointRightHandAt(TestGame game, Vector3 target)
         {
-            Vector3 shoulder = new Vector3(0.18f, 1.4f, 0.5f);
-            Vector3 hand = shoulder + (target - shoulder).normalized * 0.5f;
+            Vector3 hand = Shoulder + (target - Shoulder).normalized * 0.5f;
             // Playspace is the world offset from the head at (0, 1.6, 0.5), with the head at 1.7.
             game.Host.RightHand.Set(CommonUsages.devicePosition, hand - new Vector3(0f, 1.6f, 0.5f) + new Vector3(0f, 1.7f, 0f));
             game.Frames(1);
@@ -54,6 +56,11 @@ namespace WhiteKnuckleVRMod.Tests
             using (TestGame game = NearTheWall())
             {
                 VRRenderingPipeline.Settings.reachMultiplier = 1f;
+                // Nor does a hold behind the shoulder, on the line of the arm.
+                var behind = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                behind.transform.position = Shoulder - (HandholdFront - Shoulder).normalized * 0.2f;
+                behind.transform.localScale = Vector3.one * 0.1f;
+                behind.AddComponent<CL_Handhold>();
                 PointRightHandAt(game, HandholdFront);
                 Grip(game);
                 Assert.Null(ENT_Player.playerObject.hands[1].currentInteract);
@@ -76,11 +83,16 @@ namespace WhiteKnuckleVRMod.Tests
         {
             using TestGame game = NearTheWall();
             ENT_Player player = ENT_Player.playerObject;
-            HandItem flare = new GameObject("Flare").AddComponent<HandItem>();
-            flare.hand = player.hands[1];
-            flare.item = new Item { itemName = "Flare" };
-            player.hands[1].handItem = flare;
+            Item_Object lying = new Item { itemName = "Flare" }.GetDropObject(true);
+            lying.transform.position = new Vector3(0.2f, 1f, 1.2f);
+            lying.gameObject.SetActive(true);
+            PointRightHandAt(game, lying.transform.position);
+            Grip(game);
+            HandItem flare = player.hands[1].handItem;
+            Assert.Equal("Flare", flare.item.itemName);
             game.Frames(1);
+            // A hand that holds an item reaches for nothing, so it marks nothing.
+            Assert.False(VRRenderingPipeline.VrCamera.transform.parent.Find("VR Interact Indicator 1").GetComponent<Renderer>().enabled);
 
             // The default 55 degree pitch tilts the ray down about the hand's right axis.
             Vector3 pitched = Quaternion.AngleAxis(55f, Vector3.right) * Vector3.forward;
@@ -170,14 +182,23 @@ namespace WhiteKnuckleVRMod.Tests
             Transform rig = VRRenderingPipeline.VrCamera.transform.parent;
             Renderer primary = rig.Find("VR Interact Indicator 1").GetComponent<Renderer>();
             Renderer secondary = rig.Find("VR Secondary Interact Indicator 1").GetComponent<Renderer>();
-            // A coin beside the handhold that only the right-tilted reach sample meets, nearer.
             VRRenderingPipeline.Settings.reachAngleTolerance = 30f;
             VRRenderingPipeline.Settings.reachCastRadius = 0.1f;
+
+            // Walking toward the wall, the marker stays on the handhold's face.
+            PointRightHandAt(game, HandholdFront);
+            game.Host.LeftHand.Set(CommonUsages.primary2DAxis, new Vector2(0f, 0.5f));
+            game.Frames(3);
+            Assert.True(primary.enabled);
+            Assert.Equal(HandholdFront.z, primary.transform.position.z, 3);
+            game.Host.LeftHand.Set(CommonUsages.primary2DAxis, Vector2.zero);
+            game.Frames(2);
+            ENT_Player.playerObject.transform.position = new Vector3(0f, 0f, 0.5f);
+
+            // A coin beside the handhold that only the right-tilted reach sample meets, nearer.
             Item_Object coin = new Item { itemName = "Coin" }.GetDropObject(true);
             coin.transform.position = new Vector3(0.3f, 2.1f, 1.15f);
             coin.gameObject.SetActive(true);
-
-            // The markers show the reach of the frame before.
             PointRightHandAt(game, HandholdFront);
             game.Frames(1);
             Assert.True(primary.enabled);
@@ -199,6 +220,20 @@ namespace WhiteKnuckleVRMod.Tests
             PointRightHandAt(game, new Vector3(3f, 1.4f, 0.5f));
             game.Frames(1);
             Assert.False(primary.enabled);
+
+            // A second hold between the coin and the handhold, met by the left-tilted sample: at
+            // bias 0.7 the reach takes it, though the handhold is the pick among the holds. The
+            // marker is on what the grip takes.
+            VRRenderingPipeline.Settings.reachFarthestBias = 0.7f;
+            var ledge = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            ledge.transform.position = new Vector3(-0.18f, 2.135f, 1.19f);
+            ledge.transform.localScale = Vector3.one * 0.1f;
+            ledge.AddComponent<CL_Handhold>();
+            PointRightHandAt(game, HandholdFront);
+            game.Frames(1);
+            Assert.True(Vector3.Distance(VRReach.LastCastHitPoint[1], primary.transform.position) < 1e-4f);
+            Grip(game);
+            Assert.Equal(ledge.GetComponent<CL_Handhold>(), ENT_Player.playerObject.hands[1].currentInteract);
         }
     }
 }

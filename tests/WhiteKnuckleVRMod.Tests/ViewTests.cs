@@ -22,9 +22,14 @@ namespace WhiteKnuckleVRMod.Tests
             Camera camera = VRRenderingPipeline.VrCamera;
             AssertNear(new Vector3(0f, 1.6f, 0f), camera.transform.position);
 
-            player.transform.position = new Vector3(1f, 0f, 2f);
-            game.Frames(1);
-            AssertNear(new Vector3(1f, 1.6f, 2f), camera.transform.position);
+            // Walking with the move stick carries the view and the hands along.
+            game.Host.LeftHand.Set(CommonUsages.primary2DAxis, new Vector2(0.5f, 0.8f));
+            game.Seconds(0.5f);
+            Vector3 feet = player.transform.position;
+            Assert.True(feet.z > 1f, feet.ToString());
+            AssertNear(feet + new Vector3(0f, 1.6f, 0f), camera.transform.position);
+            AssertNear(feet + new Vector3(0.2f, 1.1f, 0.3f), VRHandInput.Right.WorldPosition);
+            game.Host.LeftHand.Set(CommonUsages.primary2DAxis, Vector2.zero);
 
             // A glance: the view turns with the head, the facing and the body stay.
             game.Host.Head.Set(CommonUsages.deviceRotation, Quaternion.Euler(0f, 60f, 0f));
@@ -49,7 +54,12 @@ namespace WhiteKnuckleVRMod.Tests
             Camera camera = VRRenderingPipeline.VrCamera;
 
             settings.lookUpStyle = "smooth";
+            // Paused, the stick drives the menu and raises nothing.
+            CL_GameManager.gMan.isPaused = true;
             game.Host.RightHand.Set(CommonUsages.primary2DAxis, new Vector2(0f, 1f));
+            game.Seconds(0.3f);
+            Assert.Equal(0f, VRLookOffset.AccumulatedDegrees);
+            CL_GameManager.gMan.isPaused = false;
             game.Seconds(0.5f);
             Assert.InRange(Pitch(camera), 35f, 39f);
             // A hard downward flick snaps back to level.
