@@ -53,8 +53,8 @@ internal class VRLaserPointer
     private Selectable hoveredSelectable;
     private int appliedSortingOrder = int.MinValue;
 
-    /// <summary>Whether the ray rests on a UI element this frame.</summary>
-    public bool IsHovering => this.hoveredObject != null;
+    /// <summary>Whether the ray rests on a control (a selectable) this frame.</summary>
+    public bool IsHoveringControl => this.hoveredSelectable != null;
 
     public VRLaserPointer(VRHand hand, Transform parent, Color color)
     {
@@ -327,6 +327,7 @@ internal class VRLaserPointer
         // after a scene change.
         ExecuteEvents.Execute(this.hoveredObject, this.ResolvePointer(), ExecuteEvents.pointerExitHandler);
         this.hoveredObject = null;
+        this.hoveredSelectable = null;
     }
 
     private static bool TryRaycastUI(

@@ -154,7 +154,8 @@ namespace WhiteKnuckleVRMod
             // after Settings in the layout order.
             vrButtonObject.transform.SetSiblingIndex(settingsTemplate.GetSiblingIndex() + 1);
 
-            TextMeshProUGUI vrButtonLabel = vrButtonObject.GetComponentInChildren<TextMeshProUGUI>();
+            // The pause menu is usually hidden here, so inactive children are included.
+            TextMeshProUGUI vrButtonLabel = vrButtonObject.GetComponentInChildren<TextMeshProUGUI>(true);
             if (vrButtonLabel != null)
             {
                 vrButtonLabel.text = BUTTON_NAME;

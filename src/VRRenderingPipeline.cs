@@ -349,7 +349,7 @@ namespace WhiteKnuckleVRMod
                 }
 
                 lasers[hand].UpdateFrame(raycasters, Settings.laserPitchOffsetDegrees);
-                if (lasers[hand].IsHovering && VRHandInput.Hands[hand].Trigger.Down)
+                if (lasers[hand].IsHoveringControl && VRHandInput.Hands[hand].Trigger.Down)
                 {
                     PressSelectedControl();
                 }

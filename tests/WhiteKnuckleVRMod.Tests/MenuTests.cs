@@ -130,6 +130,13 @@ namespace WhiteKnuckleVRMod.Tests
             Find("Settings Menu").GetComponent<UI_MenuScreen>().CloseScreen();
             game.Frames(1);
             Assert.False(VRRenderingPipeline.VrCamera.transform.parent.Find("VR Laser Right").GetComponent<LineRenderer>().enabled);
+
+            // Paused again with the hand pointing at nothing, it leaves a stick selection alone.
+            Aim(game, right, new Vector3(5f, 1.6f, 0f));
+            Pause(game);
+            EventSystem.current.SetSelectedGameObject(resume.gameObject);
+            game.Frames(2);
+            Assert.Equal(resume.gameObject, Selected);
         }
 
         [Fact]
@@ -161,6 +168,7 @@ namespace WhiteKnuckleVRMod.Tests
             using TestGame game = Paused();
             Transform layout = Find("Pause Buttons/Pause Layout");
             Transform vrButton = layout.Find("VR");
+            Assert.Equal("VR", vrButton.GetComponentInChildren<TextMeshProUGUI>(true).text);
             Assert.Equal(layout.Find("Settings").GetSiblingIndex() + 1, vrButton.GetSiblingIndex());
             VRPauseMenuTab.InjectAllInScene(VRRenderingPipeline.StaticLogger);
             Assert.Single(layout.Cast<Transform>(), child => child.name == "VR");
@@ -174,6 +182,11 @@ namespace WhiteKnuckleVRMod.Tests
             Transform renderScale = content.Find("Row - Render Scale");
             Assert.Equal(renderScale.Find("Minus").gameObject, Selected);
             Assert.True(VRRenderingPipeline.MenuOpen);
+
+            // A trigger with the laser on the panel's header presses nothing.
+            Aim(game, game.Host.RightHand, Centre(screen.Find("Header")));
+            Click(game, game.Host.RightHand);
+            Assert.Equal(1f, VRRenderingPipeline.Settings.renderScale);
 
             // Render Scale: > stays at its 1.0 bound, < steps to 0.95, shows it, saves it and sets XR.
             renderScale.Find("Plus").GetComponent<Button>().onClick.Invoke();
