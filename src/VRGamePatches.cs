@@ -318,8 +318,9 @@ namespace WhiteKnuckleVRMod
     }
 
     /// <summary>
-    /// The game's inventory script sees one synthetic Inventory button and the pocket taps for
-    /// its run; the real button states come back after it, even when it throws.
+    /// Under motion controls the game's inventory script sees one synthetic Inventory button and
+    /// the pocket taps for its run; the real button states come back after it, even when it
+    /// throws. Without them the game's own buttons pass untouched.
     /// </summary>
     [HarmonyPatch(typeof(Inventory), "Update")]
     internal static class Inventory_Patch
@@ -327,6 +328,11 @@ namespace WhiteKnuckleVRMod
         [HarmonyPrefix]
         private static void OverrideButtons()
         {
+            if (!VRRenderingPipeline.MotionControlsActive)
+            {
+                return;
+            }
+
             VRBackpack.BeginInventoryButtonOverride();
             VRPocketDrop.BeginPocketButtonOverride();
         }

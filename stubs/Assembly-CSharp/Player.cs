@@ -79,6 +79,9 @@ public class ENT_Player : MonoBehaviour
     private const float Gravity = 15f;
     private float verticalSpeed;
 
+    /// <summary>A Jump press seen in a frame, kept until the next physics step.</summary>
+    private bool jumpPressed;
+
     public enum InteractType
     {
         NONE,
@@ -135,7 +138,7 @@ public class ENT_Player : MonoBehaviour
         h.holdTime = 0f;
     }
 
-    /// <summary>Reads this frame's input: look, crouch, the hand swap, then each hand.</summary>
+    /// <summary>Reads this frame's input: look, crouch, a jump press, the hand swap, then each hand.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
@@ -145,6 +148,7 @@ public class ENT_Player : MonoBehaviour
         Vector2 look = InputManager.GetVector("Look").vector;
         transform.rotation = Quaternion.AngleAxis(look.x * lookSpeed * Time.deltaTime, Vector3.up) * transform.rotation;
         crouching = InputManager.GetButton("Crouch").Pressed;
+        jumpPressed |= InputManager.GetButton("Jump").Down;
         if (InputManager.GetButton("Hand-Swap").Down)
             SwapHands();
         for (int i = 0; i < hands.Length; i++)
@@ -284,7 +288,9 @@ public class ENT_Player : MonoBehaviour
             velocity.y = verticalSpeed;
         }
         // A jump leaves the floor, or lets go of the wall and leaps off it.
-        if (InputManager.GetButton("Jump").Down && (IsGrounded() || IsHanging()))
+        bool jump = jumpPressed || InputManager.GetButton("Jump").Down;
+        jumpPressed = false;
+        if (jump && (IsGrounded() || IsHanging()))
         {
             for (int i = 0; i < hands.Length; i++)
             {

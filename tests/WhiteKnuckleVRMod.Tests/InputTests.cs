@@ -238,6 +238,19 @@ namespace WhiteKnuckleVRMod.Tests
             Assert.False(rewired.GetButton(4));
             Assert.True(rewired.GetButtonUp(4));
 
+            // A press of A jumps at each of the nine phases of the 90 Hz frame against the 50 Hz
+            // physics step: each round lands and moves on by one frame (73 frames, 8 cycles and 1).
+            for (int phase = 0; phase < 9; phase++)
+            {
+                game.Frames(63);
+                Assert.Equal(0f, ENT_Player.playerObject.transform.position.y, 3);
+                right.Set(CommonUsages.primaryButton, true);
+                game.Frames(1);
+                right.Set(CommonUsages.primaryButton, false);
+                game.Frames(9);
+                Assert.True(ENT_Player.playerObject.transform.position.y > 0.1f, "press " + phase);
+            }
+
             // The larger axis wins: the controller's stick (0.9 calibrates to 0.875) over the pad's 0.3...
             Joystick pad = ReInput.AddJoystick("Xbox One", 6, 19, rewired);
             pad.hardwareTypeGuid = Host.GameScenes.XboxOneControllerGuid;

@@ -1,3 +1,4 @@
+using Rewired;
 using UnityEngine;
 using UnityEngine.XR;
 using Xunit;
@@ -44,6 +45,27 @@ namespace WhiteKnuckleVRMod.Tests
             left.Set(CommonUsages.primaryButton, false);
             game.Frames(2);
             Assert.False(Open);
+        }
+
+        [Fact]
+        public void WithMotionControlsOffTheGamesOwnInventoryAndPocketKeysReachIt()
+        {
+            using var game = new TestGame();
+            game.WriteConfig("VRToggle.json", "{ \"activateVR\": true, \"useMotionControls\": false }");
+            game.StartInLevel();
+            // A keyboard, as a controller whose map has the bag and the left pocket.
+            ReInput.SetJoystickMap(0, new[] { ActionElementMap.Button(0, 7), ActionElementMap.Button(1, 10) });
+            Joystick keys = ReInput.AddJoystick("Keyboard", 0, 2, ReInput.players.GetPlayer(0));
+            var flare = new Item { itemName = "Flare" };
+            ENT_Player.playerObject.GiveItem(0, flare);
+            game.Frames(2);
+
+            keys.SetButton(0, true);
+            game.Frames(2);
+            Assert.True(Open);
+            keys.SetButton(1, true);
+            game.Frames(2);
+            Assert.Equal(flare, Inventory.instance.pockets[0].item);
         }
 
         [Fact]
