@@ -50,8 +50,9 @@ namespace WhiteKnuckleVRMod.Tests
             ui.vignettes[0].image.color = new Color(1f, 0f, 0f, 0.5f);
             ui.vignettes[0].image.sprite = new Sprite { texture = texture, textureRect = new Rect(0f, 0f, 256f, 128f) };
             ui.vignettes[1].image.color = new Color(0f, 0f, 1f, 0.25f);
-            // The fade cover is a full-screen layer of its own, not a vignette.
+            // The fade and whiteout covers are full-screen layers of their own, not vignettes.
             ui.vignettes[2].image.color = Color.black;
+            ui.vignettes[3].image.color = Color.white;
             game.Frames(1);
 
             Renderer quad = Overlay("VR Vignette Overlay");
@@ -78,6 +79,8 @@ namespace WhiteKnuckleVRMod.Tests
             CL_UIManager.instance.vignettes[0].image.color = new Color(1f, 0f, 0f, 0.5f);
             game.Frames(2);
             Assert.Null(VRRenderingPipeline.VrCamera.transform.Find("VR Vignette Overlay"));
+            // The game's own images are hidden all the same: they would draw in no eye.
+            Assert.All(CL_UIManager.instance.vignettes, vignette => Assert.False(vignette.image.enabled));
         }
 
         [Fact]

@@ -11,6 +11,7 @@ namespace WhiteKnuckleVRMod.Tests
     public class InputTests
     {
         private static readonly Vector3 LeftRest = new Vector3(-0.2f, 1.2f, 0.3f);
+        private static readonly Vector3 PumpStart = new Vector3(-0.18f, 1.5f, 0.3f);
 
         private static InputManager.ButtonInput Button(string name) => InputManager.GetButton(name);
 
@@ -34,9 +35,8 @@ namespace WhiteKnuckleVRMod.Tests
         }
 
         /// <summary>A pump of the hanging left hand down and to the right over some frames, then the grip opens.</summary>
-        private static void PumpAndRelease(TestGame game, int frames)
+        private static void PumpAndRelease(TestGame game, int frames, Vector3 start)
         {
-            Vector3 start = new Vector3(-0.18f, 1.5f, 0.3f);
             Sweep(game, game.Host.LeftHand, start, start + new Vector3(0.3f, -0.6f, 0f), frames);
             game.Host.LeftHand.Set(CommonUsages.grip, 0f);
             game.Frames(1);
@@ -137,12 +137,11 @@ namespace WhiteKnuckleVRMod.Tests
             using TestGame game = TestGame.InLevel();
             ENT_Player player = ENT_Player.playerObject;
             HangLeft(game, player);
-            Vector3 start = new Vector3(-0.18f, 1.5f, 0.3f);
-            game.Host.LeftHand.Set(CommonUsages.devicePosition, start);
+            game.Host.LeftHand.Set(CommonUsages.devicePosition, PumpStart);
             game.Frames(3);
 
             // A fast pump down and to the right, then the grip opens.
-            PumpAndRelease(game, 12);
+            PumpAndRelease(game, 12, PumpStart);
             Assert.NotNull(player.hands[0].currentInteract);
             // It fires: the player lets go, jumps, and is boosted left, against the flick.
             game.Frames(4);
@@ -150,9 +149,10 @@ namespace WhiteKnuckleVRMod.Tests
             Assert.True(player.cCon.velocity.y > 0f);
             Assert.True(player.cCon.velocity.x < 0f);
 
-            // A second pump within the cooldown lets go at once.
+            // A second full pump, on from where the first ended, arms, but within the cooldown
+            // it lets go at once.
             HangLeft(game, player);
-            PumpAndRelease(game, 8);
+            PumpAndRelease(game, 12, PumpStart + new Vector3(0.3f, -0.6f, 0f));
             Assert.Null(player.hands[0].currentInteract);
         }
 
@@ -164,10 +164,9 @@ namespace WhiteKnuckleVRMod.Tests
             VRRenderingPipeline.Settings.dynoEnabled = false;
             VRRenderingPipeline.Settings.climbPoseDeadzone = 0.3f;
             HangLeft(game, player);
-            Vector3 start = new Vector3(-0.18f, 1.5f, 0.3f);
-            game.Host.LeftHand.Set(CommonUsages.devicePosition, start);
+            game.Host.LeftHand.Set(CommonUsages.devicePosition, PumpStart);
             game.Frames(3);
-            PumpAndRelease(game, 12);
+            PumpAndRelease(game, 12, PumpStart);
             Assert.Null(player.hands[0].currentInteract);
             game.Seconds(0.5f);
             Assert.Equal(0f, player.transform.position.y, 2);
@@ -276,8 +275,9 @@ namespace WhiteKnuckleVRMod.Tests
             game.Host.LeftHand.Set(CommonUsages.deviceRotation, Quaternion.Euler(0f, 90f, 0f));
             game.Host.LeftHand.Set(CommonUsages.primary2DAxis, new Vector2(0f, 1f));
             game.Frames(2);
+            // Forward on a stick whose hand points right moves right.
             Vector2 stick = VRVirtualGamepad.Device.state.leftStick;
-            Assert.Equal(1f, Mathf.Abs(stick.x), 3);
+            Assert.Equal(1f, stick.x, 3);
             Assert.Equal(0f, stick.y, 3);
         }
 

@@ -21,10 +21,12 @@ namespace WhiteKnuckleVRMod.Tests
         {
             using TestGame game = TestGame.InLevel();
             XRDeviceState left = game.Host.LeftHand;
+            // The real button held: the game sees the synthetic press, then the real state again.
+            InputManager.GetButton("Inventory").Pressed = true;
             Tap(game, left, CommonUsages.primaryButton);
             Assert.True(Open);
-            // The game saw a press; the real button is as the controller left it.
-            Assert.False(InputManager.GetButton("Inventory").Pressed);
+            Assert.True(InputManager.GetButton("Inventory").Pressed);
+            InputManager.GetButton("Inventory").Pressed = false;
             Tap(game, left, CommonUsages.primaryButton);
             Assert.False(Open);
 
@@ -114,9 +116,15 @@ namespace WhiteKnuckleVRMod.Tests
             Assert.False(InputManager.GetButton("VRUseRight").Down);
             right.Set(CommonUsages.trigger, 0f);
 
-            // The hand on the bag's plane over the rope: gripping takes the rope.
+            // The hand on the bag's plane over the rope, with a flare 10 cm off, also in
+            // bagGrabRadius but after it: gripping takes the nearer rope.
             Item rope = inventory.pouches[0].pouchItems[0];
             Transform itemRoot = inventory.itemRoot;
+            Transform flare = new Item { itemName = "Flare" }.GetDropObject(true).transform;
+            flare.gameObject.layer = rope.GetDropObject(false).gameObject.layer;
+            flare.SetParent(itemRoot, false);
+            flare.localPosition = rope.GetDropObject(false).transform.localPosition + Vector3.up * 0.25f;
+            flare.gameObject.SetActive(true);
             Vector3 toRope = rope.GetDropObject(false).transform.position - itemRoot.position;
             Vector3 overRope = itemRoot.position + toRope - itemRoot.forward * Vector3.Dot(toRope, itemRoot.forward);
             right.Set(CommonUsages.devicePosition, overRope - new Vector3(0f, 1.6f, 0f) + new Vector3(0f, 1.7f, 0f));

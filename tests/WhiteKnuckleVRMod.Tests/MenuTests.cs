@@ -79,7 +79,11 @@ namespace WhiteKnuckleVRMod.Tests
             Assert.Equal(VRRenderingPipeline.VrCamera, pause.worldCamera);
             Assert.False(pause.GetComponent<CanvasScaler>().enabled);
             Assert.Equal(new Vector3(0f, 0f, 1.8f), rect.localPosition);
-            Assert.Equal(16f / 9f, rect.sizeDelta.x / rect.sizeDelta.y, 3);
+            // A 16:9 plane of the screen's 1080 rows at 1.3 mm each.
+            var corners = new Vector3[4];
+            rect.GetWorldCorners(corners);
+            Assert.Equal(1.404f, Vector3.Distance(corners[0], corners[1]), 3);
+            Assert.Equal(1.404f * 16f / 9f, Vector3.Distance(corners[1], corners[2]), 3);
             Assert.Equal(RenderMode.WorldSpace, Find("Settings Menu").GetComponent<Canvas>().renderMode);
             Assert.Equal(Find("Pause Buttons").parent, Find("Settings Menu").parent);
             Assert.NotEqual(0, VROverlayLayerTracker.OverlayMask & (1 << pause.gameObject.layer));
@@ -175,13 +179,14 @@ namespace WhiteKnuckleVRMod.Tests
             Assert.Equal(renderScale.Find("Minus").gameObject, Selected);
             Assert.True(VRRenderingPipeline.MenuOpen);
 
-            // Render Scale: > stays at its 1.0 bound, < steps to 0.95, shows it, saves it and sets XR.
-            renderScale.Find("Plus").GetComponent<Button>().onClick.Invoke();
-            Assert.Equal(1f, VRRenderingPipeline.Settings.renderScale);
+            // Render Scale: < steps to 0.95, shows it, saves it and sets XR; > steps back and stops at 1.0.
             renderScale.Find("Minus").GetComponent<Button>().onClick.Invoke();
             Assert.Equal("0.95x", renderScale.Find("Value").GetComponent<TextMeshProUGUI>().text);
             Assert.Equal(0.95f, UnityEngine.XR.XRSettings.eyeTextureResolutionScale, 4);
             Assert.Contains("\"renderScale\": 0.95", File.ReadAllText(game.ConfigFile("WhiteKnuckleVRSettings.json")));
+            renderScale.Find("Plus").GetComponent<Button>().onClick.Invoke();
+            renderScale.Find("Plus").GetComponent<Button>().onClick.Invoke();
+            Assert.Equal(1f, VRRenderingPipeline.Settings.renderScale);
 
             // Turn Style cycles and wraps.
             Transform turnStyle = content.Find("Row - Turn Style");
@@ -194,7 +199,12 @@ namespace WhiteKnuckleVRMod.Tests
             Transform last = content.Find("Row - Toggle Inventory");
             EventSystem.current.SetSelectedGameObject(last.Find("Plus").gameObject);
             game.Frames(1);
-            Assert.True(((RectTransform)content).anchoredPosition.y > 0f);
+            var row = new Vector3[4];
+            var view = new Vector3[4];
+            ((RectTransform)last).GetWorldCorners(row);
+            ((RectTransform)screen.Find("Viewport")).GetWorldCorners(view);
+            Assert.InRange(row[0].y, view[0].y - 0.001f, view[1].y);
+            Assert.InRange(row[1].y, view[0].y, view[1].y + 0.001f);
             Assert.Equal(new Color(1f, 0.62f, 0.16f, 0.30f), last.GetComponent<Image>().color);
             Assert.Equal(new Color(1f, 1f, 1f, 0.06f), renderScale.GetComponent<Image>().color);
 

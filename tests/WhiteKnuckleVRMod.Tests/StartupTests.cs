@@ -27,11 +27,12 @@ namespace WhiteKnuckleVRMod.Tests
                 Assert.Equal(6f, ReadJson(game, "ModParameters.json").GetProperty("reachMultiplier").GetSingle());
                 Assert.False(ReadJson(game, "ModParameters.json").TryGetProperty("turnStyle", out _));
 
-                game.WriteConfig("WhiteKnuckleVRSettings.json", "{ \"turnStyle\": \"snap\", \"renderScale\": 5 }");
+                // Below its 0.1 floor; the default, 1, would not show the clamp.
+                game.WriteConfig("WhiteKnuckleVRSettings.json", "{ \"turnStyle\": \"snap\", \"renderScale\": 0.05 }");
                 game.Start();
                 Assert.Equal("snap", VRRenderingPipeline.Settings.turnStyle);
-                Assert.Equal(1f, VRRenderingPipeline.Settings.renderScale);
-                Assert.Equal(1f, ReadJson(game, "WhiteKnuckleVRSettings.json").GetProperty("renderScale").GetSingle());
+                Assert.Equal(0.1f, VRRenderingPipeline.Settings.renderScale);
+                Assert.Equal(0.1f, ReadJson(game, "WhiteKnuckleVRSettings.json").GetProperty("renderScale").GetSingle());
             }
         }
 
@@ -110,10 +111,14 @@ namespace WhiteKnuckleVRMod.Tests
             }
             Assert.Contains("\"libraryName\": \"UnityOpenXR\"", File.ReadAllText(Path.Combine(game.DataFolder, staged[4])));
 
+            // Files already there are the game's own: neither the manifest nor a DLL is replaced.
             string manifest = Path.Combine(game.DataFolder, staged[4]);
+            string loader = Path.Combine(game.DataFolder, staged[3]);
             File.WriteAllText(manifest, "{}");
+            File.WriteAllText(loader, "own");
             game.Start();
             Assert.Equal("{}", File.ReadAllText(manifest));
+            Assert.Equal("own", File.ReadAllText(loader));
         }
 
         [Fact]
@@ -149,9 +154,12 @@ namespace WhiteKnuckleVRMod.Tests
             Assert.Equal(0, OpenXRLoader.AnalyticsEventsSent);
             Assert.True(game.Logged("Manually creating settings objects"));
 
+            // Deinitializing alone also stops the display, so the stop is counted on its own.
             game.Host.Quit();
             game.Host.Quit();
+            Assert.Equal(1, OpenXRLoader.StopCount);
             Assert.Equal(1, OpenXRLoader.DeinitializeCount);
+            Assert.Equal(1, game.CountLogged("XR subsystems stopped and loader deinitialized"));
             Assert.False(display.running);
         }
 

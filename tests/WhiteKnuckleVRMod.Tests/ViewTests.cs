@@ -210,12 +210,19 @@ namespace WhiteKnuckleVRMod.Tests
             game.Frames(1);
             Assert.InRange(model.position.z, 1.2f, 1.4f);
 
-            // A gripping hand rests off the surface; a held item is scaled too.
-            player.hands[1].interactState = ENT_Player.InteractType.HOLD_ONE;
+            // Pointed from the shoulder at the handhold and gripping it, the hand rests off the
+            // handhold's front face, along its normal toward the player.
+            game.Host.RightHand.Set(CommonUsages.devicePosition, new Vector3(0.12f, 1.77f, 0.42f));
+            game.Frames(1);
+            game.Host.RightHand.Set(CommonUsages.grip, 1f);
+            game.Frames(2);
+            Assert.Equal(GameObject.Find("Handhold").GetComponent<CL_Handhold>(), player.hands[1].currentInteract);
+            AssertNear(VRHandCollision.SolvedPosition(1) - Vector3.forward * settings.handSurfaceOffset, model.position, 0.001f);
+
+            // A held item is scaled too.
             player.hands[1].handItem = new GameObject("Item").AddComponent<HandItem>();
             settings.heldItemScale = 2f;
             game.Frames(1);
-            Assert.Equal(VRHandCollision.SolvedPosition(1).y + settings.handSurfaceOffset, model.position.y, 4);
             Assert.Equal(2f * settings.defaultHandScale * settings.vrHandScale, model.localScale.x, 4);
         }
 
