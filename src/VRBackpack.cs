@@ -105,10 +105,10 @@ namespace WhiteKnuckleVRMod
                 placementValid[handId] = false;
             }
 
-            // Set to 1 before restoring, so if no dilation is active the stale snapshot is not
-            // kept for later.
-            timescaleMultBeforeBag = 1f;
+            // Restored before the snapshot is set to 1, so an active dilation goes back to the
+            // multiplier from before the bag, and no stale snapshot is kept for later.
             RestoreTimescale();
+            timescaleMultBeforeBag = 1f;
         }
 
         // Per-frame work: toggle request, time dilation, hand reach and diagnostics. The
@@ -350,6 +350,7 @@ namespace WhiteKnuckleVRMod
                 if (!open || !hand.IsTracked)
                 {
                     handReachingIn[handId] = false;
+                    hoverValid[handId] = false;
                     placementValid[handId] = false;
                     continue;
                 }

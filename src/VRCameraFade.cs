@@ -37,6 +37,7 @@ namespace WhiteKnuckleVRMod {
             // Destroy is deferred to the end of the frame, so the fields are nulled straight away;
             // EnsureQuad then builds a new quad instead of reusing the dying one.
             if (quad != null) UnityEngine.Object.Destroy(quad);
+            if (quadMaterial != null) UnityEngine.Object.Destroy(quadMaterial);
             quad = null;
             quadRenderer = null;
             quadMaterial = null;
@@ -151,6 +152,8 @@ namespace WhiteKnuckleVRMod {
             quadRenderer.enabled = false;
             // Falls back to a second built-in shader when the first is not included in the build.
             Shader shader = Shader.Find("UI/Default") ?? Shader.Find("Sprites/Default");
+            // A quad destroyed with the scene leaves its material behind.
+            if (quadMaterial != null) UnityEngine.Object.Destroy(quadMaterial);
             quadMaterial = new Material(shader);
             quadMaterial.color = new Color(0f, 0f, 0f, 0f);
             quadMaterial.renderQueue = OverlayRenderQueue;

@@ -12,6 +12,10 @@ namespace WhiteKnuckleVRMod {
         /// layer stays balanced.
         /// </summary>
         private bool registered;
+        /// <summary>
+        /// The layer given to Register, so a layer change while enabled still unregisters it.
+        /// </summary>
+        private int registeredLayer;
 
         public static void Attach(GameObject go) {
             // Guards against a second sentinel on the same object registering the layer twice.
@@ -21,15 +25,14 @@ namespace WhiteKnuckleVRMod {
         }
 
         private void OnEnable() {
-            VROverlayLayerTracker.Register(gameObject.layer);
+            registeredLayer = gameObject.layer;
+            VROverlayLayerTracker.Register(registeredLayer);
             registered = true;
         }
 
         private void OnDisable() {
             if (!registered) return;
-            // Uses the current layer; if the layer changed while enabled, this unregisters a
-            // different layer than the one registered.
-            VROverlayLayerTracker.Unregister(gameObject.layer);
+            VROverlayLayerTracker.Unregister(registeredLayer);
             registered = false;
         }
     }

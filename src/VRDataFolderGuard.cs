@@ -52,6 +52,13 @@ namespace WhiteKnuckleVRMod
             // matches the UnityOpenXR.dll native plugin staged above.
             stagedAnything |= WriteManifestIfMissing(logger,
                 Path.Combine(gameDataDir, "UnitySubsystems", "UnityOpenXR", "UnitySubsystemsManifest.json"));
+
+            // The player reads its data folder at launch, so files staged now may only load after
+            // a restart.
+            if (stagedAnything)
+            {
+                logger.LogWarning($"Staged the XR files into {gameDataDir}; if VR does not start, restart the game.");
+            }
         }
 
         /// <summary>

@@ -73,22 +73,20 @@ namespace WhiteKnuckleVRMod
         /// <summary>
         /// Builds defaults, overlays the files, clamps the result, then saves immediately. The save
         /// rewrites every file in the current layout with clamped values and any newly added
-        /// fields.
+        /// fields. It is skipped when a file could not be read, so the user's values in it are
+        /// not overwritten with defaults.
         /// </summary>
         public static VRSettings Load(ManualLogSource logger)
         {
             VRSettings settings = new VRSettings();
-
-            // The toggles file is read in both branches, so it is never replaced by the legacy
-            // file.
-            Overlay(settings, TogglesFilePath, logger);
+            bool allRead;
 
             // The legacy file is read only when neither new file exists. The Save call below then
             // creates both new files, so the next load takes the else branch. The legacy file
             // itself is left in place.
             if (!File.Exists(SettingsFilePath) && !File.Exists(ParametersFilePath) && File.Exists(LegacyFilePath))
             {
-                Overlay(settings, LegacyFilePath, logger);
+                allRead = Overlay(settings, LegacyFilePath, logger);
                 logger.LogInfo("Migrated VR settings from " + LegacyFilePath +
                     " into WhiteKnuckleVRSettings.json + ModParameters.json");
             }
@@ -96,36 +94,45 @@ namespace WhiteKnuckleVRMod
             {
                 // The parameters file is applied last, so if a key appears in both files, its
                 // value there wins.
-                Overlay(settings, SettingsFilePath, logger);
-                Overlay(settings, ParametersFilePath, logger);
+                allRead = Overlay(settings, SettingsFilePath, logger);
+                allRead &= Overlay(settings, ParametersFilePath, logger);
             }
 
+            // The toggles file is read after both branches, so it is never replaced by the legacy
+            // file.
+            allRead &= Overlay(settings, TogglesFilePath, logger);
+
             settings.Clamp();
-            Save(settings, logger);
+            if (allRead)
+            {
+                Save(settings, logger);
+            }
             return settings;
         }
 
         /// <summary>
         /// Overwrites only the fields whose keys appear in the file. A missing file changes
-        /// nothing. An unreadable file is logged and leaves the values from earlier overlays
-        /// untouched.
+        /// nothing. An unreadable file is logged, leaves the values from earlier overlays
+        /// untouched and returns false.
         /// </summary>
-        private static void Overlay(VRSettings target, string path, ManualLogSource logger)
+        private static bool Overlay(VRSettings target, string path, ManualLogSource logger)
         {
             if (!File.Exists(path))
             {
-                return;
+                return true;
             }
 
             try
             {
                 JsonUtility.FromJsonOverwrite(File.ReadAllText(path), target);
                 logger.LogInfo("Loaded " + Path.GetFileName(path));
+                return true;
             }
             catch (Exception exception)
             {
                 logger.LogError(string.Format("Failed to read {0}, keeping defaults for " +
                     "its fields: {1}", path, exception));
+                return false;
             }
         }
 

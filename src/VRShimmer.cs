@@ -75,8 +75,8 @@ namespace WhiteKnuckleVRMod {
             return offset;
         }
 
-        // Replaces the handhold's shimmer with a world-space wave. No-op while
-        // the material's _Shimmer level is off.
+        // Replaces the handhold's shimmer with a world-space wave. While the
+        // material's _Shimmer level is off, the renderer's override is zeroed.
         public static void ApplyWorldSpaceWave(Renderer handholdRenderer) {
             Material material = handholdRenderer.sharedMaterial;
             if (material == null || !material.HasProperty(ShimmerId)) {
@@ -87,6 +87,12 @@ namespace WhiteKnuckleVRMod {
             // switches it on.
             float pulse = material.GetFloat(ShimmerId);
             if (pulse <= 0f) {
+                // A wave written on earlier frames would outlast the material's level otherwise.
+                if (propertyBlock != null) {
+                    handholdRenderer.GetPropertyBlock(propertyBlock);
+                    propertyBlock.SetFloat(ShimmerId, 0f);
+                    handholdRenderer.SetPropertyBlock(propertyBlock);
+                }
                 return;
             }
 

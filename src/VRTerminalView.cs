@@ -58,7 +58,6 @@ namespace WhiteKnuckleVRMod {
                 return;
             }
             activeTakeover = null;
-            hasEntryPlayspace = false;
             VRLog.Verbose("[terminal] takeover ended, blending back to the body");
         }
 
@@ -72,6 +71,9 @@ namespace WhiteKnuckleVRMod {
             blend = Mathf.MoveTowards(blend, active ? 1f : 0f, settings.terminalCameraBlendSpeed * Time.unscaledDeltaTime);
             if (blend <= 0.0001f) {
                 blendingTakeover = null;
+                // The entry point is kept through the blend-out, so the head offset fades with it
+                // instead of snapping to zero when the takeover ends.
+                hasEntryPlayspace = false;
                 return false;
             }
 

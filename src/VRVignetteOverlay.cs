@@ -49,6 +49,9 @@ namespace WhiteKnuckleVRMod {
             if (quad != null) {
                 Object.Destroy(quad);
             }
+            if (quadMaterial != null) {
+                Object.Destroy(quadMaterial);
+            }
             quad = null;
             quadRenderer = null;
             quadMaterial = null;
@@ -271,6 +274,12 @@ namespace WhiteKnuckleVRMod {
             // UI/Default: vertex colour, no lighting, blends over opaque
             // geometry; Sprites/Default has the same unlit behaviour.
             Shader shader = Shader.Find("UI/Default") ?? Shader.Find("Sprites/Default");
+            // A quad destroyed with its camera leaves its material behind, and the new material
+            // has no sprite yet.
+            if (quadMaterial != null) {
+                Object.Destroy(quadMaterial);
+            }
+            appliedSprite = null;
             quadMaterial = new Material(shader);
             // Starting at alpha 0 shows nothing before the first composite is applied.
             quadMaterial.color = new Color(0f, 0f, 0f, 0f);

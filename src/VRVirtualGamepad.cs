@@ -218,10 +218,10 @@ namespace WhiteKnuckleVRMod
             {
                 return;
             }
-            // With no tracking, no event is queued, so the device keeps whatever state it was last
-            // given.
+            // With no tracking, a neutral state is queued, so no button or stick stays held.
             if (!VRHandInput.AnyTracked)
             {
+                InputSystem.QueueStateEvent(uiDevice, new GamepadState());
                 return;
             }
 

@@ -67,6 +67,11 @@ namespace WhiteKnuckleVRMod.Tests
             float height = 2f * Mathf.Tan(30f * Mathf.Deg2Rad) * 0.05f * 1.6f;
             Assert.Equal(height, quad.transform.localScale.y, 4);
             Assert.Equal(2f * height, quad.transform.localScale.x, 4);
+
+            // A quad destroyed from outside is rebuilt with the sprite still on it.
+            Object.Destroy(quad.gameObject);
+            game.Frames(2);
+            Assert.Same(texture, Overlay("VR Vignette Overlay").sharedMaterial.mainTexture);
         }
 
         [Fact]

@@ -44,6 +44,8 @@ namespace WhiteKnuckleVRMod.Tests
             game.Start();
             Assert.True(game.Logged("Failed to read"));
             Assert.Equal(6f, VRRenderingPipeline.Settings.reachMultiplier);
+            // The file is left for the user to mend, not saved over with defaults.
+            Assert.Equal("{ \"reachMultiplier\": 3, \"gripScheme\": ", File.ReadAllText(game.ConfigFile("ModParameters.json")));
         }
 
         [Fact]

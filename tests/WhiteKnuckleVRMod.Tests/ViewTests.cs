@@ -194,7 +194,10 @@ namespace WhiteKnuckleVRMod.Tests
             game.Frames(1);
             AssertNear(new Vector3(0.1f, 2f, 3.2f), camera.transform.position);
 
+            // The head's offset fades out with the blend instead of snapping to zero.
             terminal.SetActive(false);
+            game.Frames(1);
+            Assert.InRange(camera.transform.position.x, 0.09f, 0.11f);
             game.Seconds(1f);
             AssertNear(new Vector3(0f, 1.6f, 0f), camera.transform.position);
         }
