@@ -52,7 +52,7 @@ internal static class VRLookOffset
         // The rotation axis is the yaw-only right vector, so head roll does not tilt the offset.
         Vector3 flatRight = Quaternion.AngleAxis(yaw, Vector3.up) * Vector3.right;
         // Negative angle because a positive rotation about right pitches the view down in Unity.
-        return Quaternion.AngleAxis(-VRLookOffset.OffsetDegreesFor(headPitchUp), flatRight);
+        return Quaternion.AngleAxis(-OffsetDegreesFor(headPitchUp), flatRight);
     }
 
     private static float OffsetDegreesFor(float headPitchUp)
@@ -62,19 +62,19 @@ internal static class VRLookOffset
         switch (settings.lookUpStyle)
         {
             case "smooth":
-                offset = VRLookOffset.AccumulatedDegrees;
+                offset = AccumulatedDegrees;
                 break;
             case "snap":
-                offset = VRLookOffset.AccumulatedDegrees;
+                offset = AccumulatedDegrees;
                 break;
             case "multiplier":
-                offset = VRLookOffset.MultiplierOffset(headPitchUp, settings.headPitchMultiplier);
+                offset = MultiplierOffset(headPitchUp, settings.headPitchMultiplier);
                 break;
             default:
                 offset = 0f;
                 break;
         }
-        return Mathf.Clamp(offset, 0f, VRLookOffset.MaxOffsetDegrees);
+        return Mathf.Clamp(offset, 0f, MaxOffsetDegrees);
     }
 
     /// <summary>More honest pitch adds more - the exponent on the configured multiplier
@@ -86,7 +86,7 @@ internal static class VRLookOffset
         {
             return 0f;
         }
-        float ease = Mathf.Clamp01(headPitchUp / VRLookOffset.MultiplierFullEffectDegrees);
+        float ease = Mathf.Clamp01(headPitchUp / MultiplierFullEffectDegrees);
         // For example, at 45° pitch with multiplier 2 the ease is 1, giving 45 × (2 − 1) = 45°
         // extra. At 22.5° the ease is 0.5, giving 22.5 × (√2 − 1) ≈ 9.3°.
         return headPitchUp * (Mathf.Pow(multiplier, ease) - 1f);
@@ -101,13 +101,13 @@ internal static class VRLookOffset
         VRSettings settings = VRRenderingPipeline.Settings;
         if (settings.lookUpStyle != "smooth" && settings.lookUpStyle != "snap")
         {
-            VRLookOffset.AccumulatedDegrees = 0f;
+            AccumulatedDegrees = 0f;
             snapReady = true;
             return;
         }
-        if (settings.lookUpSnapBack && stickY <= -VRLookOffset.SnapBackDeflection)
+        if (settings.lookUpSnapBack && stickY <= -SnapBackDeflection)
         {
-            VRLookOffset.AccumulatedDegrees = 0f;
+            AccumulatedDegrees = 0f;
             // Cleared so that releasing from a snap-back cannot fire a snap step on the way back
             // up.
             snapReady = false;
@@ -116,7 +116,7 @@ internal static class VRLookOffset
 
         if (settings.lookUpStyle == "snap")
         {
-            if (Mathf.Abs(stickY) < VRLookOffset.SnapDeadzone)
+            if (Mathf.Abs(stickY) < SnapDeadzone)
             {
                 snapReady = true;
                 return;
@@ -125,19 +125,19 @@ internal static class VRLookOffset
             {
                 return;
             }
-            VRLookOffset.AccumulatedDegrees = Mathf.Clamp(
-                VRLookOffset.AccumulatedDegrees + Mathf.Sign(stickY) * settings.snapLookUpAngle,
-                0f, VRLookOffset.MaxOffsetDegrees);
+            AccumulatedDegrees = Mathf.Clamp(
+                AccumulatedDegrees + Mathf.Sign(stickY) * settings.snapLookUpAngle,
+                0f, MaxOffsetDegrees);
             snapReady = false;
             return;
         }
 
-        if (Mathf.Abs(stickY) < VRLookOffset.SmoothDeadzone)
+        if (Mathf.Abs(stickY) < SmoothDeadzone)
         {
             return;
         }
-        VRLookOffset.AccumulatedDegrees = Mathf.Clamp(
-            VRLookOffset.AccumulatedDegrees + stickY * settings.smoothLookUpSpeed * deltaTime,
-            0f, VRLookOffset.MaxOffsetDegrees);
+        AccumulatedDegrees = Mathf.Clamp(
+            AccumulatedDegrees + stickY * settings.smoothLookUpSpeed * deltaTime,
+            0f, MaxOffsetDegrees);
     }
 }

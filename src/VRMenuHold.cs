@@ -37,11 +37,11 @@ internal static class VRMenuHold
         }
         else
         {
-            VRHand l = VRHandInput.Left;
-            if (l.IsTracked)
+            VRHand left = VRHandInput.Left;
+            if (left.IsTracked)
             {
                 // The hold is only tracked while the hand is tracked; losing tracking cancels it.
-                AdvanceHold(l.Primary, ref primaryHoldStart, ref primaryMenuFired, "Left primary");
+                AdvanceHold(left.Primary, ref primaryHoldStart, ref primaryMenuFired, "Left primary");
             }
             else
             {
@@ -57,10 +57,10 @@ internal static class VRMenuHold
             stickHoldStart = -1f;
             return;
         }
-        VRHand r = VRHandInput.CrouchHand;
-        if (r.IsTracked)
+        VRHand crouchHand = VRHandInput.CrouchHand;
+        if (crouchHand.IsTracked)
         {
-            AdvanceHold(r.StickClick, ref stickHoldStart, ref stickMenuFired, "Crouch stick click");
+            AdvanceHold(crouchHand.StickClick, ref stickHoldStart, ref stickMenuFired, "Crouch stick click");
         }
         else
         {
@@ -83,7 +83,7 @@ internal static class VRMenuHold
             menuFired = true;
             // Measured with unscaled time so the pulse still expires while the game's time scale
             // is 0.
-            VRMenuHold.menuPulseUntil = Time.unscaledTime + VRMenuHold.MenuPulseSeconds;
+            menuPulseUntil = Time.unscaledTime + MenuPulseSeconds;
             // The bag is closed first, so the inventory leaves the screen before the
             // menu is asked to open.
             VRBackpack.RequestClose();
