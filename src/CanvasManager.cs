@@ -39,8 +39,8 @@ public static class CanvasManager
                                           Transform playerRoot,
                                           Camera vrCamera,
                                           ManualLogSource logger,
-                                          float scale = 0.0013f,
-                                          float distance = 1.8f)
+                                          float scale = WORLD_SPACE_SCALE,
+                                          float distance = DEFAULT_UI_DISTANCE)
     {
         if (canvas == null)
         {
@@ -103,8 +103,8 @@ public static class CanvasManager
                                                           Transform playerRoot,
                                                           Camera vrCamera,
                                                           ManualLogSource logger,
-                                                          float scale = 0.0013f,
-                                                          float distance = 1.8f)
+                                                          float scale = WORLD_SPACE_SCALE,
+                                                          float distance = DEFAULT_UI_DISTANCE)
     {
         if (rootCanvas == null)
         {

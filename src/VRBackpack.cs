@@ -812,7 +812,7 @@ namespace WhiteKnuckleVRMod
                           $"shellRadius={shellRadius:0.000}m headToPlane={headToPlane:0.000}m " +
                           $"items={itemRoot.childCount} targetShellRadius={VRRenderingPipeline.Settings.bagShellRadius:0.000}m " +
                           $"planeDepth={VRRenderingPipeline.Settings.bagPlaneDepth:0.000}m " +
-                          "left=" + FormatHandReach(0, itemRoot) + " right=" + FormatHandReach(1, itemRoot) + " " +
+                          "left=" + FormatHandReach(VRHand.LeftId, itemRoot) + " right=" + FormatHandReach(VRHand.RightId, itemRoot) + " " +
                           $"timescaleMult={CL_GameManager.timeScaleMult:0.00}");
         }
 

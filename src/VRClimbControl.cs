@@ -178,7 +178,7 @@ namespace WhiteKnuckleVRMod {
         // vertical full offset, then turned back into world space.
         private static Vector3 HandPoseOffset(Vector3 headWorld, VRHand vrHand, int handId, VRSettings settings) {
             // Hand id 0 is on the negative x side of the neutral pose.
-            float side = handId == 0 ? -1f : 1f;
+            float side = handId == VRHand.LeftId ? -1f : 1f;
             Vector3 neutralLocal = new Vector3(
                 side * settings.shoulderHalfWidth,
                 -settings.shoulderDrop,

@@ -82,8 +82,8 @@ namespace WhiteKnuckleVRMod
             cooldownExpiry = Time.unscaledTime + CooldownSeconds;
             // Suppresses throws on both hands for 0.5 s so releasing the grips after a swap does
             // not count as a throw.
-            VRThrowGesture.Suppress(0, ThrowSuppressSeconds);
-            VRThrowGesture.Suppress(1, ThrowSuppressSeconds);
+            VRThrowGesture.Suppress(VRHand.LeftId, ThrowSuppressSeconds);
+            VRThrowGesture.Suppress(VRHand.RightId, ThrowSuppressSeconds);
 
             VRLog.Verbose(string.Format("[handswap] fired separation={0:0.000}m (max {1:0.00}m) ", separation, settings.handSwapDistance)
                           + "left=" + (player.hands[0].GetHandItem()?.name ?? "empty")

@@ -59,7 +59,7 @@ internal class VRLaserPointer
     public VRLaserPointer(VRHand hand, Transform parent, Color color)
     {
         this.hand = hand;
-        var lineObject = new GameObject("VR Laser " + (hand.Id == 0 ? "Left" : "Right"));
+        var lineObject = new GameObject("VR Laser " + (hand.Id == VRHand.LeftId ? "Left" : "Right"));
         lineObject.transform.SetParent(parent, false);
         this.line = lineObject.AddComponent<LineRenderer>();
         this.line.useWorldSpace = true;
@@ -73,7 +73,7 @@ internal class VRLaserPointer
         this.line.enabled = false;
 
         var dotObject = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-        dotObject.name = "VR Laser Dot " + (hand.Id == 0 ? "Left" : "Right");
+        dotObject.name = "VR Laser Dot " + (hand.Id == VRHand.LeftId ? "Left" : "Right");
         // The sphere's collider is removed so the dot cannot block physics raycasts.
         Object.Destroy(dotObject.GetComponent<Collider>());
         dotObject.transform.SetParent(parent, false);

@@ -260,9 +260,8 @@ namespace WhiteKnuckleVRMod
             container.anchorMin = new Vector2(0.5f, 0f);
             container.anchorMax = new Vector2(0.5f, 1f);
             container.pivot = new Vector2(0.5f, 1f);
-            // -100 equals HEADER_TOP_MARGIN (40) + TITLE_HEIGHT (60), so the viewport starts just
-            // below the title. Keep it in step with those constants.
-            container.anchoredPosition = new Vector2(0f, -100f);
+            // The viewport starts just below the title.
+            container.anchoredPosition = new Vector2(0f, -(HEADER_TOP_MARGIN + TITLE_HEIGHT));
             // The height offset is -(40 + 40 + 60) = -140 against the stretched vertical anchors.
             // Together with the -100 top offset, this leaves a 40-unit bottom margin.
             container.sizeDelta = new Vector2(CONTENT_WIDTH, -VIEWPORT_BOTTOM_MARGIN - HEADER_TOP_MARGIN - TITLE_HEIGHT);
@@ -339,7 +338,7 @@ namespace WhiteKnuckleVRMod
                     Settings.followPlatformRotation ? 1 : 0,
                     index => { Settings.followPlatformRotation = index == 1; SaveSettings(logger); }),
 
-                (float y) => BuildSliderRow(content, fontSource, y, "Bag Time Dilation", 0.01f, 1f, BAG_TIME_DILATION_STEP,
+                (float y) => BuildSliderRow(content, fontSource, y, "Bag Time Dilation", VRSettings.BagTimeDilationMin, VRSettings.BagTimeDilationMax, BAG_TIME_DILATION_STEP,
                     Settings.bagTimeDilation, "0.00", "x",
                     value => { Settings.bagTimeDilation = value; SaveSettings(logger); }),
 
@@ -367,8 +366,8 @@ namespace WhiteKnuckleVRMod
             // Content is sized to only this tab's own rows, so the scroll range matches them.
             ResizeContentForRows(content, rowAdders.Count, 76f);
 
-            // -10 matches CONTENT_TOP_PADDING, so the first row sits just below the top padding.
-            float rowRunningY = -10f;
+            // The first row sits just below the top padding.
+            float rowRunningY = -CONTENT_TOP_PADDING;
 
             List<(Selectable left, Selectable right)> rowWidgets = new List<(Selectable, Selectable)>();
             for (int i = 0; i < rowAdders.Count; i++)

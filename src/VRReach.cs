@@ -72,7 +72,7 @@ namespace WhiteKnuckleVRMod
             // the player transform's right and up.
             Transform playerTransform = player.transform;
             // Hand 0 offsets to the player's left, hand 1 to the right.
-            float side = handId == 0 ? -1f : 1f;
+            float side = handId == VRHand.LeftId ? -1f : 1f;
             Vector3 shoulder = cameraPosition +
                                playerTransform.right * (side * settings.shoulderHalfWidth) -
                                playerTransform.up * settings.shoulderDrop;

@@ -285,9 +285,9 @@ namespace WhiteKnuckleVRMod {
             quadMaterial.color = new Color(0f, 0f, 0f, 0f);
             quadMaterial.renderQueue = OverlayRenderQueue;
 
-            // Depth test Always (8), so the overlay draws over nearby geometry.
+            // Depth test Always, so the overlay draws over nearby geometry.
             if (quadMaterial.HasProperty("unity_GUIZTestMode")) {
-                quadMaterial.SetInt("unity_GUIZTestMode", 8);
+                quadMaterial.SetInt("unity_GUIZTestMode", (int)UnityEngine.Rendering.CompareFunction.Always);
             }
 
             quadRenderer.material = quadMaterial;

@@ -247,8 +247,8 @@ namespace WhiteKnuckleVRMod
             .WithButton(GamepadButton.RightStick, VRHandInput.CrouchHand.StickClick.Pressed)
             .WithButton(GamepadButton.LeftShoulder, left.Grip.Pressed)
             .WithButton(GamepadButton.RightShoulder, right.Grip.Pressed)
-            .WithButton(GamepadButton.DpadLeft, VRThrowGesture.ThrowRequested(0))
-            .WithButton(GamepadButton.DpadRight, VRThrowGesture.ThrowRequested(1));
+            .WithButton(GamepadButton.DpadLeft, VRThrowGesture.ThrowRequested(VRHand.LeftId))
+            .WithButton(GamepadButton.DpadRight, VRThrowGesture.ThrowRequested(VRHand.RightId));
 
             InputSystem.QueueStateEvent(uiDevice, state);
         }
@@ -487,8 +487,8 @@ namespace WhiteKnuckleVRMod
             SetButton(RightStickButton, VRHandInput.CrouchHand.StickClick.Pressed);
             SetButton(LeftShoulder, left.Grip.Pressed);
             SetButton(RightShoulder, right.Grip.Pressed);
-            SetButton(DpadLeft, VRThrowGesture.ThrowRequested(0));
-            SetButton(DpadRight, VRThrowGesture.ThrowRequested(1));
+            SetButton(DpadLeft, VRThrowGesture.ThrowRequested(VRHand.LeftId));
+            SetButton(DpadRight, VRThrowGesture.ThrowRequested(VRHand.RightId));
         }
 
         private static void SetButton(int elementId, bool pressed)
