@@ -319,7 +319,7 @@ namespace WhiteKnuckleVRMod {
 
             // Past the minimum launch angle from vertical, the horizontal part of the
             // launch ramps up a lateral boost in that direction.
-            if (lateralSpeed <= ClimbVelocityLead) return;
+            if (lateralSpeed <= 0.05f) return;
             // Angle from vertical: 0 is straight up or down and 90 is purely horizontal.
             float lateralAngle = Mathf.Atan2(lateralSpeed, Mathf.Abs(vertical)) * Mathf.Rad2Deg;
             float lateralSpan = Mathf.Max(0.01f, settings.dynoLateralMaxAngle - settings.dynoLateralMinAngle);

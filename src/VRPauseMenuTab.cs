@@ -279,9 +279,7 @@ namespace WhiteKnuckleVRMod
             scrollRect.horizontal = false;
             scrollRect.vertical = true;
             scrollRect.movementType = ScrollRect.MovementType.Clamped;
-            // Reuses the value 45 as the scroll-wheel sensitivity. Changing SNAP_LOOK_UP_ANGLE_MAX
-            // also changes scroll speed.
-            scrollRect.scrollSensitivity = SNAP_LOOK_UP_ANGLE_MAX;
+            scrollRect.scrollSensitivity = 45f;
             scrollRect.inertia = false;
 
             // Each entry builds one row at the given y and returns its left/right selectables for navigation wiring.
