@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
@@ -107,7 +106,7 @@ namespace WhiteKnuckleVRMod
             var customLoader = ScriptableObject.CreateInstance(openXRLoaderType);
 
             var loadersProp = AccessTools.Property(xrManagerSettingsType, "loaders");
-            var loaderList = (System.Collections.IList)loadersProp.GetValue(xrManager);
+            var loaderList = (IList)loadersProp.GetValue(xrManager);
 
             // Any configured loaders are discarded, so OpenXR is the only loader that
             // initialization tries.
@@ -115,10 +114,10 @@ namespace WhiteKnuckleVRMod
             loaderList.Add(customLoader);
             logger.LogInfo($"Added custom loader: {openXRLoaderType.Name} to the manager's list.");
 
-            var initField = AccessTools.Property(xrManagerSettingsType, "isInitializationComplete");
+            var initCompleteProperty = AccessTools.Property(xrManagerSettingsType, "isInitializationComplete");
             // When initialization is already complete, the whole configuration block is skipped
             // and the code goes straight to starting subsystems.
-            bool isInitComplete = (bool)initField.GetValue(xrManager);
+            bool isInitComplete = (bool)initCompleteProperty.GetValue(xrManager);
 
             if (!isInitComplete)
             {
@@ -277,7 +276,6 @@ namespace WhiteKnuckleVRMod
             }
         }
 
-        [StructLayout(LayoutKind.Auto)]
         private struct XRFeatureList
         {
             public List<OpenXRFeature> enabledFeatures;

@@ -102,14 +102,14 @@ namespace WhiteKnuckleVRMod
 
             // The reach along the axis is capped where the axis leaves the
             // sphere of the interact distance around the camera.
-            float axisOriginFromPlayerTo = Vector3.Dot(shoulder - cameraPosition, axisDirection);
+            float shoulderAlongAxis = Vector3.Dot(shoulder - cameraPosition, axisDirection);
             float shoulderPlayerDistanceSquared =
                 Vector3.Dot(shoulder - cameraPosition, shoulder - cameraPosition);
-            float playerSphereRadiusSquared =
-                axisOriginFromPlayerTo * axisOriginFromPlayerTo -
+            float envelopeDiscriminant =
+                shoulderAlongAxis * shoulderAlongAxis -
                 (shoulderPlayerDistanceSquared - actualInteractDistance * actualInteractDistance);
-            float directionalEnvelope = playerSphereRadiusSquared > 0f
-                ? -axisOriginFromPlayerTo + Mathf.Sqrt(playerSphereRadiusSquared)
+            float directionalEnvelope = envelopeDiscriminant > 0f
+                ? -shoulderAlongAxis + Mathf.Sqrt(envelopeDiscriminant)
                 : axisLength;
             float scaledDistance = Mathf.Clamp(
                 axisLength * settings.reachMultiplier * interactScale,
