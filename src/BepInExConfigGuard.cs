@@ -40,7 +40,7 @@ namespace WhiteKnuckleVRMod
 
                 // Only the matched line is replaced; any text after the value on it is dropped,
                 // and the rest of the file is written back unchanged.
-                lines[settingIndex] = "HideManagerGameObject = true";
+                lines[settingIndex] = SettingKey + " = true";
                 File.WriteAllLines(configPath, lines);
             }
             catch (Exception ex)

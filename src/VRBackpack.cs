@@ -143,7 +143,7 @@ namespace WhiteKnuckleVRMod
             }
 
             desiredOpen = false;
-            desiredOpenExpiry = UnityEngine.Time.unscaledTime + ToggleRequestSeconds;
+            desiredOpenExpiry = Time.unscaledTime + ToggleRequestSeconds;
         }
 
         public static bool HoldToOpenInventory
@@ -165,20 +165,20 @@ namespace WhiteKnuckleVRMod
                 // In hold mode the request mirrors the button every frame and its expiry is always
                 // pushed forward, so it never lapses into a resync.
                 desiredOpen = leftHand.IsTracked && leftHand.Primary.Pressed;
-                desiredOpenExpiry = UnityEngine.Time.unscaledTime + ToggleRequestSeconds;
+                desiredOpenExpiry = Time.unscaledTime + ToggleRequestSeconds;
                 return;
             }
 
             if (leftHand.IsTracked && leftHand.Primary.Down)
             {
                 desiredOpen = !openNow;
-                desiredOpenExpiry = UnityEngine.Time.unscaledTime + ToggleRequestSeconds;
+                desiredOpenExpiry = Time.unscaledTime + ToggleRequestSeconds;
                 return;
             }
 
             // Once a toggle request has lapsed, desiredOpen follows the real state. This lets the
             // game closing the inventory on its own stick, instead of being reopened.
-            if (UnityEngine.Time.unscaledTime > desiredOpenExpiry)
+            if (Time.unscaledTime > desiredOpenExpiry)
             {
                 desiredOpen = openNow;
             }
@@ -470,7 +470,7 @@ namespace WhiteKnuckleVRMod
             float targetYaw = headYaw - Mathf.Sign(delta) * deadzone;
             // Frame-rate-independent exponential smoothing, on unscaled time so bag dilation
             // doesn't slow it. For example, speed 5 at 0.011 s gives a blend of about 0.054.
-            float blend = 1f - Mathf.Exp(-settings.menuFollowSpeed * UnityEngine.Time.unscaledDeltaTime);
+            float blend = 1f - Mathf.Exp(-settings.menuFollowSpeed * Time.unscaledDeltaTime);
             bagYaw = Mathf.LerpAngle(bagYaw, targetYaw, blend);
 
             if (Mathf.Abs(Mathf.DeltaAngle(bagYaw, targetYaw)) < BagFollowSettleDegrees)
@@ -790,12 +790,12 @@ namespace WhiteKnuckleVRMod
             }
 
             // Throttles the verbose bag line to one every 2 unscaled seconds.
-            if (UnityEngine.Time.unscaledTime - lastDiagnosticTime < 2f)
+            if (Time.unscaledTime - lastDiagnosticTime < 2f)
             {
                 return;
             }
 
-            lastDiagnosticTime = UnityEngine.Time.unscaledTime;
+            lastDiagnosticTime = Time.unscaledTime;
 
             Transform itemRoot = GetItemRoot();
             Camera vrCamera = VRRenderingPipeline.VrCamera;

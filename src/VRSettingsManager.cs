@@ -216,22 +216,22 @@ namespace WhiteKnuckleVRMod
         /// </summary>
         private static string Literal(object value)
         {
-            if (value is bool)
+            if (value is bool boolValue)
             {
-                return (bool)value ? "true" : "false";
+                return boolValue ? "true" : "false";
             }
 
-            if (value is float)
+            if (value is float floatValue)
             {
                 // The "R" format round-trips the float exactly, and the invariant culture keeps
                 // the decimal point a dot. For example, 2.3f is written as 2.3 even under a locale
                 // that uses commas.
-                return ((float)value).ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+                return floatValue.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
             }
 
-            if (value is int)
+            if (value is int intValue)
             {
-                return ((int)value).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                return intValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
 
             // Backslashes are escaped before quotes, so the backslashes added for quotes are not

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using BepInEx.Logging;
 using UnityEngine;
 
@@ -17,8 +18,8 @@ namespace WhiteKnuckleVRMod {
         /// Keyed by material instance ID. An entry marks the material as already flattened and
         /// keeps its original _ShimmerOffset for the world-space wave.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<int, float> VanillaOffsetByMaterial =
-            new System.Collections.Generic.Dictionary<int, float>();
+        private static readonly Dictionary<int, float> VanillaOffsetByMaterial =
+            new Dictionary<int, float>();
 
         /// <summary>
         /// Created lazily and reused by every renderer. GetPropertyBlock refills it before each
