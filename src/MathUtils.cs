@@ -3,7 +3,6 @@ using UnityEngine;
 namespace WhiteKnuckleVRMod
 {
     using static UnityEngine.Mathf;
-    using static UnityEngine.Vector3;
 
     //Rotation helpers
     public class MathUtils

@@ -1,5 +1,3 @@
-using UnityEngine;
-
 namespace WhiteKnuckleVRMod
 {
     // Synthesizes per-hand grab, use and drop buttons in the game's

@@ -1,7 +1,6 @@
 namespace WhiteKnuckleVRMod;
 
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using DarkMachine.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,7 +1,5 @@
 namespace WhiteKnuckleVRMod;
 
-using UnityEngine;
-
 // Frame-loop and hardware-state logging, gated by the verbose logging setting.
 internal static class VRLog
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace WhiteKnuckleVRMod {
     // The game's vignettes are screen-space overlay Canvas Images, which render
