@@ -126,8 +126,8 @@ namespace WhiteKnuckleVRMod
         public const float CameraFadeDistanceMax = 1f;
         public const float CameraFadeSpeedMin = 0.5f;
         public const float CameraFadeSpeedMax = 60f;
-        public const float MaxCombinedMoveSpeedMin = 0.1f;
-        public const float MaxCombinedMoveSpeedMax = 100f;
+        public const float MaxCombinedPlayspaceSpeedMin = 0.1f;
+        public const float MaxCombinedPlayspaceSpeedMax = 100f;
         public const float DefaultHandScaleMin = 0.01f;
         public const float DefaultHandScaleMax = 100f;
         public const float VrHandScaleMin = 0.5f;
@@ -342,7 +342,7 @@ namespace WhiteKnuckleVRMod
             vignetteScale = Mathf.Clamp(vignetteScale, VignetteScaleMin, VignetteScaleMax);
             cameraFadeDistance = Mathf.Clamp(cameraFadeDistance, CameraFadeDistanceMin, CameraFadeDistanceMax);
             cameraFadeSpeed = Mathf.Clamp(cameraFadeSpeed, CameraFadeSpeedMin, CameraFadeSpeedMax);
-            maxCombinedPlayspaceSpeed = Mathf.Clamp(maxCombinedPlayspaceSpeed, MaxCombinedMoveSpeedMin, MaxCombinedMoveSpeedMax);
+            maxCombinedPlayspaceSpeed = Mathf.Clamp(maxCombinedPlayspaceSpeed, MaxCombinedPlayspaceSpeedMin, MaxCombinedPlayspaceSpeedMax);
             vrHandScale = Mathf.Clamp(vrHandScale, VrHandScaleMin, VrHandScaleMax);
             defaultHandScale = Mathf.Clamp(defaultHandScale, DefaultHandScaleMin, DefaultHandScaleMax);
             laserPitchOffsetDegrees = Mathf.Clamp(laserPitchOffsetDegrees, LaserPitchOffsetMin, LaserPitchOffsetMax);
